@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+using Postern.Core.Models;
+
+namespace Postern.Core.Json;
+
+// Source-generated context, so only the types listed here can be serialized through it. Any new
+// model type sent or read through this context must get its own JsonSerializable entry. Web
+// defaults give camelCase names and case-insensitive reading. Null properties are dropped on
+// write, so readers must treat an absent field as null.
+[JsonSourceGenerationOptions(
+    JsonSerializerDefaults.Web,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(ApiErrorBody))]
+[JsonSerializable(typeof(HubInfo))]
+[JsonSerializable(typeof(AuthResult))]
+[JsonSerializable(typeof(Bootstrap))]
+[JsonSerializable(typeof(ChangesPage))]
+[JsonSerializable(typeof(MailboxList))]
+[JsonSerializable(typeof(FolderList))]
+[JsonSerializable(typeof(SpaceList))]
+[JsonSerializable(typeof(TagList))]
+[JsonSerializable(typeof(Mailbox))]
+[JsonSerializable(typeof(Folder))]
+[JsonSerializable(typeof(Space))]
+[JsonSerializable(typeof(Tag))]
+[JsonSerializable(typeof(ThreadSummary))]
+[JsonSerializable(typeof(ThreadPage))]
+[JsonSerializable(typeof(ThreadDetail))]
+[JsonSerializable(typeof(Message))]
+[JsonSerializable(typeof(MessageBody))]
+[JsonSerializable(typeof(Counts))]
+[JsonSerializable(typeof(CheckMailResult))]
+[JsonSerializable(typeof(CheckMailRequest))]
+[JsonSerializable(typeof(ThreadLookup))]
+[JsonSerializable(typeof(AppTokenRequest))]
+[JsonSerializable(typeof(WsHello))]
+[JsonSerializable(typeof(WsChanges))]
+[JsonSerializable(typeof(WsNotification))]
+[JsonSerializable(typeof(WsPairingRequest))]
+[JsonSerializable(typeof(WsEngineStatus))]
+[JsonSerializable(typeof(WsError))]
+[JsonSerializable(typeof(WsAuth))]
+[JsonSerializable(typeof(WsPing))]
+[JsonSerializable(typeof(EngineReadyLine))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(CommandBatchResult))]
+public sealed partial class PosternJsonContext : JsonSerializerContext;

@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Postern.Core.Models;
+
+namespace Postern.Core.Json;
+
+// Compile-time serialization context: only the types listed here get generated metadata, so a new
+// request, response or push message type must be added as an attribute here, or serializing it
+// through this context fails at runtime. Because null properties are omitted on write, a field the
+// hub must see as explicitly null cannot be sent that way.
+[JsonSourceGenerationOptions(
+    JsonSerializerDefaults.Web,  // camelCase, case-insensitive reads
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(ApiErrorBody))]
+[JsonSerializable(typeof(HubInfo))]
+[JsonSerializable(typeof(AuthResult))]
+[JsonSerializable(typeof(Bootstrap))]
+[JsonSerializable(typeof(ChangesPage))]
+[JsonSerializable(typeof(MailboxList))]
+[JsonSerializable(typeof(FolderList))]
+[JsonSerializable(typeof(SpaceList))]
+[JsonSerializable(typeof(TagList))]
+[JsonSerializable(typeof(Mailbox))]
+[JsonSerializable(typeof(Folder))]
+[JsonSerializable(typeof(Space))]
+[JsonSerializable(typeof(Tag))]
+[JsonSerializable(typeof(ThreadSummary))]
+[JsonSerializable(typeof(ThreadPage))]
+[JsonSerializable(typeof(ThreadDetail))]
+[JsonSerializable(typeof(Message))]
+[JsonSerializable(typeof(MessageBody))]
+[JsonSerializable(typeof(Counts))]
+[JsonSerializable(typeof(CheckMailResult))]
+[JsonSerializable(typeof(CheckMailRequest))]
+[JsonSerializable(typeof(ThreadLookup))]
+[JsonSerializable(typeof(AppTokenRequest))]
+[JsonSerializable(typeof(WsHello))]
+[JsonSerializable(typeof(WsChanges))]
+[JsonSerializable(typeof(WsNotification))]
+[JsonSerializable(typeof(WsPairingRequest))]
+[JsonSerializable(typeof(WsEngineStatus))]
+[JsonSerializable(typeof(WsError))]
+[JsonSerializable(typeof(WsAuth))]
+[JsonSerializable(typeof(WsPing))]
+[JsonSerializable(typeof(EngineReadyLine))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(CommandBatchResult))]
+public sealed partial class PosternJsonContext : JsonSerializerContext;
