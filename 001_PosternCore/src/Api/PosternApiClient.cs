@@ -145,6 +145,38 @@ public sealed class PosternApiClient
         await body.CopyToAsync(destination, ct).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// An attachment's bytes, for a preview; null when the engine no longer has it. The message id
+    /// says where it came from; the engine's attachment ids are unique on their own.
+    /// </summary>
+    public async Task<byte[]?> GetAttachmentAsync(string messageId, string attachmentId, CancellationToken ct = default)
+    {
+        using var buffer = new System.IO.MemoryStream();
+        try
+        {
+            await DownloadAttachmentAsync(attachmentId, buffer, ct).ConfigureAwait(false);
+        }
+        catch (PosternApiException ex) when (ex.Status == HttpStatusCode.NotFound)
+        {
+            return null;
+        }
+        return buffer.ToArray();
+    }
+
+    /// <summary>A POST with no body whose answer carries nothing to read.</summary>
+    public Task PostEmptyAsync(string path, CancellationToken ct = default) =>
+        SendJsonAsync(HttpMethod.Post, path, body: null, ct);
+
+    /// <summary>`GET /api/v1/rules`: the user's rules, in the order they run.</summary>
+    public async Task<List<RuleSummary>> RulesAsync(CancellationToken ct = default)
+    {
+        var json = await GetJsonAsync("/api/v1/rules", ct).ConfigureAwait(false);
+        return [.. Postern.Core.Settings.RuleModel.ObjList(json?["rules"]).Select(r => new RuleSummary(
+            (string?)r["id"],
+            Postern.Core.Settings.RuleModel.Str(r, "name"),
+            Postern.Core.Settings.RuleModel.StrList(r["pathNames"])))];
+    }
+
     public async Task LogoutAsync(CancellationToken ct = default)
     {
         using var req = NewRequest(HttpMethod.Post, "/api/v1/auth/logout", null);
@@ -365,7 +397,7 @@ public sealed class PosternApiClient
             try
             {
                 var data = await GetJsonAsync("/api/v1/threads/lookup?messageIdHeader=" + Uri.EscapeDataString(header), ct).ConfigureAwait(false);
-                var id = (string?)data?["threadId"];
+                var id = (string?)data?["thread_id"];
                 // An answer without a non-empty threadId also falls back to the given id.
                 return id is { Length: > 0 } ? id : threadId;
             }

@@ -52,6 +52,10 @@ public static class Presets
         return o;
     }
 
+    /// <summary>A typed phrase ("tomorrow 9am") as a preset, or null when it can't be read.</summary>
+    public static TimePreset? Parse(string? text, DateTime now) =>
+        SnoozeParser.Parse(text, now) is { } when ? new("custom", Describe(when, now), when) : null;
+
     public static List<TimePreset> FollowUp(DateTime now) => new() {
         new("tomorrow", "Tomorrow", At(now.AddDays(1), DefaultHour)),
         new("3days", "In 3 days", At(now.AddDays(3), DefaultHour)),

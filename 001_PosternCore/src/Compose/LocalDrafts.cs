@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-using Postern.Core.Storage;
 
 namespace Postern.Core.Compose;
 

@@ -13,4 +13,8 @@ public enum EngineFailureKind
     Timeout,
     Exited,
     GaveUp,
+    /// <summary>The engine ran but the client could not load the mail from it.</summary>
+    CouldntStart,
+    /// <summary>The engine program is not where the app expects it.</summary>
+    BinaryMissing,
 }

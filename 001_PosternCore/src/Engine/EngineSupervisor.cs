@@ -87,12 +87,12 @@ public sealed class EngineSupervisor : IAsyncDisposable
     public EngineSupervisor(
         EngineOptions options,
         IEngineProcessFactory? factory = null,
-        Action<string>? log = null,
+        Action<string>? onLine = null,
         Func<int, bool>? portFree = null)
     {
         _o = options;
         _factory = factory ?? new SystemEngineProcessFactory();
-        _log = log ?? (_ => { });
+        _log = onLine ?? (_ => { });
         _portFree = portFree ?? IsPortFree;
     }
 
@@ -350,7 +350,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
             _o.InheritedEnvironment ?? CurrentEnvironment(), _o.HubToken, _o.EdgeHeaders);
         var args = EngineProtocol.Arguments(_o.HubOrigin, _o.DataDir, _port);
         LastArguments = args;
-        var proc = _factory.Launch(_o.EnginePath, args, env);
+        var proc = _factory.Create(new EngineStartInfo(_o.EnginePath, args, env));
 
         var tcs = new TaskCompletionSource<EngineEndpoint>(TaskCreationOptions.RunContinuationsAsynchronously);
         var exitedTcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -386,7 +386,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
         var signedOut = false;
         var ready = false;
 
-        proc.OnOutputLine = line =>
+        proc.StdoutLine += line =>
         {
             _log(EngineProtocol.Redact(line));
             var evt = EngineProtocol.ParseLine(line);
@@ -416,13 +416,13 @@ public sealed class EngineSupervisor : IAsyncDisposable
             }
         };
 
-        proc.OnErrorLine = line =>
+        proc.StderrLine += line =>
         {
             _log(line);
             AddTail(line);
         };
 
-        proc.OnExited = code =>
+        proc.Exited += code =>
         {
             _log($"--- engine exited code={code}");
             exitedTcs.TrySetResult();
@@ -520,7 +520,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
                 _log($"--- engine not ready after {_o.ReadyTimeout.TotalSeconds:0} s, stopping it");
                 proc.Kill();
                 tcs.TrySetException(
-                    new EngineStartException(EngineFailureKind.NotReady, $"not ready after {_o.ReadyTimeout.TotalSeconds:0} s", Tail()));
+                    new EngineStartException(EngineFailureKind.Timeout, $"not ready after {_o.ReadyTimeout.TotalSeconds:0} s", Tail()));
             },
             TaskScheduler.Default);
 

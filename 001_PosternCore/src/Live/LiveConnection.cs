@@ -51,7 +51,7 @@ public sealed class LiveConnection : IAsyncDisposable
         TimeSpan? pongTimeout = null,
         TimeSpan? reconnectMin = null,
         TimeSpan? reconnectMax = null,
-        Action<string>? log = null)
+        Action<string>? onLog = null)
     {
         _url = url;
         _token = token;
@@ -60,7 +60,7 @@ public sealed class LiveConnection : IAsyncDisposable
         _pongTimeout = pongTimeout ?? TimeSpan.FromSeconds(10);
         _reconnectMin = reconnectMin ?? TimeSpan.FromSeconds(1);
         _reconnectMax = reconnectMax ?? TimeSpan.FromSeconds(30);
-        _log = log ?? (_ => { });
+        _log = onLog ?? (_ => { });
     }
 
     /// <summary>True only after a <c>hello</c> frame — the server's "live sync is on" gate.</summary>

@@ -3,6 +3,14 @@ namespace Postern.Core.Models;
 /// <summary>One participant of a message.</summary>
 public sealed record Address
 {
+    public Address() { }
+
+    public Address(string email, string? name = null)
+    {
+        Email = email;
+        Name = name ?? "";
+    }
+
     /// <summary>
     /// Defaults are empty rather than null, so Display never returns null for a record built
     /// without values.

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Text.Json.Serialization;
 
 namespace Postern.Core.Models;
 
@@ -14,4 +15,8 @@ public sealed record Attachment
     public bool? SizeEstimated { get; init; }
     public bool Inline { get; init; }
     public string? ContentId { get; init; }
+
+    /// <summary>The id the attachment is fetched by.</summary>
+    [JsonIgnore] public string PartId => Id;
+    [JsonIgnore] public string MimeType => ContentType;
 }

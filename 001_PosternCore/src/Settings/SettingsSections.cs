@@ -1,15 +1,5 @@
 namespace Postern.Core.Settings;
 
-/// <summary>One section of the settings page.</summary>
-public sealed record SettingsSection(
-    string Id,
-    string Label,
-    string Group,
-    string Glyph,
-    bool AdminOnly,
-    string Keywords,
-    string? Badge = null);
-
 /// <summary>The settings page's sections and the search over them. One list
 /// drives both the navigation rail and search, so a label says the same
 /// thing everywhere and a new section can't be missed by one of the two.

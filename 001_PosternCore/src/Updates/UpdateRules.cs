@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Semver;
 
 namespace Postern.Core.Updates;
 
@@ -21,9 +22,9 @@ public static class UpdateRules
         // Stable never offers a beta, even one with a higher number.
         if (m.Version.IsPrerelease && channel != "beta") return null;
         // Equal is not newer: reinstalling the running version is never offered.
-        if (m.Version <= current) return null;
+        if (m.Version.ComparePrecedenceTo(current) <= 0) return null;
         // Already downloaded: nothing is gained by doing it again.
-        if (staged is not null && m.Version <= staged) return null;
+        if (staged is not null && m.Version.ComparePrecedenceTo(staged) <= 0) return null;
         // A target the manifest doesn't list, or one Parse dropped as malformed, means no offer
         // for this platform rather than an error.
         if (!m.Files.TryGetValue(target, out var f)) return null;
