@@ -66,6 +66,33 @@ public sealed class AppSession : IAsyncDisposable
     public int InboxUnread { get; private set; }
 
     /// <summary>
+    /// When the engine last answered with the Hub reachable; null while the session isn't ready
+    /// or the Hub can't be reached (offline).
+    /// </summary>
+    public DateTimeOffset? LastOk { get; private set; }
+
+    /// <summary>The conversation open in the reading pane, set by the mail page; null when none is.</summary>
+    public string? OpenThreadId { get; set; }
+
+    /// <summary>
+    /// The newest body loaded for the reading pane: a generation counting the loads (0 before the
+    /// first), the uid of its conversation and the body, so a body viewer that starts after it
+    /// arrived can still show it.
+    /// </summary>
+    public (long generation, string uid, MessageBody body) Body { get; private set; } = (0, "", new MessageBody());
+
+    /// <summary>A conversation's uid as Body records it: its id, or "" for none.</summary>
+    public string UidOf(string? threadId) => threadId ?? "";
+
+    /// <summary>Records a body loaded for the reading pane's conversation as the newest one.</summary>
+    public void SetBody(string threadId, MessageBody body) => Body = (Body.generation + 1, UidOf(threadId), body);
+
+    private readonly TaskCompletionSource<ThreadStore> _store = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    /// <summary>The engine's conversations, once the session has reached the engine.</summary>
+    public Task<ThreadStore> GetStoreAsync() => _store.Task;
+
+    /// <summary>
     /// Changes the signed-in user (the screen name, the job title or a picture), and
     /// tells every part of the app.
     /// </summary>
@@ -112,7 +139,7 @@ public sealed class AppSession : IAsyncDisposable
     /// <summary>
     /// Returns the fallback when the value is missing or is not a JSON boolean.
     /// </summary>
-    public bool SettingBool(string key, bool fallback) =>
+    public bool SettingBool(string key, bool fallback = false) =>
         AccountSettings[key] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : fallback;
     /// <summary>
     /// The boolean device setting, or the fallback when it was never set.
@@ -214,6 +241,7 @@ public sealed class AppSession : IAsyncDisposable
         if (_disposed) return;
         Log.Info($"engine ready on {ep.Url}");
         Api = new PosternApiClient(EngineHttp, ep.Url, ep.Token);
+        _store.TrySetResult(new ThreadStore(this));
 
         Bootstrap? bootstrap;
         try
@@ -237,7 +265,7 @@ public sealed class AppSession : IAsyncDisposable
         }
 
         // Without Hub info the Hub counts as online.
-        HubOnline = State.Hub?.HubOnline ?? true;
+        SetHubOnline(State.Hub?.HubOnline ?? true);
         // Settings load in the background, so the session becomes Ready without waiting for them.
         _ = LoadSettingsAsync();
         // The Hub's name from the bootstrap is saved only when it is not empty and differs from
@@ -256,7 +284,7 @@ public sealed class AppSession : IAsyncDisposable
         _live.LiveChanged += live => OnUi(() => { IsLive = live; ConnectionChanged?.Invoke(); });
         _live.Hello += _ => OnUi(async () => await PullChangesAsync());
         _live.ChangesAvailable += _ => OnUi(async () => await PullChangesAsync());
-        _live.EngineStatus += s => OnUi(() => { HubOnline = s.HubOnline; ConnectionChanged?.Invoke(); });
+        _live.EngineStatus += s => OnUi(() => { SetHubOnline(s.HubOnline); ConnectionChanged?.Invoke(); });
         _live.Notification += n => OnUi(() =>
         {
             Log.Info($"notification: {n.Kind} {n.Id}");
@@ -397,9 +425,17 @@ public sealed class AppSession : IAsyncDisposable
         SetStatus(SessionStatus.Failed);
     }
 
+    private void SetHubOnline(bool online)
+    {
+        HubOnline = online;
+        LastOk = online ? DateTimeOffset.Now : null;
+    }
+
     private void SetStatus(SessionStatus s)
     {
         Status = s;
+        // Only a ready session reaches the Hub; ConnectAsync sets LastOk again when it is.
+        if (s != SessionStatus.Ready) LastOk = null;
         StatusChanged?.Invoke();
     }
 

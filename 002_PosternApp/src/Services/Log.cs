@@ -48,4 +48,6 @@ public static class Log
     public static FileLog Engine { get; } = new(AppPaths.EngineLog);   // the engine transcript
 
     public static void Info(string message) => App.Info(message);
+    public static void Warn(string message) => App.Info("warning: " + message);
+    public static void Error(string message, Exception e) => App.Info("error: " + message + ": " + e);
 }

@@ -50,6 +50,7 @@ public sealed class SignInWindow : Window
     private SignInWindow(Uri hub, string hubName)
     {
         _hub = hub;
+        _pkce = Pkce.Create();
         _start = AppLogin.LoginUrl(hub, _pkce, AppLogin.DeviceName(Environment.MachineName));
         // An empty hub name falls back to the Hub's host.
         Title = "Sign in to " + (string.IsNullOrEmpty(hubName) ? hub.Host : hubName);
@@ -147,11 +148,11 @@ public sealed class SignInWindow : Window
         settings.IsGeneralAutofillEnabled = false;
         // This appends to the default user agent. When the assembly has no version, only the bare
         // "PosternWindows/" suffix is added.
-        settings.UserAgent = settings.UserAgent + " PosternWindows/" + typeof(App).Assembly.GetName().Version?.ToString(3);
+        settings.UserAgent = settings.UserAgent + " PosternWindows/" + typeof(SignInWindow).Assembly.GetName().Version?.ToString(3);
 
         core.NavigationStarting += OnNavigationStarting;
         // Never hand a custom scheme to Windows; the app's own redirect is handled here.
-        core.LaunchingExternalUriScheme += (_, e) =>
+        core.LaunchingExternalUriScheme += (sender, e) =>
         {
             // Every external scheme is cancelled first. Only the app's own redirect is then acted
             // on.

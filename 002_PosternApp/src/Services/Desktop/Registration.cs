@@ -42,7 +42,7 @@ public static class Registration
     /// Falls back to the app folder when the process path is unavailable; this path is written into
     /// the handler command and compared by OpenAtLogin.
     /// </summary>
-    static string Exe => Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Postern.exe");
+    internal static string Exe => Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Postern.exe");
 
     /// <summary>Publish Postern as a mailto: handler under HKCU: the handler class with its
     /// open command, and the application capabilities so it appears in the OS chooser.</summary>

@@ -23,8 +23,8 @@ public static class Installation
     /// <summary>
     /// An unparsable version falls back to 0.0.0, which compares older than any release.
     /// </summary>
-    public static Postern.Core.Updates.SemVersion Version { get; } =
-        Postern.Core.Updates.SemVersion.TryParse(VersionText, out var v) ? v : Postern.Core.Updates.SemVersion.Parse("0.0.0");
+    public static Semver.SemVersion Version { get; } =
+        Semver.SemVersion.TryParse(VersionText, out var v) ? v : Semver.SemVersion.Parse("0.0.0");
 
     private static string ReadVersion()
     {

@@ -5,6 +5,7 @@ using System.Text.Json.Serialization;
 using Microsoft.UI.Dispatching;
 using Postern.App.Services.Desktop;
 using Postern.Core.Updates;
+using Semver;
 
 namespace Postern.App.Services.Updates;
 
@@ -367,7 +368,7 @@ public sealed partial class Updater
         // A marker whose version no longer parses, or that isn't newer than the running version,
         // means the update was installed or can't be used: the whole folder is cleared. For
         // example, a staged 2.3.0 with 2.3.0 now running clears everything.
-        if (!SemVersion.TryParse(staged.VersionText, out var v) || v <= Installation.Version)
+        if (!SemVersion.TryParse(staged.VersionText, out var v) || v.ComparePrecedenceTo(Installation.Version) <= 0)
         {
             Log.Info($"update: now on {Installation.VersionText} (the waiting update was " +
                      $"{staged.VersionText}); clearing the downloads");

@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace Postern.App.Services.Desktop;
+
+/// <summary>The Win32 calls the desktop integration makes.</summary>
+public static class Native
+{
+    /// <summary>Lets the given process bring its window to the front (the running Postern that a
+    /// second start hands its launch over to).</summary>
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool AllowSetForegroundWindow(int processId);
+}
