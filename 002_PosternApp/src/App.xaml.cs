@@ -35,7 +35,7 @@ public partial class App : Application
     {
         // This line is logged first, so every later log entry in the session follows the version,
         // OS and instance key.
-        Log.Info($"--- Postern {Updates.Installation.VersionText} starting ({Environment.OSVersion}, {(Environment.Is64BitProcess ? 64 : 32)}-bit, key {Core.Desktop.DesktopRules.InstanceKey(AppPaths.DevDataFolder)})");
+        Log.Info($"--- Postern {Services.Updates.Installation.VersionText} starting ({Environment.OSVersion}, {(Environment.Is64BitProcess ? 64 : 32)}-bit, key {Core.Desktop.DesktopRules.InstanceKey(AppPaths.DevDataFolder)})");
         _ui = DispatcherQueue.GetForCurrentThread();
         var commandLine = Environment.GetCommandLineArgs();
         if (commandLine.Contains("--register-test")) Registration.TestScope = AppPaths.IsDevData;
@@ -129,4 +129,8 @@ public partial class App : Application
         }
         catch (Exception ex) { Log.Info("activation: " + ex.Message); }
     }
+
+    /// <summary>A colour mode chosen in the app ("light", "dark" or "system"): every window takes it,
+    /// and it is remembered for the next start.</summary>
+    public void ApplyTheme(string theme) => AppTheme.Set(AppTheme.Parse(theme));
 }

@@ -19,6 +19,9 @@ public static class Program
 
     public static AppActivationArguments FirstActivation { get; private set; }
 
+    [global::System.Runtime.InteropServices.DllImport("Microsoft.ui.xaml.dll")]
+    private static extern void XamlCheckProcessRequirements();
+
     [STAThread]
     static int Main(string[] args)
     {
@@ -38,6 +41,7 @@ public static class Program
         if (!AppPaths.IsDevData)
             _running = new System.Threading.Mutex(false, "PosternAppRunning");
 
+        XamlCheckProcessRequirements();
         Application.Start(p =>
         {
             // A context that falls back to the thread pool once the UI dispatcher queue no longer accepts work.
