@@ -667,7 +667,7 @@ public static class RuleModel {
     public static string Str(JsonNode? o, string key)
         => o is JsonObject obj && obj[key] is JsonValue v && v.TryGetValue(out string? s) ? s : "";
 
-    public static bool Bool(JsonNode? o, string key, bool fallback)
+    public static bool Bool(JsonNode? o, string key, bool fallback = false)
         => o is JsonObject obj && obj[key] is JsonValue v && v.TryGetValue(out bool b) ? b : fallback;
 
     public static List<string> StrList(JsonNode? n)

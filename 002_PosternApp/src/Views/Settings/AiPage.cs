@@ -78,7 +78,7 @@ public sealed class AiPage : SettingsPage
         if (!Ctx.Has("ai"))
         {
             SettingsUi.Section(_page.Body, null, null, false, "ai-section")
-                .Children.Add(SettingsUi.Card("AI assist isn't turned on for your Hub", "A Hub admin can turn it on.", null, Glyphs.Sparkle, AutomationId: "ai-unavailable"));
+                .Children.Add(SettingsUi.Card("AI assist isn't turned on for your Hub", "A Hub admin can turn it on.", null, Glyphs.Sparkle, id: "ai-unavailable"));
             return;
         }
 
@@ -87,7 +87,7 @@ public sealed class AiPage : SettingsPage
                 "Show AI buttons", "Adds Summarize to conversations and Draft with AI to replies.",
                 _live.Switch(() => Ctx.ABool("aiEnabled", false),
                              v => Ctx.SetAccountAsync("aiEnabled", v), "Show AI buttons", "ai-enabled"),
-                Glyphs.Sparkle, AutomationId: "ai-enabled-card"));
+                Glyphs.Sparkle, id: "ai-enabled-card"));
 
         var service = SettingsUi.Section(_page.Body, "AI service", null, false, "ai-section-service");
         _config = new Loader<JsonObject>(Ctx, "the AI settings",
@@ -114,7 +114,7 @@ public sealed class AiPage : SettingsPage
         var hasKey = RuleModel.Bool(cfg, "hasKey");
         var panel = new StackPanel { Spacing = 4 };
 
-        var providers = new j<(string Value, string Label)>(new[] { ("anthropic", "Anthropic"), ("openai-compatible", "OpenAI-compatible or local") });
+        var providers = new List<(string Value, string Label)>(new[] { ("anthropic", "Anthropic"), ("openai-compatible", "OpenAI-compatible or local") });
         // The handler passed here does nothing; the provider is tracked through SelectionChanged
         // below, which maps index 0 to "anthropic" and any other index to "openai-compatible".
         var provider = SettingsUi.Choice(providers, _provider, _ => { }, "Provider", "ai-provider", 240);
@@ -128,7 +128,7 @@ public sealed class AiPage : SettingsPage
                                 InputScope = new InputScope { Names = { new InputScopeName(InputScopeNameValue.Url) } } };
         SettingsUi.WithId(url, "ai-url", "Web address");
         url.TextChanged += (_, _) => _baseUrl = url.Text;
-        var urlCard = SettingsUi.Card("Web address", "For example http://ollama.local:11434/v1", url, Glyphs.Globe, AutomationId: "ai-url-card");
+        var urlCard = SettingsUi.Card("Web address", "For example http://ollama.local:11434/v1", url, Glyphs.Globe, id: "ai-url-card");
 
         // When a key is saved the placeholder shows dots, since the box always starts empty and
         // the key itself is never sent back.
@@ -162,11 +162,11 @@ public sealed class AiPage : SettingsPage
         SettingsUi.OnEnter(url, () => { if (!_busy && save.IsEnabled) SaveFromEnter(save); });
         SettingsUi.OnEnter(key, () => { if (!_busy && save.IsEnabled) SaveFromEnter(save); });
 
-        panel.Children.Add(SettingsUi.Card("Provider", null, provider, Glyphs.Cloud, AutomationId: "ai-provider-card"));
-        panel.Children.Add(SettingsUi.Card("Model", modelDesc, model, Glyphs.Sparkle, AutomationId: "ai-model-card"));
+        panel.Children.Add(SettingsUi.Card("Provider", null, provider, Glyphs.Cloud, id: "ai-provider-card"));
+        panel.Children.Add(SettingsUi.Card("Model", modelDesc, model, Glyphs.Sparkle, id: "ai-model-card"));
         panel.Children.Add(urlCard);
         panel.Children.Add(SettingsUi.Card("API key", hasKey ? "A key is saved on your Hub. Enter a new one to replace it." : "Saved on your Hub, encrypted.",
-            key, Glyphs.Key, AutomationId: "ai-key-card"));
+            key, Glyphs.Key, id: "ai-key-card"));
 
         save.HorizontalAlignment = HorizontalAlignment.Right;
         save.Margin = new Thickness(0, 8, 0, 0);

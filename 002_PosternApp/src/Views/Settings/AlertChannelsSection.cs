@@ -90,7 +90,7 @@ public sealed class AlertChannelsSection : StackPanel
                 kind switch { "ntfy" => "Push messages through ntfy.sh or your own ntfy server.",
                               "discord" => "A message in a Discord channel.",
                               _ => "Push messages through your Gotify server." },
-                _toggle, kind == "discord" ? Glyphs.People : Glyphs.Bell, AutomationId: id));
+                _toggle, kind == "discord" ? Glyphs.People : Glyphs.Bell, id: id));
 
             var fields = new StackPanel { Spacing = 12 };
             if (kind != "discord")

@@ -62,9 +62,9 @@ public sealed class AppearancePage : SettingsPage
     {
         _built = true;
         _page.Body.Children.Clear();
-        var section = SettingsUi.Section(_page.Body, automationId: "appearance-section");
+        var section = SettingsUi.Section(_page.Body, id: "appearance-section");
 
-        section.Children.Add(SettingsUi.Card("Theme", automationId: "appearance-theme-card",
+        section.Children.Add(SettingsUi.Card("Theme", id: "appearance-theme-card",
             control: _live.Choice(new[]
             {
                 ("light", "Light"), ("dark", "Dark"), ("system", "System"),
@@ -79,33 +79,33 @@ public sealed class AppearancePage : SettingsPage
             }),
             control: AccentPicker(),
             glyph: Glyphs.Of(0xE771),
-            automationId: "appearance-accent-card"));
+            id: "appearance-accent-card"));
 
         section.Children.Add(SettingsUi.Card("Density",
             "Compact fits more conversations on screen.",
             _live.Choice(new[] { ("comfortable", "Comfortable"), ("compact", "Compact") },
                 () => Ctx.A("density", "comfortable"), v => Set("density", v), "Density", "appearance-density"),
-            glyph: Glyphs.Of(0xE8FD), automationId: "appearance-density-card"));
+            glyph: Glyphs.Of(0xE8FD), id: "appearance-density-card"));
 
         section.Children.Add(SettingsUi.Card("Reading pane",
             "Where an open conversation appears next to the list.",
             _live.Choice(new[] { ("right", "Right"), ("bottom", "Bottom"), ("off", "Off") },
                 () => Ctx.A("readingPane", "right"), v => Set("readingPane", v),
                 "Reading pane", "appearance-reading-pane"),
-            glyph: Glyphs.Of(0xE89F), automationId: "appearance-reading-pane-card"));
+            glyph: Glyphs.Of(0xE89F), id: "appearance-reading-pane-card"));
 
         section.Children.Add(SettingsUi.Card("Fold messages you've read",
             "In a conversation, only the newest and unread messages open in " +
             "full. Turn off to open every message.",
             _live.Switch(() => Ctx.ABool("conversationView", true),
                 v => _ = Ctx.SetAccountAsync("conversationView", v), "Fold messages you've read", "appearance-fold"),
-            glyph: Glyphs.Of(0xE8BD), automationId: "appearance-fold-card"));
+            glyph: Glyphs.Of(0xE8BD), id: "appearance-fold-card"));
 
         section.Children.Add(SettingsUi.Card("Time format", control: _live.Choice(new[]
             {
                 ("system", "System"), ("12h", "12-hour"), ("24h", "24-hour"),
             }, () => Ctx.A("timeFormat", "system"), v => Set("timeFormat", v), "Time format", "appearance-time-format"),
-            glyph: Glyphs.Clock, automationId: "appearance-time-format-card"));
+            glyph: Glyphs.Clock, id: "appearance-time-format-card"));
     }
 
     // -------------------------------------------------------------------- accent ---

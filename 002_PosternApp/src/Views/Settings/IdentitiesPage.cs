@@ -1,8 +1,8 @@
 using System.Text.Json.Nodes;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Postern.Core.Compose;
 using Postern.Core.Settings;
-using Postern.Core.Ui;
 using SettingsText = Postern.Core.Settings.SettingsText;
 
 namespace Postern.App.Views.Settings;
@@ -270,7 +270,7 @@ public sealed class IdentitiesPage : SettingsPage
         {
             sig.Shown = S(i, "signatureHtml");
             // An empty signature shows the same placeholder the editor is created with.
-            sig.Editor.SetHtml(sig.Shown.Length > 0 ? sig.Shown : SignatureExchange.EditablePlaceholder);
+            sig.Editor.SetHtml(sig.Shown.Length > 0 ? sig.Shown : DraftHtml.EmptyBody);
         }
     }
 
@@ -284,7 +284,7 @@ public sealed class IdentitiesPage : SettingsPage
         if (!isDefault)
         {
             var make = SettingsUi.Button("Make default", () => _ = MakeDefaultAsync(id),
-                ButtonKind.Subtle, automationId: "identities-make-default-" + id);
+                ButtonKind.Subtle, id: "identities-make-default-" + id);
             var del = SettingsUi.IconButton(Glyphs.Delete, "Delete " + email,
                 () => _ = DeleteAsync(id), "identities-delete-" + id);
             ToolTipService.SetToolTip(del, "Delete address");
@@ -297,7 +297,7 @@ public sealed class IdentitiesPage : SettingsPage
     private FrameworkElement NameRow(string id, string name)
     {
         var box = SettingsUi.SavedTextBox(Ctx, name, v => PatchAsync(id, new JsonObject { ["name"] = v }),
-            "Name", inputScope: null, automationId: "identities-name-" + id, width: 280);
+            "Name", id: "identities-name-" + id, width: 280);
         return SettingsUi.Card("Name", null, box, Glyphs.Contact);
     }
 
@@ -310,7 +310,7 @@ public sealed class IdentitiesPage : SettingsPage
             if (v.Length > 0 && !Postern.Core.Settings.SettingsValidation.IsValidEmail(v))
             { throw new InvalidOperationException("Enter a full email address, or leave it empty."); }
             await PatchAsync(id, new JsonObject { ["replyTo"] = v });
-        }, "Reply-to", automationId: "identities-reply-to-" + id, width: 280);
+        }, "Reply-to", id: "identities-reply-to-" + id, width: 280);
         box.InputScope = new Microsoft.UI.Xaml.Input.InputScope
         {
             Names = { new Microsoft.UI.Xaml.Input.InputScopeName(
@@ -321,9 +321,9 @@ public sealed class IdentitiesPage : SettingsPage
 
     private FrameworkElement SignatureRow(string id, string html)
     {
-        var editor = new HtmlEditor(Ctx, html.Length > 0 ? html : SignatureExchange.EditablePlaceholder,
+        var editor = new HtmlEditor(Ctx, html.Length > 0 ? html : DraftHtml.EmptyBody,
             placeholder: "Add a signature", height: 180,
-            automationId: "identities-signature-" + id)
+            id: "identities-signature-" + id)
         { HorizontalAlignment = HorizontalAlignment.Stretch };
 
         var state = new SignatureState { Editor = editor, Shown = html };
@@ -375,7 +375,7 @@ public sealed class IdentitiesPage : SettingsPage
         void OnChanged() => SetDirty(true);
 
         save = SettingsUi.Button("Save signature", () => _ = SaveAsync(), ButtonKind.Accent,
-            automationId: "identities-save-signature-" + id);
+            id: "identities-save-signature-" + id);
         // A new editor starts clean, so the button starts disabled.
         save.IsEnabled = state.Dirty;
         editor.Changed += OnChanged;
@@ -383,7 +383,7 @@ public sealed class IdentitiesPage : SettingsPage
         var foot = SettingsKit.RightRow(12, notSaved, save);
         var body = SettingsUi.VStack(8, editor, foot);
         body.HorizontalAlignment = HorizontalAlignment.Stretch;
-        return SettingsUi.Card("Signature", null, body, Glyphs.Signature, wide: true);
+        return SettingsUi.Card("Signature", null, body, Glyphs.Signature, stack: true);
     }
 
     // ----- adding one
@@ -408,7 +408,7 @@ public sealed class IdentitiesPage : SettingsPage
             _adding = mb.Id;
             _addBusy = false;
             if (_load.Data != null) { _load.Render(); }
-        }, ButtonKind.Standard, glyph: Glyphs.Add, automationId: "identities-add-" + mb.Id);
+        }, ButtonKind.Standard, glyph: Glyphs.Add, id: "identities-add-" + mb.Id);
         add.HorizontalAlignment = HorizontalAlignment.Right;
         return add;
     }
@@ -438,10 +438,10 @@ public sealed class IdentitiesPage : SettingsPage
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(name, "identities-new-name");
 
         var cancel = SettingsUi.Button("Cancel", StopAdding, ButtonKind.Subtle,
-            automationId: "identities-new-cancel");
+            id: "identities-new-cancel");
         Microsoft.UI.Xaml.Controls.Button? add = null;
         add = SettingsUi.Button("Add", () => _ = AddAliasAsync(mb, email.Text, name.Text, add!),
-            ButtonKind.Accent, automationId: "identities-new-add");
+            ButtonKind.Accent, id: "identities-new-add");
         // Stays disabled until the address box holds something other than spaces.
         add.IsEnabled = false;
 
@@ -553,7 +553,7 @@ public sealed class IdentitiesPage : SettingsPage
 
         await SettingsKit.ConfirmRunAsync(Ctx, "Delete " + email + "?",
             "You can no longer send from this address, and its signature is deleted. Mail you already sent stays.",
-            "Delete address", destructive: true, email + " was deleted.",
+            "Delete address", danger: true, email + " was deleted.",
             async () =>
             {
                 await Ctx.Api.SendJsonAsync(HttpMethod.Delete,

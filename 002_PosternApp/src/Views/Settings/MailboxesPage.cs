@@ -40,14 +40,14 @@ public sealed class MailboxesPage : SettingsPage, ISettingsTarget {
         public void Update(Mailbox mb, int index, int count)
         {
             AutomationProperties.SetName(Root, mb.Email);
-            Parts.Sync(
+            Parts.Sync([
 
                 ("head", $"{mb.Email}|{mb.ProviderLabel}|{mb.Status}|{mb.StatusMessage}|{mb.LastSyncAt:O}|{Math.Round(mb.Backfill.Progress * 100)}|{mb.Color}", () => _page.Head(mb)),
                 ("color", mb.Color, () => _page.ColorRow(mb)),
                 ("name", mb.DisplayName, () => _page.NameRow(mb)),
                 ("notify", mb.Notify, () => _page.NotifyRow(mb)),
                 ("actions", $"{mb.Status == "paused"}|{index}|{count}|{mb.Email}", () => _page.ActionsRow(mb, index, count))
-            );
+            ]);
         }
     }
 
@@ -152,7 +152,7 @@ public sealed class MailboxesPage : SettingsPage, ISettingsTarget {
             // reused while its id stays listed, and only its inner rows change. The View lookup
             // runs lazily here, so a new mailbox's view is created the first time its card is
             // needed.
-            _rows.Sync(_current.Select(mb => (mb.Id, "", () => new Func<FrameworkElement>(() => View(mb.Id).Root)())));
+            _rows.Sync(_current.Select(mb => (mb.Id, "", (Func<FrameworkElement>)(() => View(mb.Id).Root))));
 
             // This runs after Sync so each card's parts are brought up to date in place. The index
             // and count feed the move buttons and are part of the actions signature, so moving a
@@ -387,7 +387,7 @@ public sealed class MailboxesPage : SettingsPage, ISettingsTarget {
             return;
         }
 
-        await SettingsKit.ConfirmRunAsync(Ctx, $"Remove {mb.Email}?", $"Its mail disappears from Postern on all your devices. Nothing is deleted at {mb.ProviderLabel}.", "Remove mailbox", destructive: true, $"{mb.Email} was removed.", async () => {
+        await SettingsKit.ConfirmRunAsync(Ctx, $"Remove {mb.Email}?", $"Its mail disappears from Postern on all your devices. Nothing is deleted at {mb.ProviderLabel}.", "Remove mailbox", danger: true, $"{mb.Email} was removed.", async () => {
             await Ctx.Api.SendJsonAsync(HttpMethod.Delete, "/api/v1/mailboxes/" + Uri.EscapeDataString(id));
             // The removed row stays gone until the state no longer has it.
             _ov.Settled(_ov.Add(id, _ => null, m => m is null));

@@ -131,7 +131,7 @@ public sealed class NotificationsPage : SettingsPage
             _live.Choice([("all", "All new mail"), ("vip", "VIPs only"), ("none", "Nothing")],
                 () => Ctx.A("notifyMode", "all"),
                 v => _ = Ctx.SetAccountAsync("notifyMode", v),
-                labelledBy: "Notify me about", idPrefix: "notifications-mode", minWidth: 200),
+                "Notify me about", "notifications-mode", minWidth: 200),
             Glyphs.Bell, "notifications-mode-card"));
 
         var quietTimes = SettingsUi.HStack(8,
@@ -290,7 +290,7 @@ public sealed class NotificationsPage : SettingsPage
         // Changes the description and button text into "come back" guidance until a later check
         // finds Postern is default.
         _askedSystem = true;
-        Ctx.Toast("Windows opened its Default apps settings. Choose Postern for email there.", duration: 8000);
+        Ctx.Toast("Windows opened its Default apps settings. Choose Postern for email there.", timeout: 8000);
         RenderDefault();
     }
 

@@ -99,7 +99,7 @@ public static class PairDeviceDialog
                 "BodyTextBlockStyle", secondary: true),
             error, box, GetTheApp(ctx));
 
-        var dialog = SettingsUi.Dialog("Connect a device", panel, "Done", maxWidth: 520)
+        var dialog = SettingsUi.Dialog("Connect a device", panel, "Done", width: 520)
             .WithId("pair-dialog");
 
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };

@@ -114,7 +114,7 @@ public static class PairingApprovalDialog
         // pre-focused button (§9.2.9). `MaxWidth` + the card keep the grid from reading as a
         // blank rectangle on wide windows.
         var dialog = SettingsUi.Dialog("Sign in on " + deviceName + "?", panel, "Approve", "Deny",
-                maxWidth: 480)
+                width: 480)
             .WithId("pairing-approval-dialog");
         // Enter and the initial focus go to Deny; this changes to Approve only once the server has
         // asked for the password.

@@ -67,40 +67,40 @@ public sealed class ReadingPage : SettingsPage
             [
                 ("immediately", "When opened"), ("delay", "After 2 seconds"), ("never", "Only when I say so"),
             ], () => Ctx.A("markReadOnOpen", "immediately"), v => Set("markReadOnOpen", v), "Mark as read", "reading-mark-read"),
-            icon: Glyphs.Of(0xE8C3), idOverride: "reading-mark-read-card"));
+            glyph: Glyphs.Of(0xE8C3), id: "reading-mark-read-card"));
 
         reading.Children.Add(SettingsUi.Card("Pictures in messages", "A picture loaded from the internet can tell the sender that you opened the message. Blocked pictures can be loaded with one click.",
             _live.Choice(
             [
                 ("block", "Ask every time"), ("known", "Load from people I know"), ("allow", "Always load"),
             ], () => Ctx.A("remoteImages", "known"), v => Set("remoteImages", v), "Pictures in messages", "reading-remote-images"),
-            icon: Glyphs.Picture,
-            idOverride: "reading-remote-images-card"));
+            glyph: Glyphs.Picture,
+            id: "reading-remote-images-card"));
 
         reading.Children.Add(SettingsUi.Card("After archiving or deleting", null,
             _live.Choice(
             [
                 ("next", "Open the next (older) conversation"), ("previous", "Open the previous (newer) conversation"), ("list", "Go back to the list"),
-            ], () => Ctx.A("afterArchive", "next"), v => Set("afterArchive", v), "After archiving or deleting", "reading-after-archive", width: 260),
-            icon: Glyphs.Archive, idOverride: "reading-after-archive-card"));
+            ], () => Ctx.A("afterArchive", "next"), v => Set("afterArchive", v), "After archiving or deleting", "reading-after-archive", minWidth: 260),
+            glyph: Glyphs.Archive, id: "reading-after-archive-card"));
 
         reading.Children.Add(SettingsUi.Card("Split inbox",
             GeneralUi.CaptionWithLink("Shows your Inbox as tabs, such as People, Notifications and Newsletters.",
                 "Choose the tabs", () => Ctx.Navigate("splits"), "reading-split-inbox-tabs"),
             _live.Switch(() => Ctx.ABool("splitInbox"), v => Ctx.SetAccountAsync("splitInbox", (JsonNode)v), "Split inbox", "reading-split-inbox"),
-            icon: Glyphs.Of(0xE8A9), idOverride: "reading-split-inbox-card"));
+            glyph: Glyphs.Of(0xE8A9), id: "reading-split-inbox-card"));
 
         reading.Children.Add(SettingsUi.Card("Screener", "Holds mail from first-time senders until you let them in.",
             _live.Switch(() => Ctx.ABool("screener"), v => Ctx.SetAccountAsync("screener", (JsonNode)v), "Screener", "reading-screener"),
-            icon: Glyphs.Filter, idOverride: "reading-screener-card"));
+            glyph: Glyphs.Filter, id: "reading-screener-card"));
 
         var swipe = SettingsUi.Section(_page.Body, "Swiping", "On touch screens and in the phone app. Swiping does nothing with a mouse.", false, "reading-section-swiping");
         swipe.Children.Add(SettingsUi.Card("Swipe left", null,
             _live.Choice(Swipes, () => Ctx.A("swipeLeft", "archive"), v => Set("swipeLeft", v), "Swipe left", "reading-swipe-left"),
-            icon: Glyphs.Back, idOverride: "reading-swipe-left-card"));
+            glyph: Glyphs.Back, id: "reading-swipe-left-card"));
         swipe.Children.Add(SettingsUi.Card("Swipe right", null,
             _live.Choice(Swipes, () => Ctx.A("swipeRight", "read"), v => Set("swipeRight", v), "Swipe right", "reading-swipe-right"),
-            icon: Glyphs.Forward, idOverride: "reading-swipe-right-card"));
+            glyph: Glyphs.Forward, id: "reading-swipe-right-card"));
 
         var send = SettingsUi.Section(_page.Body, "Sending", null, false, "reading-section-sending");
         // The stored value is an int, but the choice works on strings: 10 is shown as "10 seconds"
@@ -111,13 +111,13 @@ public sealed class ReadingPage : SettingsPage
             _live.Choice(undoOptions,
                 () => GeneralUi.Int(Ctx.Account, "undoSendSeconds", 10).ToString(),
                 v => Ctx.SetAccountAsync("undoSendSeconds", (JsonNode)int.Parse(v)), "Undo send", "reading-undo-send"),
-            icon: Glyphs.Undo, idOverride: "reading-undo-send-card"));
+            glyph: Glyphs.Undo, id: "reading-undo-send-card"));
         send.Children.Add(SettingsUi.Card("Default reply", "What the reply box under a conversation starts.",
             _live.Choice(
             [
                 ("reply", "Reply"), ("replyAll", "Reply all"),
             ], () => Ctx.A("defaultReply", "reply"), v => Set("defaultReply", v), "Default reply", "reading-default-reply"),
-            icon: Glyphs.Reply, idOverride: "reading-default-reply-card"));
+            glyph: Glyphs.Reply, id: "reading-default-reply-card"));
         // The caption reads the same key as the choice below it, so it changes with the choice;
         // any value other than "enter" gets the Shift-free text.
         send.Children.Add(SettingsUi.Card("Send with", _live.Caption(() =>
@@ -129,7 +129,7 @@ public sealed class ReadingPage : SettingsPage
                 ("mod+enter", ShortcutModel.Display("mod+enter")),
                 ("enter", ShortcutModel.Display("enter")),
             ], () => Ctx.A("sendShortcut", "mod+enter"), v => Set("sendShortcut", v), "Send with", "reading-send-with"),
-            icon: Glyphs.Send, idOverride: "reading-send-with-card"));
+            glyph: Glyphs.Send, id: "reading-send-with-card"));
 
         var kept = SettingsUi.Section(_page.Body, "Where your mail is kept", null, false, "reading-section-kept");
         // The switch maps onto a string key: on writes "always", off writes "auto". Any other
@@ -138,6 +138,6 @@ public sealed class ReadingPage : SettingsPage
             "The apps on your devices get mail straight from your mail providers. Your Hub keeps your account, mailbox sign-ins and settings in sync and delivers instant notifications; it only fetches mail itself while you use the web app. Turn this on to have it keep a complete copy as well.",
             _live.Switch(() => Ctx.A("hubMailCopy", "auto") == "always",
                 v => Set("hubMailCopy", v ? "always" : "auto"), "Keep a full copy of my mail on my Hub", "reading-hub-mail-copy"),
-            icon: Glyphs.Cloud, idOverride: "reading-hub-mail-copy-card"));
+            glyph: Glyphs.Cloud, id: "reading-hub-mail-copy-card"));
     }
 }

@@ -51,7 +51,7 @@ internal static class ReconnectDialog
         // The error bar is built closed and opened only by a failed submit, so the first view
         // shows the blurb alone.
         var err = SettingsUi.Info(null, "", InfoBarSeverity.Error,
-            automationId: "reconnect-error");
+            id: "reconnect-error");
         err.IsOpen = false;
         var body = SettingsUi.VStack(14, SettingsUi.Text(blurb, "BodyTextBlockStyle"), err);
 

@@ -51,7 +51,7 @@ public sealed class RuleActivityPage : SettingsPage
         var page = NewPage("Rule activity",
             "What your rules did to new mail, newest first. "
             + "Rules in Test show what they would have done.");
-        var list = SettingsUi.Section(page.Body, automationId: "activity-list");
+        var list = SettingsUi.Section(page.Body, id: "activity-list");
 
         _rule = new ComboBox { MinWidth = 200 };
         _rule.Items.Add("All rules");
@@ -224,7 +224,7 @@ public sealed class RuleActivityPage : SettingsPage
         if (RuleModel.Bool(a, "undoable") && undone.Length == 0)
         {
             var actions = SettingsUi.AsyncButton("Undo", () => UndoAsync(a),
-                kind: ButtonKind.Standard, glyph: Glyphs.Undo, automationId: "activity-undo-" + id);
+                kind: ButtonKind.Standard, glyph: Glyphs.Undo, id: "activity-undo-" + id);
             AutomationProperties.SetName(actions, "Undo: " + summary);
             when.Children.Add(actions);
         }

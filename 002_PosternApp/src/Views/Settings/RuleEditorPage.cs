@@ -277,7 +277,7 @@ public sealed class RuleEditorPage : SettingsPage
             var label = Walk(_form).OfType<TextBlock>()
                 .FirstOrDefault(t => t.Tag is ErrorMark && t.Visibility == Visibility.Visible);
             if (label is null) return;
-            _ = label.StartBringIntoView(new BringIntoViewOptions { VerticalAlignmentRatio = 0.5, AnimationDesired = true });
+            label.StartBringIntoView(new BringIntoViewOptions { VerticalAlignmentRatio = 0.5, AnimationDesired = true });
             // Focus is only moved to an enabled control; otherwise the page just scrolls to the
             // label.
             if (label.Tag is ErrorMark { Focus: { IsEnabled: true } focus })
@@ -387,7 +387,7 @@ public sealed class RuleEditorPage : SettingsPage
         section.Children.Add(SettingsUi.Card("Mode", modeHint, SettingsUi.VStack(8, modes, sendTest, sendLive), null, "rule-mode-card", true, false));
         section.Children.Add(MailboxesCard());
 
-        var match = SettingsUi.Choice((IEnumerable<(string, string)>)[("all", "all of these match"), ("any", "any of these matches")],
+        var match = SettingsUi.Choice((IReadOnlyList<(string, string)>)[("all", "all of these match"), ("any", "any of these matches")],
             _d.Match, v => { _d.Match = v; Changed(); }, "Which conditions must match", "rule-match", 180);
         // The all/any choice only matters with two or more conditions, so it is hidden until then.
         _refreshers.Add(() => match.Visibility = _d.Conditions.Count > 1 ? Visibility.Visible : Visibility.Collapsed);
@@ -558,7 +558,7 @@ public sealed class RuleEditorPage : SettingsPage
             ListOf(path).Add(item);
             RebuildConditions(path, rowLabel, item.Key);
             Changed();
-        }, kind: ButtonKind.Subtle, symbol: Glyphs.Add, id: "rule-" + path + "-add");
+        }, kind: ButtonKind.Subtle, glyph: Glyphs.Add, id: "rule-" + path + "-add");
         add.HorizontalAlignment = HorizontalAlignment.Left;
         // At most 20 conditions per bucket; the button disables at the cap instead of showing an
         // error.
@@ -743,7 +743,7 @@ public sealed class RuleEditorPage : SettingsPage
             case "has_attachments" or "is_reply" or "is_automated":
             {
                 var (yes, no) = RuleModel.YesNoWords(kind);
-                line.Children.Add(SettingsUi.Choice((IEnumerable<(string, string)>)[("yes", yes), ("no", no)],
+                line.Children.Add(SettingsUi.Choice((IReadOnlyList<(string, string)>)[("yes", yes), ("no", no)],
                     RuleModel.Bool(c, "value", true) ? "yes" : "no",
                     v => { item.C["value"] = v == "yes"; Changed(); },
                     RuleModel.ConditionLabel(kind), id + "-value", 220));
@@ -751,7 +751,7 @@ public sealed class RuleEditorPage : SettingsPage
             }
             case "size":
             {
-                line.Children.Add(SettingsUi.Choice((IEnumerable<(string, string)>)[("gt", "Larger than"), ("lt", "Smaller than")],
+                line.Children.Add(SettingsUi.Choice((IReadOnlyList<(string, string)>)[("gt", "Larger than"), ("lt", "Smaller than")],
                     S(c, "op"), v => { item.C["op"] = v; Changed(); }, "Larger or smaller", id + "-op", 140));
                 // The box allows 1 to 1,000,000 KB. A cleared box gives NaN, which is stored as
                 // null.
@@ -1080,7 +1080,7 @@ public sealed class RuleEditorPage : SettingsPage
             }
             case "category":
             {
-                var pick = SettingsUi.Choice((IEnumerable<(string, string)>)[("people", "People"), ("notifications", "Notifications"), ("newsletters", "Newsletters")],
+                var pick = SettingsUi.Choice((IReadOnlyList<(string, string)>)[("people", "People"), ("notifications", "Notifications"), ("newsletters", "Newsletters")],
                     S(a, "category"), v => { a["category"] = v; Changed(); }, "Inbox tab", id + "-category", 220);
                 pick.HorizontalAlignment = HorizontalAlignment.Stretch;
                 field = pick;
@@ -1088,7 +1088,7 @@ public sealed class RuleEditorPage : SettingsPage
             }
             case "notify":
             {
-                var pick = SettingsUi.Choice((IEnumerable<(string, string)>)[("always", "Always"), ("never", "Never")],
+                var pick = SettingsUi.Choice((IReadOnlyList<(string, string)>)[("always", "Always"), ("never", "Never")],
                     S(a, "notify"), v => { a["notify"] = v; Changed(); }, "Notify me", id + "-notify", 220);
                 pick.HorizontalAlignment = HorizontalAlignment.Stretch;
                 field = pick;

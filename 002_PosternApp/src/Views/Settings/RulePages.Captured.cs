@@ -32,7 +32,7 @@ public sealed class CapturedPage : SettingsPage
     {
         var root = SettingsUi.Section(NewPage("Captured mail",
             "Mail your rules took out of a mailbox and kept on your Hub. Read it, download it, " +
-            "or put it back.").Body, automationId: "captured-list");
+            "or put it back.").Body, id: "captured-list");
 
         _tools = RulePagesKit.Segmented(
             [("all", "All"), ("capture", "Captured"),
@@ -188,20 +188,20 @@ internal sealed class CapturedReaderView : UserControl
         Content = page.Root;
 
         var delete = SettingsUi.Button("Delete", () => DeleteAsync(), ButtonKind.Standard, Glyphs.Delete,
-            automationId: "captured-delete");
+            id: "captured-delete");
         delete.Foreground = SettingsUi.Res("SystemFillColorCriticalBrush");
         page.Actions.Children.Add(delete);
         page.Actions.Children.Add(SettingsUi.AsyncButton("Download .eml",
             () => RulePagesKit.DownloadEmlAsync(_ctx,
                 "/api/v1/rules/captured/" + RulePagesKit.Enc(_id) + "/eml",
                 RuleModel.Str(item, "subject"), _id),
-            ButtonKind.Standard, Glyphs.Download, automationId: "captured-download"));
-        var restored = RuleModel.Str(item, "restoredAt").Length > 0;
-        var restore = SettingsUi.AsyncButton(restored ? "Already put back" : "Restore to mailbox",
-            RestoreAsync, ButtonKind.Accent, Glyphs.Undo, automationId: "captured-restore");
+            ButtonKind.Standard, Glyphs.Download, id: "captured-download"));
+        var alreadyRestored = RuleModel.Str(item, "restoredAt").Length > 0;
+        var restore = SettingsUi.AsyncButton(alreadyRestored ? "Already put back" : "Restore to mailbox",
+            RestoreAsync, ButtonKind.Accent, Glyphs.Undo, id: "captured-restore");
         // Already restored entries keep the button visible but disabled so the state stays
         // readable.
-        if (restored) restore.IsEnabled = false;
+        if (alreadyRestored) restore.IsEnabled = false;
         page.Actions.Children.Add(restore);
 
         // A reply that isn't a JSON object is turned into an error so the loader shows its failure
@@ -298,8 +298,8 @@ internal sealed class CapturedReaderView : UserControl
 
     private Task DeleteAsync() => RulePagesKit.ConfirmRunAsync(_ctx,
         "Delete this message for good?", "Your Hub's copy is removed. This can't be undone.",
-        "Delete", destructive: true, done: "Deleted.",
-        action: async () =>
+        "Delete", danger: true, done: "Deleted.",
+        run: async () =>
         {
             await _ctx.Api.SendJsonAsync(HttpMethod.Delete,
                 "/api/v1/rules/captured/" + RulePagesKit.Enc(_id), null, CancellationToken.None);

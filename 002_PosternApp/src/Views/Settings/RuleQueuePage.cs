@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Postern.App.ViewModels;
 using Postern.Core.Api;
 using Postern.Core.Settings;
 using Microsoft.UI.Xaml.Media;
@@ -299,12 +298,12 @@ public sealed class RuleQueuePage : SettingsPage
             if (kind is "redirect" or "forward")
             {
                 var recipients = SettingsUi.Button("Change recipient", () => RecipientsAsync(o), ButtonKind.Standard,
-                    automation: "queue-recipients-" + id);
+                    id: "queue-recipients-" + id);
                 if (sending) recipients.IsEnabled = false;
                 acts.Children.Add(recipients);
             }
             var restore = SettingsUi.Button(kind == "copy" ? "Cancel copy" : "Restore to mailbox",
-                () => RestoreAsync(o, mailbox), ButtonKind.Standard, automation: "queue-restore-" + id);
+                () => RestoreAsync(o, mailbox), ButtonKind.Standard, id: "queue-restore-" + id);
             if (sending) restore.IsEnabled = false;
             acts.Children.Add(restore);
         }

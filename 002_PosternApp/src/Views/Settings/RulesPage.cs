@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
-using Postern.App.Controls;
 using Postern.Core.Api;
 using Postern.Core.Settings;
 
@@ -34,7 +33,7 @@ public sealed class RulesPage : SettingsPage, ISettingsTarget
         _page.Actions.Children.Add(_new);
 
         _alerts = new RuleOpenAlerts(ctx);
-        _rules = new Loader<List<JsonObject>>(ctx, "your rules", FetchRulesAsync, RenderRules, settingsGroup: "rules");
+        _rules = new Loader<List<JsonObject>>(ctx, "your rules", FetchRulesAsync, RenderRules, noun: "rules");
         _rules.Arrived += _ => OpenPendingTarget();
 
         _limits = new RuleLimitsSection(ctx, s => _ruleSettings = s);
@@ -114,14 +113,14 @@ public sealed class RulesPage : SettingsPage, ISettingsTarget
             // A null reply or one that is not an object is stored as an empty object. That marks
             // the settings as loaded, so later loads skip the loading state.
             _ruleSettings = json ?? new JsonObject { };
-            _limits.Show(_ruleSettings, onRetry: LoadSettings);
+            _limits.Show(_ruleSettings, null, LoadSettings);
         }
         catch (Exception e)
         {
             if (mine != _settingsGeneration) return;
             // The error is passed on only when nothing has loaded yet. After an earlier success, a
             // failed reload keeps showing the old values.
-            _limits.Show(_ruleSettings, failed: _ruleSettings is null ? e : null, onRetry: LoadSettings);
+            _limits.Show(_ruleSettings, error: _ruleSettings is null ? e : null, retry: LoadSettings);
         }
     }
 
@@ -179,7 +178,7 @@ public sealed class RulesPage : SettingsPage, ISettingsTarget
             content = g;
         }
 
-        var toggle = SettingsUi.Toggle(RuleModel.Bool(r, "enabled", defaultValue: true),
+        var toggle = SettingsUi.Toggle(RuleModel.Bool(r, "enabled", fallback: true),
             v => SetEnabledAsync(r, v), $"Use the rule {name}", $"rules-row-{id}-enabled");
         var up = SettingsUi.IconButton(Glyphs.ChevronUp, "Move up", () => MoveAsync(i, -1), $"rules-row-{id}-up");
         SettingsUi.WithId(up, $"rules-row-{id}-up", $"Move {name} up");

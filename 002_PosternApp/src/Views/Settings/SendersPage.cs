@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Postern.Core.Api;
 using Postern.Core.Commands;
+using Postern.Core.Models;
 using Postern.Core.Settings;
 using Postern.Core.State;
 using Microsoft.UI.Xaml;
@@ -97,7 +98,7 @@ public sealed class SendersPage : SettingsPage
             if (Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(XamlRoot) is TextBox) return;
             if (_lastUndo is null) return;
             e.Handled = true;
-            _ = _lastUndo();
+            _lastUndo();
         };
         KeyboardAccelerators.Add(accelerator);
         KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
@@ -376,7 +377,7 @@ public sealed class SendersPage : SettingsPage
             // Put the sender back the way it was, but only if no later change of this page's own is already in its place.
             if (_senders.TryGetValue(id, out var current) && ReferenceEquals(current, next)) _senders[id] = before;
             RenderList();
-            Ctx.Toast("That wasn't saved. " + SettingsText.ErrorText(ex), isError: true);
+            Ctx.Toast("That wasn't saved. " + SettingsText.ErrorText(ex), error: true);
         }
     }
 }

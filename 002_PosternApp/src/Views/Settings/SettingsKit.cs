@@ -44,7 +44,7 @@ internal static class SettingsKit
         // Starts hidden; it opens only after a failed confirm.
         err.IsOpen = false;
         var host = SettingsUi.VStack(12, SettingsUi.Text(body, "BodyTextBlockStyle", wrap: true), err);
-        var dlg = SettingsUi.Dialog(title, host, primary, "Cancel", dangerous: danger, width: 420);
+        var dlg = SettingsUi.Dialog(title, host, primary, "Cancel", danger: danger, width: 420);
         // Close is the default, so pressing Enter cancels rather than running the destructive
         // action.
         dlg.DefaultButton = ContentDialogButton.Close;
@@ -80,6 +80,11 @@ internal static class SettingsKit
             SettingsUi.Text(label, "BodyStrongTextBlockStyle"),
             control,
             hint);
+
+    /// <summary>The heading of a group of cards inside a section (the mailbox an address
+    /// belongs to).</summary>
+    public static TextBlock GroupHeader(string text) =>
+        SettingsUi.Text(text, "BodyStrongTextBlockStyle", wrap: false);
 
     /// <summary>A card's secondary control group, pushed to the right.</summary>
     public static StackPanel RightRow(double spacing, params UIElement[] items)

@@ -134,7 +134,7 @@ public static class SettingsUi
     public sealed record MenuItem(string Label, Action OnClick, string? Glyph = null, bool Danger = false, bool Enabled = true, string? Id = null);
 
     /// A section: an optional heading and description above a stack of rows, added to the parent. Returns the rows.
-    public static StackPanel Section(Panel parent, string? title, string? description = null, bool danger = false, string? id = null)
+    public static StackPanel Section(Panel parent, string? title = null, string? description = null, bool danger = false, string? id = null)
     {
         var outer = new StackPanel { Spacing = 4 };
         if (title != null)
@@ -198,14 +198,14 @@ public static class SettingsUi
             // columns. A right-aligned control is stretched to fill that row.
             if (stack)
             {
-                Grid.SetRow(control, 1);
-                Grid.SetColumn(control, 1);
-                Grid.SetColumnSpan(control, 2);
+                Grid.SetRow((FrameworkElement)control, 1);
+                Grid.SetColumn((FrameworkElement)control, 1);
+                Grid.SetColumnSpan((FrameworkElement)control, 2);
                 if (control is FrameworkElement fe && fe.HorizontalAlignment == HorizontalAlignment.Right) fe.HorizontalAlignment = HorizontalAlignment.Stretch;
             }
             else
             {
-                Grid.SetColumn(control, 2);
+                Grid.SetColumn((FrameworkElement)control, 2);
                 if (control is FrameworkElement fe2) fe2.VerticalAlignment = VerticalAlignment.Center;
             }
             grid.Children.Add(control);
@@ -283,13 +283,19 @@ public static class SettingsUi
 
     // -- Text ---------------------------------------------------------------
 
-    public static TextBlock Text(string text, string style = "BodyTextBlockStyle", bool wrap = true) => new()
+    public static TextBlock Text(string text, string style = "BodyTextBlockStyle", bool wrap = true, bool secondary = false)
     {
-        Text = text,
-        Style = StyleRes(style),
-        TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
-        TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
-    };
+        var t = new TextBlock
+        {
+            Text = text,
+            Style = StyleRes(style),
+            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+            TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
+        };
+        // Secondary text is the quieter explanation beside the main line.
+        if (secondary) t.Foreground = Res("TextFillColorSecondaryBrush");
+        return t;
+    }
 
     public static TextBlock Strong(string text) => Text(text, "BodyStrongTextBlockStyle");
     public static TextBlock Caption(string text) => new()
@@ -303,7 +309,7 @@ public static class SettingsUi
     public static TextBlock Hint(string text) => Caption(text);
 
     /// An error line under a setting: hidden while empty, and announced politely when it changes.
-    public static TextBlock FieldError(string? text, string? id = null)
+    public static TextBlock FieldError(string? text = null, string? id = null)
     {
         var t = new TextBlock
         {

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Postern.App.Services;
-using Postern.Core.Domain;
 using Postern.Core.Settings;
 using Windows.System;
 
@@ -450,7 +449,7 @@ public sealed class SettingsWindow : Window
         if (sub is not null && page is ISettingsTarget targetPage)
         {
             // A just-built page loads asynchronously; navigate once it has rendered, otherwise right away.
-            DispatcherQueueHandler go = () => targetPage.OpenTarget(sub);
+            Microsoft.UI.Dispatching.DispatcherQueueHandler go = () => targetPage.OpenTarget(sub);
             if (page.IsLoaded && page.XamlRoot is not null)
             {
                 targetPage.OpenTarget(sub);

@@ -241,7 +241,7 @@ public sealed class ShortcutsPage : SettingsPage
     {
         _built = true;
         _page.Body.Children.Clear();
-        var top = SettingsUi.Section(_page.Body, automationId: "shortcuts-section");
+        var top = SettingsUi.Section(_page.Body, id: "shortcuts-section");
         top.Children.Add(SettingsUi.Card(
             "Single-key shortcuts",
             "Turn off if you use a screen reader or keyboard tools that use the same keys. Shortcuts with Ctrl keep working.",
@@ -250,7 +250,7 @@ public sealed class ShortcutsPage : SettingsPage
 
         foreach (var group in ShortcutModel.Groups)
         {
-            var stack = SettingsUi.Section(_page.Body, group, automationId: "shortcuts-group-" + group.ToLowerInvariant().Replace(' ', '-'));
+            var stack = SettingsUi.Section(_page.Body, group, id: "shortcuts-group-" + group.ToLowerInvariant().Replace(' ', '-'));
             foreach (var x in ShortcutModel.All.Where(x => x.Group == group))
                 stack.Children.Add(x.Rebindable ? Row(x) : SendRow(x));
             foreach (var (id, label, _, keys) in ShortcutModel.Fixed.Where(f => f.Group == group))

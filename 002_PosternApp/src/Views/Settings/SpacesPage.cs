@@ -73,7 +73,7 @@ public sealed class SpacesPage : SettingsPage
             // The key string holds everything Row renders, including the position and the total. A
             // row rebuilds when its neighbours change and its move buttons need enabling or
             // disabling again.
-            return (s.Id, $"{s.Name}|{s.Color}|{emails}|{i}|{c}", () => Row(s, emails, i, c));
+            return (s.Id, $"{s.Name}|{s.Color}|{emails}|{i}|{c}", (Func<FrameworkElement>)(() => Row(s, emails, i, c)));
         }));
     }
 
@@ -89,12 +89,12 @@ public sealed class SpacesPage : SettingsPage
         ToolTipService.SetToolTip(down, "Move down");
         // The space is looked up again at click time, so the dialog opens with the latest merged
         // values rather than the ones this row was built from.
-        var edit = SettingsUi.Button("Edit", () => _ = EditAsync(Cur(id)), ButtonKind.Subtle, automationId: "spaces-edit-" + id);
+        var edit = SettingsUi.Button("Edit", () => _ = EditAsync(Cur(id)), ButtonKind.Subtle, id: "spaces-edit-" + id);
         var delete = SettingsUi.IconButton(Glyphs.Delete, "Delete the space " + s.Name, () => _ = DeleteAsync(id), "spaces-delete-" + id);
         ToolTipService.SetToolTip(delete, "Delete space");
         // With a single space, both move buttons are left out entirely.
         var actions = SettingsUi.HStack(2, count > 1 ? up : null, count > 1 ? down : null, edit, delete);
-        var row = SettingsUi.Card(info, string.IsNullOrEmpty(emails) ? "No mailboxes in this space yet" : emails, actions, automationId: "spaces-row-" + id);
+        var row = SettingsUi.Card(info, string.IsNullOrEmpty(emails) ? "No mailboxes in this space yet" : emails, actions, id: "spaces-row-" + id);
         AutomationProperties.SetName(row, s.Name);
         return row;
     }
@@ -126,7 +126,7 @@ public sealed class SpacesPage : SettingsPage
         // New spaces start on the fourth swatch, so at least four swatches must exist.
         string color = space?.Color ?? SettingsUi.ColorSwatches[3];
         var picked = new List<string>(space?.MailboxIds ?? []);
-        var err = SettingsUi.Info(null, "", automationId: "spaces-dialog-error");
+        var err = SettingsUi.Info(null, "", id: "spaces-dialog-error");
         err.IsOpen = false;
         var name = new TextBox { Text = space?.Name ?? "", MaxLength = 60 };
         AutomationProperties.SetName(name, "Name");

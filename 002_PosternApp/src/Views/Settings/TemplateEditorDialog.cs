@@ -54,7 +54,7 @@ public static class TemplateEditorDialog
         head.Children.Add(name);
         Grid.SetColumn(shortcut, 1);
         head.Children.Add(shortcut);
-        var body = SettingsUi.VStack(14, error, head, subject, SettingsUi.VStack(6, SettingsUi.Text("Text", "BodyTextBlockStyle", muted: true), editor));
+        var body = SettingsUi.VStack(14, error, head, subject, SettingsUi.VStack(6, SettingsUi.Text("Text", "BodyTextBlockStyle", secondary: true), editor));
         var d = SettingsUi.Dialog(tpl is null ? "New template" : "Edit template", body, "Save", "Cancel", width: 640);
         SettingsUi.WithId(d, "templates-editor");
         // Save is enabled only when the name has more than whitespace in it; the click handler

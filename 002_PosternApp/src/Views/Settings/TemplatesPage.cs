@@ -28,7 +28,7 @@ public sealed partial class TemplatesPage : SettingsPage, ISettingsTarget
         var page = NewPage("Templates", "Text you send often. Type ; and the template's shortcut while writing to insert it.");
         page.Actions.Children.Add(SettingsUi.Button("New template", () => _ = EditAsync(null), ButtonKind.Accent, Glyphs.Add, "templates-new"));
 
-        var stack = SettingsUi.Section(page.Body, automationId: "templates-list");
+        var stack = SettingsUi.Section(page.Body, id: "templates-list");
         _loader = new Loader<List<JsonObject>>(Ctx, "your templates", FetchAsync, Render, "templates");
         stack.Children.Add(_loader.View);
         _loader.Reload();

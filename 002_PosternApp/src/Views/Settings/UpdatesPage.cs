@@ -21,7 +21,7 @@ public sealed class UpdatesPage : SettingsPage
         var page = NewPage("Updates", "Postern updates itself in the background. A new version installs when you restart Postern.");
         var updater = Updater.Current;
 
-        var status = SettingsUi.Section(page.Body, automationId: "updates-section");
+        var status = SettingsUi.Section(page.Body, id: "updates-section");
         AutomationProperties.SetAutomationId(_status, "updates-status");
         // Polite live setting makes screen readers announce status changes, such as download
         // progress, without interrupting.
@@ -29,7 +29,7 @@ public sealed class UpdatesPage : SettingsPage
         AutomationProperties.SetAutomationId(_header, "updates-version");
         status.Children.Add(SettingsUi.Card(_header, _status, _action, Glyphs.Of(0xE777), "updates-card"));
 
-        var options = SettingsUi.Section(page.Body, "Options", automationId: "updates-options");
+        var options = SettingsUi.Section(page.Body, "Options", id: "updates-options");
         var auto = SettingsUi.Toggle(DesktopSettings.AutoUpdate, v =>
         {
             DesktopSettings.AutoUpdate = v;
@@ -103,14 +103,14 @@ public sealed class UpdatesPage : SettingsPage
             UpdateState.Checking => SettingsUi.WithId(SettingsUi.Spinner(20), "updates-checking"),
             UpdateState.Downloading => SettingsUi.WithId(new ProgressBar { Width = 160, Minimum = 0, Maximum = 1, Value = updater.Progress, VerticalAlignment = VerticalAlignment.Center }, "updates-progress", "Download progress"),
             UpdateState.Ready => SettingsUi.Button("Restart to update", updater.RestartToUpdate, ButtonKind.Accent, null, "updates-restart"),
-            UpdateState.Available => SettingsUi.Button("Download", () => Ctx.OpenUrl(updater.DownloadUrl), automationId: "updates-download"),
+            UpdateState.Available => SettingsUi.Button("Download", () => Ctx.OpenUrl(updater.DownloadUrl), id: "updates-download"),
             _ => CheckButton(updater),
         };
     }
 
     private static Button CheckButton(Updater updater)
     {
-        var button = SettingsUi.Button("Check for updates", () => updater.CheckAsync(), automationId: "updates-check");
+        var button = SettingsUi.Button("Check for updates", () => updater.CheckAsync(), id: "updates-check");
         // Disabled while a check is already running, so a second check can't be started on top of
         // it.
         button.IsEnabled = !updater.IsChecking;
