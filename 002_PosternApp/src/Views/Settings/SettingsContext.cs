@@ -175,12 +175,19 @@ public sealed class SettingsContext
         Toast(done, timeout: 2500);
     }
 
-    /// <summary>Shows a dialog over the window.</summary>
+    /// <summary>Shows a dialog over the window. While another dialog holds the window it
+    /// returns None at once, without showing this one.</summary>
     public async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
     {
         dialog.XamlRoot = XamlRoot;
         dialog.RequestedTheme = (Window.Content as FrameworkElement)?.ActualTheme ?? ElementTheme.Default;
-        return await dialog.ShowAsync();
+        try { return await dialog.ShowAsync(); }
+        catch (System.Runtime.InteropServices.COMException e)
+        {
+            // WinUI opens one ContentDialog at a time per window.
+            Log.Info("settings: dialog not shown: " + e.Message);
+            return ContentDialogResult.None;
+        }
     }
 
     /// <summary>Asks before something is done; true when it is confirmed.</summary>
