@@ -121,4 +121,8 @@ public static class SettingsSections
             .Select(x => x.s)
             .ToList();
     }
+
+    /// <summary>The keyboard shortcuts section's id, for the links to it from the mail
+    /// page.</summary>
+    public const string Shortcuts = "shortcuts";
 }
