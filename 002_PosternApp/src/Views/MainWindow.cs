@@ -379,11 +379,20 @@ public sealed class MainWindow : Window
         }
     }
 
+    /// <summary>A device asks to sign in: the approval shows over the settings window, on its
+    /// devices, once that window has loaded.</summary>
     private async void OnPairingRequested(WsPairingRequest request)
     {
         if (_session is not { } session) return;
-        await PairingApprovalDialog.ShowAsync(new SettingsContext(session, this), request.ClaimId, request.DeviceName,
-            request.Client, request.ExpiresAt, request.Code);
+        SettingsWindow.Open(session, "devices");
+        if (SettingsWindow.OpenContext is not { } ctx) return;
+        if (ctx.Window.Content is FrameworkElement { IsLoaded: false } root)
+        {
+            var loaded = new TaskCompletionSource();
+            root.Loaded += (_, _) => loaded.TrySetResult();
+            await loaded.Task;
+        }
+        await PairingApprovalDialog.ShowAsync(ctx, request.ClaimId, request.DeviceName, request.Client, request.ExpiresAt, request.Code);
     }
 
     /// <summary>The account's accent colour, when the settings arrive or change.</summary>

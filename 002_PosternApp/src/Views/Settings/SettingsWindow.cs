@@ -604,4 +604,8 @@ public sealed class SettingsWindow : Window
 
     /// <summary>The queue changed elsewhere: refresh the rail badge.</summary>
     internal void QueueChanged() => _ = RefreshQueueBadgeAsync();
+
+    /// <summary>The open window's context, for a dialog raised elsewhere that shows over this
+    /// window (the main window's pairing approval); null while no settings window is open.</summary>
+    public static SettingsContext? OpenContext => _open?._ctx;
 }
