@@ -219,4 +219,20 @@ public static class ListModel
         // Needs above the largest step are capped at 1024.
         return 1024;
     }
+
+    /// <summary>The largest attachment the app previews itself; a larger one is opened or saved.</summary>
+    public const int PreviewMaxBytes = 5 * 1024 * 1024;
+
+    /// <summary>
+    /// Whether an attachment's content can be previewed in the app: small enough, and a PNG
+    /// picture or text (a text type, or content with no control characters but whitespace).
+    /// </summary>
+    public static bool Previewable(string? mimeType, string? fileName, string? text, byte[] raw)
+    {
+        if (raw.Length == 0 || raw.Length > PreviewMaxBytes) return false;
+        if (System.IO.Path.GetExtension(fileName ?? "").StartsWith(".png", StringComparison.Ordinal)) return true;
+        if (text is null) return false;
+        return (mimeType ?? "").StartsWith("text/", StringComparison.OrdinalIgnoreCase)
+            || text.All(c => !char.IsControl(c) || char.IsWhiteSpace(c));
+    }
 }

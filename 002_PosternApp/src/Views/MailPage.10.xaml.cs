@@ -37,7 +37,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
     private IReadOnlyList<string> _terms = [];
     // Threads about to be opened, with the time each was fetched. A click picks one of these up
     // instead of asking the Hub again, and an old one is thrown away rather than shown.
-    private readonly Dictionary<string, (DateTime, Task<ThreadDetail>)> _prefetched = [];
+    private readonly Dictionary<string, (DateTime FetchedAt, Task<ThreadDetail> Task)> _prefetched = [];
     // What the theme and the named colour were set to the last time paint ran, so a change to
     // either one can be told from a list rebuild that did not touch the colours.
     private string _spectrumKey = "";
@@ -154,7 +154,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         UpdateConnectionBar();
         // The list is reloaded only once restarting is over. While the service is down, a fetch
         // would fail.
-        if (!restarting) _ = ReloadListAsync(select: true);
+        if (!restarting) _ = ReloadListAsync(keepSelection: true);
     }
 
     private void UpdateConnectionBar()

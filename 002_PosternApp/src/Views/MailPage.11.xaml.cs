@@ -5,13 +5,11 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
 using Postern.App.Services;
-using Postern.App.Services.Commands;
 using Postern.App.Services.Updates;
 using Postern.App.Views.Settings;
 using Postern.Core.Commands;
 using Postern.Core.Models;
 using Postern.Core.Rendering;
-using Postern.Core.Sync;
 using Windows.System;
 using Windows.UI;
 
@@ -29,38 +27,18 @@ public sealed partial class MailPage : ICommandContext
     {
         try
         {
-            // Creating the environment is the step that fails when another instance holds the data
-            // folder, so it sits inside the try and ends in a message rather than a crash.
-            var env = await CreateBodyEnvironmentAsync();
-            await Body.EnsureCoreWebView2Async(env);
-
-            var cw = Body.CoreWebView2;
-            cw.IsZoomControlEnabled = false;
-            cw.Settings.AreDevToolsEnabled = false;
-            cw.Settings.IsStatusBarEnabled = false;
-            cw.Settings.AreDefaultContextMenusEnabled = false;
-
-            cw.NavigationStarting += (_, e) =>
-            {
-                // The flag lets exactly one navigation through: RenderAsync sets it right before
-                // NavigateToString, and the first event after that clears it. Every later
-                // navigation, such as a clicked link or a script redirect, is cancelled and
-                // offered to OpenExternal instead.
-                if (_internalNavigation) { _internalNavigation = false; return; }
-                e.Cancel = true;
-                OpenExternal(e.Uri);
-            };
-
-            // Set before the catch-up render below, because RenderAsync returns without drawing
-            // while this is false.
-            _bodyReady = true;
+            // The setup itself (one shared environment, the locked-down settings, the navigation
+            // rules) is InitializeBodyAsync's, which shows its own message when it fails; what
+            // this adds is the catch-up render below.
+            await InitializeBodyAsync();
+            if (!_bodyReady) return;
             var current = _s.Body;
             // A body may have arrived while the WebView was starting. It is applied only if its
             // generation is non-zero and it belongs to the thread that is still open; otherwise
             // the default view stays.
             if (current.generation != 0 && current.uid == _s.UidOf(_s.OpenThreadId))
             {
-                Log.Info($"Body ready: apply gen={current.generation} (html={current.body.Html is { Length: > 0 }}, text={current.body.Text?.Length ?? 0}; inFlight={current.body.BodyInFlight})");
+                Log.Info($"Body ready: apply gen={current.generation} (html={current.body.Html is { Length: > 0 }}, text={current.body.Text?.Length ?? 0})");
                 await RenderAsync(current.body);
             }
             else
@@ -251,10 +229,10 @@ public sealed partial class MailPage : ICommandContext
                 break;
             }
             case "palette":
-                await ShowPaletteAsync();
+                await OpenPaletteAsync();
                 break;
             case "shortcuts":
-                await ShowShortcutHelpAsync();
+                await ShowShortcutsAsync();
                 break;
             case "conversation":
             {

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Shapes;
-using Postern.App.Avatars;
 using Postern.Core.Commands;
 
 namespace Postern.App.Views;
@@ -587,6 +586,40 @@ public sealed partial class MailPage : UserControl, ICommandContext, IComponentC
                 break;
             case 217:
                 RuleQueueCount = (TextBlock)target;
+                break;
+            // The pick-a-time panel and the attachment preview (MailPage.g.i.cs holds their fields).
+            case 218:
+                PickPanel = (Grid)target;
+                break;
+            case 219:
+                PickTitle = (TextBlock)target;
+                break;
+            case 220:
+                PickRows = (StackPanel)target;
+                break;
+            case 221:
+                PickClose = (Button)target;
+                break;
+            case 222:
+                WhenPrimary = (FilledCircularButton)target;
+                break;
+            case 223:
+                PreviewPanel = (Grid)target;
+                break;
+            case 224:
+                PreviewImage = (Image)target;
+                break;
+            case 225:
+                PreviewText = (TextBlock)target;
+                break;
+            case 226:
+                PreviewNote = (TextBlock)target;
+                break;
+            case 227:
+                PreviewFileName = (TextBlock)target;
+                break;
+            case 228:
+                ((Button)target).Click += OnPreviewClose;
                 break;
         }
     }

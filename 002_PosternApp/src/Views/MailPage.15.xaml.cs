@@ -42,21 +42,6 @@ public sealed partial class MailPage : UserControl, ICommandContext
         return await StorageFile.GetFileFromPathAsync(path);
     }
 
-    private async Task<bool> ConfirmAsync(string title, string text, string primary)
-    {
-        var dialog = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Title = title,
-            Content = text,
-            PrimaryButtonText = primary,
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            RequestedTheme = ActualTheme,
-        };
-        return await dialog.ShowAsync() == ContentDialogResult.Primary;
-    }
-
     // Waits up to 20 seconds for the list to show its first row.
     private async Task<string?> FirstRowIdAsync()
     {
@@ -67,7 +52,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
     }
 
     // Zooms a message body out until it fits the pane's width.
-    private async Task FitBodyAsync()
+    private async Task FitOnceAsync()
     {
         // Skips the fit when the body has not finished loading, WebView2 is not initialised, or
         // the pane is hidden, since a hidden pane reports no usable width.

@@ -10,7 +10,6 @@ using Postern.App.Services;
 using Postern.Core.Api;
 using Postern.Core.Commands;
 using Postern.Core.Models;
-using Postern.Core.Mime;
 using Ui = Postern.Core.Commands.Presets;
 using Windows.Storage.Pickers;
 
@@ -57,29 +56,14 @@ public sealed partial class MailPage : UserControl, ICommandContext
                 null, (int)HttpStatusCode.Forbidden, "Blocked", "");
 
             // Only the page we loaded may navigate; links are the user's to open.
-            core.NavigationStarting += (_, e) =>
-            {
-                // The flag lets through exactly one navigation, the one the page started itself,
-                // and clears on use. Every later navigation, including a link the user clicks, is
-                // cancelled and handed to OpenExternal.
-                if (_internalNavigation) { _internalNavigation = false; return; }
-                e.Cancel = true;
-                OpenExternal(e.Uri);
-            };
+            core.NavigationStarting += OnBodyNavigationStarting;
             core.NewWindowRequested += (_, e) => { e.Handled = true; OpenExternal(e.Uri); };
-            core.NavigationCompleted += (_, e) =>
-            {
-                _lastBodyResult = e.IsSuccess ? "ok" : e.WebErrorStatus.ToString();
-                // Measure only once the document is in, from this event: a script run
-                // the instant the host container shows can read a height before WebView2
-                // has the content — and that wrong number is what shrunk the document and
-                // sent the scrollbar's range negative ("The value must be between 0.0 and
-                // 9007199254740989").
-                if (e.IsSuccess)
-                {
-                    FitBodyAsync();
-                }
-            };
+            // Measure only once the document is in, from this event: a script run
+            // the instant the host container shows can read a height before WebView2
+            // has the content — and that wrong number is what shrunk the document and
+            // sent the scrollbar's range negative ("The value must be between 0.0 and
+            // 9007199254740989").
+            core.NavigationCompleted += OnBodyNavigationCompleted;
             core.DownloadStarting += (_, e) => e.Cancel = true;
             core.PermissionRequested += (_, e) =>
                 e.State = CoreWebView2PermissionState.Deny;
@@ -155,7 +139,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
             if (cur is not null && _splits.All(s => s.Id != cur))
             {
                 _query = _query with { Split = null };
-                ReloadListAsync(resetScroll: false);
+                ReloadListAsync(keepSelection: false);
             }
             UpdateSplitTabs();
         }
@@ -235,7 +219,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
                         Subtitle = (string?)o["subject"] is { Length: > 0 } su ? su : "(no subject)",
                         Meta = failed ? "Not sent"
                              : (string?)o["status"] == "sending" ? "Sending…"
-                             : "Sends " + Ui.Describe(when.LocalDateTime),
+                             : "Sends " + Presets.Describe(when.LocalDateTime, DateTime.Now),
                         Error = failed ? (string?)o["error"] ?? "It couldn't be sent."
                               : device
                                   ? "Sends from this device · Will be handed to your Hub when it's reachable" : "",

@@ -91,9 +91,9 @@ public sealed partial class MailPage : UserControl, ICommandContext
             // Each edit reparses from scratch; a failed parse clears the previous value so stale
             // text cannot be committed.
             var hit = Presets.Parse(input.Text, now);
-            parsed = hit?.When;
+            parsed = hit?.Local;
             parsedText.Text = hit is null ? "Couldn’t read that — try a phrase like “tomorrow 9am”"
-                : $"{hit.Label} — {hit.When:ddd d MMM, h:mm tt}";
+                : $"{hit.Label} — {hit.Local:ddd d MMM, h:mm tt}";
             parsedRow.Visibility = hit is null ? Visibility.Collapsed : Visibility.Visible;
         };
         input.KeyDown += (s, e) =>
@@ -144,8 +144,8 @@ public sealed partial class MailPage : UserControl, ICommandContext
             if (shortcut.Id is "thread.reply" or "thread.replyAll" or "thread.forward" && _shownThreadId is null) continue;
             // Copied into a local so each lambda dispatches its own id.
             var id = shortcut.Id;   // capture per iteration
-            Add(shortcut.Label, shortcut.Group == "Conversation" && id == "app.undo" ? "App" : shortcut.Group, () => DispatchAsync(id), KeyHint(id));
-            if (id == "select.all") Add("Clear selection", "Navigation", AsTask(ClearSelection), "");
+            Add(shortcut.Label, shortcut.Group == "Conversation" && id == "app.undo" ? "App" : shortcut.Group, () => RunShortcutAsync(id), KeyHint(id));
+            if (id == "select.all") Add("Clear selection", "Navigation", Action(ClearSelection), "");
         }
 
         // Loading identities may fail; the palette opens anyway with the local commands.
@@ -162,7 +162,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
                     var email = (string?)identity["email"];
                     // Identities with no id or an empty address get no compose entry.
                     if (email is not { Length: > 0 }) continue;
-                    Add("New message from " + email, "Compose", AsTask(() => OpenCompose(iid)), "");
+                    Add("New message from " + email, "Compose", Action(() => OpenCompose(iid)), "");
                 }
             }
         }
@@ -186,30 +186,29 @@ public sealed partial class MailPage : UserControl, ICommandContext
             // Skips a nav place whose label already names an existing command, so the palette
             // never shows two rows with the same text.
             if (commands.Any(c => c.Label == label)) continue;
-            Add(label, section, AsTask(() => Go(key)), "");
+            Add(label, section, Action(() => Go(key)), "");
         }
         // "Show all mailboxes" passes null to Go, which clears the space filter; it is offered
         // only when spaces exist.
         if (_nav.Any(n => n.Kind == NavKind.Space))
-            Add("Show all mailboxes", "Spaces", AsTask(() => Go(null)), "");
+            Add("Show all mailboxes", "Spaces", Action(() => Go(null)), "");
 
         // App — settings, one-off commands, and the settings you flip by hand.
         foreach (var section in SettingsSections.Visible(_s.State.User?.Role == "admin"))
         {
             var id = section.Id;   // capture per iteration
-            Add("Settings: " + section.Label, "App", AsTask(() => OpenSettingsSection(id)), "");
+            Add("Settings: " + section.Label, "App", Action(() => OpenSettingsSection(id)), "");
         }
 
-        Add("Add a mailbox…", "App", AsTask(() => _ = AddPersonalMailboxAsync()), "");
-        Add("Connect a device…", "App", AsTask(() => _ = ConnectDeviceAsync()), "");
+        Add("Add a mailbox…", "App", Action(() => _ = AddPersonalMailboxAsync()), "");
+        Add("Connect a device…", "App", Action(() => _ = ConnectDeviceAsync()), "");
         foreach (var (label, value) in new[] { ("Theme: dark", "dark"), ("Theme: light", "light"), ("Theme: match system", "system") })
         {
             // The theme already in force is left out, so only the two other choices show.
             if (_s.Setting("theme", "system") == value) continue;
             Add(label, "App", async () =>
             {
-                if (Application.Current is App app) app.ApplyTheme(value);
-                await _s.Api.SetSettingAsync("theme", value);
+                await SetAccountSettingAsync("theme", value);
             }, "");
         }
         // The flag is captured and flipped inside the command, so the stored and applied density
@@ -218,8 +217,8 @@ public sealed partial class MailPage : UserControl, ICommandContext
         Add(compact ? "Density: comfortable" : "Density: compact", "App", async () =>
         {
             compact = !compact;
-            ApplyDensity(compact);
-            await _s.Api.SetSettingAsync("density", compact ? "compact" : "comfortable");
+            ApplyDensity();
+            await SetAccountSettingAsync("density", compact ? "compact" : "comfortable");
         }, "");
         foreach (var (label, value) in new[] { ("Reading pane: right", "right"), ("Reading pane: bottom", "bottom"), ("Reading pane: off", "off") })
         {
@@ -230,12 +229,12 @@ public sealed partial class MailPage : UserControl, ICommandContext
                 // The field is set before collapsing so the reader lays out with the new layout.
                 _readingPane = value;
                 CollapseReader();
-                await _s.Api.SetSettingAsync("readingPane", value);
+                await SetAccountSettingAsync("readingPane", value);
             }, "");
         }
         Add("Check for new mail", "App", CheckMailAsync, "F5");
-        Add("Open the Hub in your browser", "App", AsTask(OpenHub), "");
-        Add("Sign out", "App", AsTask(() => Logout()), "");
+        Add("Open the Hub in your browser", "App", Action(OpenHub), "");
+        Add("Sign out", "App", Action(ConfirmSignOut), "");
 
         var order = new[] { "Conversation", "Compose", "Navigation", "Go to", "Folders", "Tags", "Spaces", "App" };
         // Sections missing from this order get index -1 and sort ahead of "Conversation"; the
@@ -259,6 +258,24 @@ public sealed partial class MailPage : UserControl, ICommandContext
         // after them.
         ContentDialog? dialog = null;
         Func<Task>? chosen = null;
+
+        // The commands whose words the typed words begin, in their sections; the first is highlighted.
+        void FillPalette(string text)
+        {
+            var items = commands.Where(c => WordPrefixMatch(text, c.Label + " " + c.Section))
+                .Select(c => new ChoiceItem(c.Label, c.Section, c.Key, c.Do)).ToList();
+            list.ItemsSource = items;
+            list.SelectedIndex = items.Count > 0 ? 0 : -1;
+        }
+
+        // Keeps the command and closes the palette; the command runs once the dialog has closed.
+        void RunSelected(ChoiceItem? item)
+        {
+            if (item is null) return;
+            chosen = item.Run;
+            dialog?.Hide();
+        }
+
         FillPalette("");
 
         box.TextChanged += (_, e) => FillPalette(box.Text);
@@ -268,7 +285,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
             if (e.Key != Windows.System.VirtualKey.Enter) return;
             // Plain Enter is left to the box's own submit; only Shift+Enter runs the highlighted
             // row.
-            if (IsDown(Windows.System.VirtualKey.Shift)) RunSelected(list.SelectedItem as ChoiceItem);
+            if (Settings.ShortcutRecorderDialog.Down(Windows.System.VirtualKey.Shift)) RunSelected(list.SelectedItem as ChoiceItem);
         };
         box.QuerySubmitted += (_, e) =>
         {

@@ -172,7 +172,7 @@ namespace Postern.App.Views
                     }
                     initialized = true;
                 }
-                Update_((global::ThreadItem) item, 1 << (int)phase);
+                Update_((global::Postern.App.Views.ThreadItem) item, 1 << (int)phase);
             }
 
             public void Recycle()
@@ -206,14 +206,14 @@ namespace Postern.App.Views
             {
                 if (newDataRoot != null)
                 {
-                    dataRoot = (global::ThreadItem) newDataRoot;
+                    dataRoot = (global::Postern.App.Views.ThreadItem) newDataRoot;
                     return true;
                 }
                 return false;
             }
 
             // Update_ methods
-            private void Update_(global::ThreadItem obj, int phase)
+            private void Update_(global::Postern.App.Views.ThreadItem obj, int phase)
             {
                 if((phase & (NOT_PHASED | (1 << 0))) != 0)
                 {
@@ -302,7 +302,7 @@ namespace Postern.App.Views
                     global::Postern.App.Views.MailPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_TextBlock_Text(this.obj67, obj, null);
                 }
             }
-            private void Update_TagChips(global::System.Collections.Generic.List<global::TagChip> obj, int phase)
+            private void Update_TagChips(global::System.Collections.Generic.List<global::Postern.App.Views.TagChip> obj, int phase)
             {
                 if((phase & (NOT_PHASED | (1 << 0))) != 0)
                 {
@@ -424,7 +424,7 @@ namespace Postern.App.Views
             global::Microsoft.UI.Xaml.Markup.IComponentConnector,
             global::Postern.App.Views.MailPage.IMailPage_Bindings
         {
-            private global::NavItem dataRoot;
+            private global::Postern.App.Views.NavItem dataRoot;
             private bool initialized = false;
             private const int NOT_PHASED = (1 << 31);
             private const int DATA_CHANGED = (1 << 30);
@@ -545,7 +545,7 @@ namespace Postern.App.Views
                     }
                     initialized = true;
                 }
-                Update_((global::NavItem) item, 1 << (int)phase);
+                Update_((global::Postern.App.Views.NavItem) item, 1 << (int)phase);
             }
 
             public void Recycle()
@@ -583,14 +583,14 @@ namespace Postern.App.Views
                 bindingsTracking.ReleaseAllListeners();
                 if (newDataRoot != null)
                 {
-                    dataRoot = (global::NavItem) newDataRoot;
+                    dataRoot = (global::Postern.App.Views.NavItem) newDataRoot;
                     return true;
                 }
                 return false;
             }
 
             // Update_ methods
-            private void Update_(global::NavItem obj, int phase)
+            private void Update_(global::Postern.App.Views.NavItem obj, int phase)
             {
                 bindingsTracking.UpdateChildListeners_(obj);
                 if (obj != null)
@@ -773,7 +773,7 @@ namespace Postern.App.Views
                     if (bindings != null)
                     {
                         string propertyName = e.PropertyName;
-                        global::NavItem obj = sender as global::NavItem;
+                        global::Postern.App.Views.NavItem obj = sender as global::Postern.App.Views.NavItem;
                         if (string.IsNullOrEmpty(propertyName))
                         {
                             if(obj != null)
@@ -843,7 +843,7 @@ namespace Postern.App.Views
                     }
                 }
 
-                public void UpdateChildListeners_(global::NavItem obj)
+                public void UpdateChildListeners_(global::Postern.App.Views.NavItem obj)
                 {
                     MailPage_obj85_Bindings bindings = TryGetBindingObject();
                     if (bindings != null)

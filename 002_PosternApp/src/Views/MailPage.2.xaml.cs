@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Postern.App.Services;
-using Postern.App.ViewModels;
 using Postern.Core.Api;
 using Postern.Core.Commands;
 using Postern.Core.Models;
@@ -36,8 +35,8 @@ public sealed partial class MailPage : UserControl
             // Only the first command's type names the failure. The list and the open thread are
             // then reloaded to replace the optimistic changes.
             ShowNote($"Couldn't {Verb(cmds[0].Type)}, so it was put back. {message}", true);
-            ReloadListAsync(reset: true);
-            if (_shownThreadId is { } t) LoadThreadAsync(t, force: true);
+            ReloadListAsync(keepSelection: true);
+            if (_shownThreadId is { } t) ShowThreadAsync(t, keepMessage: true);
         });
         _s.SettingsChanged += ApplySettings;
         ApplySettings();
@@ -286,7 +285,7 @@ public sealed partial class MailPage : UserControl
             return;
         }
         await RunAsync("Message moved to Trash", [MailCommand.TrashMessages([m.Id])], undoable: false);
-        if (_shownThreadId is { } id) LoadThreadAsync(id, false);
+        if (_shownThreadId is { } id) ShowThreadAsync(id, false);
     }
 
     /// <summary>Marks this message and every later one in the thread unread.</summary>
@@ -310,7 +309,7 @@ public sealed partial class MailPage : UserControl
             "tentative" => "You answered maybe",
             _ => "You declined",
         });
-        if (_shownThreadId is { } id) LoadThreadAsync(id, true);
+        if (_shownThreadId is { } id) ShowThreadAsync(id, true);
     }
 
     // ---------- Undo ----------

@@ -69,7 +69,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
 
             if (!keepMessage) MarkReadOnOpenAsync(detail);
 
-            List<MessageItem> items = detail.Messages.Select(m => new MessageItem(m)).ToList();
+            List<MessageItem> items = detail.Messages.Select(m => new MessageItem(m, Ui.Brush(_s.State.Mailbox(m.MailboxId)?.Color))).ToList();
             // Preference order: the kept message, then the latest non-draft, then any last
             // message. When the thread holds no messages, target is null and nothing further is
             // shown.

@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Postern.App.Services;
-using Postern.App.ViewModels;
 using Postern.Core.Commands;
 using Postern.Core.Settings;
 
@@ -93,7 +92,7 @@ public sealed partial class MailPage : ICommandContext
         {
             // When the thread is not in the current list it is loaded directly instead of
             // selected.
-            await LoadThreadAsync(id, false);
+            await ShowThreadAsync(id, false);
         }
     }
 
@@ -216,6 +215,7 @@ public sealed partial class MailPage : ICommandContext
             Title = title,
             Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap },
             PrimaryButtonText = primary, CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close, XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
         };
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
@@ -261,7 +261,7 @@ public sealed partial class MailPage : ICommandContext
         AutomationProperties.SetAutomationId(sub, "MenuSnooze");
         foreach (var preset in Presets.Snooze(DateTime.Now))
         {
-            var item = Item(preset.Label, "\uE916", () => Snooze(ids, preset.At), null, "Snooze-" + preset.Id);
+            var item = Item(preset.Label, "\uE916", () => Snooze(ids, preset.Local), null, "Snooze-" + preset.Id);
             // The preset's own hint replaces the key hint that Item would give.
             item.KeyboardAcceleratorTextOverride = Presets.Hint(preset, DateTime.Now, null);
             sub.Items.Add(item);
@@ -270,7 +270,7 @@ public sealed partial class MailPage : ICommandContext
         sub.Items.Add(Item("Pick a date and time…", "\uE787", () => PickSnoozeAsync(ids), null, "Snooze-custom"));
         // Unsnooze is offered when any selected thread is snoozed, not only when all are.
         if (ids.Any(id => Summary(id)?.SnoozedUntil is not null))
-            sub.Items.Add(Item("Unsnooze", "\uE715", () => Snooze(ids, null), null, "Snooze-remove"));
+            sub.Items.Add(Item("Unsnooze", "\uE715", () => Unsnooze(ids), null, "Snooze-remove"));
         return sub;
     }
 
@@ -286,7 +286,7 @@ public sealed partial class MailPage : ICommandContext
         sub.Items.Add(new MenuFlyoutItem { Text = "Remind me if nobody has replied by…", IsEnabled = false });
         foreach (var preset in Presets.FollowUp(DateTime.Now))
         {
-            var item = Item(preset.Label, "\uE916", () => FollowUp(ids, preset.At), null, "FollowUp-" + preset.Id);
+            var item = Item(preset.Label, "\uE916", () => FollowUp(ids, preset.Local), null, "FollowUp-" + preset.Id);
             item.KeyboardAcceleratorTextOverride = Presets.Hint(preset, DateTime.Now, null);
             sub.Items.Add(item);
         }
@@ -353,38 +353,8 @@ public sealed partial class MailPage : ICommandContext
 
         // The separator only appears when tags are listed above it.
         if (_s.State.Tags.Count > 0) sub.Items.Add(new MenuFlyoutSeparator());
-        sub.Items.Add(Item("New tag…", "\uE710", () => NewTagAsync(ids), null, "Tag-new"));
+        sub.Items.Add(Item("New tag…", "\uE710", () => CreateTagAsync(ids), null, "Tag-new"));
         return sub;
-    }
-
-    /// <summary>
-    ///     Make a new tag from a simple text box, then attach the selection to it.
-    /// </summary>
-    async Task NewTagAsync(IReadOnlyList<string> ids)
-    {
-        if (XamlRoot is null) return;
-        var suggest = new ListView { SelectionMode = ListViewSelectionMode.None, MaxHeight = 184 };
-        var box = new AutoSuggestBox
-        {
-            PlaceholderText = "Tag name", Text = "", ItemsSource = _s.State.Tags.Select(t => t.Name).ToList(),
-            IsEnabled = _s.LastOk is not null, Header = _s.LastOk is null ? "Not available offline." : null,
-        };
-
-        var dialog = new ContentDialog
-        {
-            Title = "New tag", Content = box, PrimaryButtonText = "Enter", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary, IsPrimaryButtonEnabled = false, XamlRoot = XamlRoot,
-        };
-
-        // Enter is allowed only for a non-empty trimmed name that matches no existing tag,
-        // compared case-insensitively.
-        void Check() { dialog.IsPrimaryButtonEnabled = box.Text.Trim().Length > 0 && !_s.State.Tags.Any(t => string.Equals(t.Name, box.Text.Trim(), StringComparison.OrdinalIgnoreCase)); }
-        box.TextChanged += (_, _) => Check();
-        // The commit callback hides the dialog only when the name is currently acceptable.
-        dialog.Opened += (_, _) => TagPickers.Attach(dialog, suggest, [box], TagSelection.List(box, () => { }), () => { if (dialog.IsPrimaryButtonEnabled) dialog.Hide(); }, () => box.IsSuggestionListOpen = false);
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        // The tag gets a new id here and is created when the selection is tagged with it.
-        var tag = new Postern.Core.Models.Tag { Id = Guid.NewGuid().ToString("N"), Name = box.Text.Trim() };
-        await TagThreads(ids, tag, true);
     }
 
     #endregion

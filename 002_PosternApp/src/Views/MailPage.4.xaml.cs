@@ -62,27 +62,27 @@ public sealed partial class MailPage
         ReaderBar.SecondaryCommands.Clear();
 
         ReaderBar.PrimaryCommands.Add(defaultReply == "replyAll"
-            ? Bar("Reply all", "\uE8C2", () => ComposeFromThreadAsync(id, "replyAll"), automationId: "ReaderReplyAll", shortcutCommand: "thread.replyAll")
-            : Bar("Reply", "\uE8CA", () => ComposeFromThreadAsync(id, "reply"), automationId: "ReaderReply", shortcutCommand: "thread.reply"));
+            ? Bar("Reply all", "\uE8C2", () => ComposeFromThreadAsync(id, "replyAll"), auto: "ReaderReplyAll", shortcut: "thread.replyAll")
+            : Bar("Reply", "\uE8CA", () => ComposeFromThreadAsync(id, "reply"), auto: "ReaderReply", shortcut: "thread.reply"));
         ReaderBar.PrimaryCommands.Add(defaultReply == "replyAll"
-            ? Bar("Reply", "\uE8CA", () => ComposeFromThreadAsync(id, "reply"), automationId: "ReaderReply", shortcutCommand: "thread.reply")
-            : Bar("Reply all", "\uE8C2", () => ComposeFromThreadAsync(id, "replyAll"), automationId: "ReaderReplyAll", shortcutCommand: "thread.replyAll"));
-        ReaderBar.PrimaryCommands.Add(Bar("Forward", "\uE89C", () => ComposeFromThreadAsync(id, "forward"), automationId: "ReaderForward", shortcutCommand: "thread.forward"));
+            ? Bar("Reply", "\uE8CA", () => ComposeFromThreadAsync(id, "reply"), auto: "ReaderReply", shortcut: "thread.reply")
+            : Bar("Reply all", "\uE8C2", () => ComposeFromThreadAsync(id, "replyAll"), auto: "ReaderReplyAll", shortcut: "thread.replyAll"));
+        ReaderBar.PrimaryCommands.Add(Bar("Forward", "\uE89C", () => ComposeFromThreadAsync(id, "forward"), auto: "ReaderForward", shortcut: "thread.forward"));
         ReaderBar.PrimaryCommands.Add(new AppBarSeparator());
         ReaderBar.PrimaryCommands.Add(InTrashOrSpam
-            ? Bar("Move to Inbox", "\uE715", () => MoveToInbox(ids), automationId: "ReaderArchive", shortcutCommand: "thread.archive")
-            : Bar("Archive", "\uE7B8", () => Archive(ids), automationId: "ReaderArchive", shortcutCommand: "thread.archive"));
+            ? Bar("Move to Inbox", "\uE715", () => MoveToInbox(ids), auto: "ReaderArchive", shortcut: "thread.archive")
+            : Bar("Archive", "\uE7B8", () => Archive(ids), auto: "ReaderArchive", shortcut: "thread.archive"));
         ReaderBar.PrimaryCommands.Add(InTrashOrSpam
-            ? Bar("Delete forever", "\uE74D", () => DeleteForever(ids), automationId: "ReaderDelete")
-            : Bar("Delete", "\uE74D", () => Trash(ids), automationId: "ReaderDelete", shortcutCommand: "thread.trash"));
+            ? Bar("Delete forever", "\uE74D", () => DeleteForever(ids), auto: "ReaderDelete")
+            : Bar("Delete", "\uE74D", () => Trash(ids), auto: "ReaderDelete", shortcut: "thread.trash"));
         ReaderBar.PrimaryCommands.Add(LazyMenu("Snooze", "\uE823", "ReaderSnooze", SnoozeMenu, () => [id]));
         ReaderBar.PrimaryCommands.Add(LazyMenu("Move", "\uE8DE", "ReaderMove", MoveMenu, () => [id]));
         ReaderBar.PrimaryCommands.Add(Bar(t.Flagged ? "Unstar" : "Star", t.Flagged ? "\uE735" : "\uE734",
-            () => Star(ids, !t.Flagged), automationId: "ReaderStar", shortcutCommand: "thread.star"));
+            () => Star(ids, !t.Flagged), auto: "ReaderStar", shortcut: "thread.star"));
         ReaderBar.PrimaryCommands.Add(Bar("Mark as unread", "\uE715",
-            () => MarkRead(ids, false), automationId: "ReaderUnread", shortcutCommand: "thread.unread"));
+            () => MarkRead(ids, false), auto: "ReaderUnread", shortcut: "thread.unread"));
 
-        var menu = ThreadMenu(ids, includeCommon: false);
+        var menu = ThreadMenu(ids, includeQuick: false);
         if (blockable != null)
         {
             menu.Items.Add(new MenuFlyoutSeparator());
@@ -144,12 +144,12 @@ public sealed partial class MailPage
                     // Sub-items are moved, not shared, into the new flyout for the same
                     // single-parent reason.
                     foreach (var x in sub.Items.ToList()) { sub.Items.Remove(x); menu.Items.Add(x); }
-                    c = new AppBarButton { Label = sub.Text, Icon = TextIcon(sub.Icon), Flyout = menu };
+                    c = new AppBarButton { Label = sub.Text, Icon = CloneIcon(sub.Icon), Flyout = menu };
                     break;
                 }
             case MenuFlyoutItem mi:
                 {
-                    c = new AppBarButton { Label = mi.Text, Icon = TextIcon(mi.Icon), IsEnabled = mi.IsEnabled };
+                    c = new AppBarButton { Label = mi.Text, Icon = CloneIcon(mi.Icon), IsEnabled = mi.IsEnabled };
                     if (!string.IsNullOrEmpty(mi.KeyboardAcceleratorTextOverride))
                         c.KeyboardAcceleratorTextOverride = mi.KeyboardAcceleratorTextOverride;
                     // Only items whose Tag holds a Func<Task> get a click handler; any other item
@@ -178,19 +178,19 @@ public sealed partial class MailPage
         ReaderChips.Items.Clear();
         // A snooze time already in the past shows no chip, even if the thread still carries it.
         if (t.SnoozedUntil is { } snooze && snooze > DateTimeOffset.UtcNow)
-            ReaderChips.Items.Add(Chip($"Snoozed until {Presets.Describe(snooze.LocalDateTime, DateTime.Now)}",
+            ReaderChips.Items.Add(FolderChip($"Snoozed until {Presets.Describe(snooze.LocalDateTime, DateTime.Now)}",
                 "\uE823", "ChipSnoozed", "Unsnooze", () => Unsnooze(ids)));
         if (t.FollowUpAt is { } fu)
-            ReaderChips.Items.Add(Chip($"Follow-up {Presets.Describe(fu.LocalDateTime, DateTime.Now)}",
+            ReaderChips.Items.Add(FolderChip($"Follow-up {Presets.Describe(fu.LocalDateTime, DateTime.Now)}",
                 "\uEA8F", "ChipFollowUp", "Remove the follow-up", () => FollowUp(ids, null)));
         if (t.Muted)
-            ReaderChips.Items.Add(Chip("Muted", "\uE74F", "ChipMuted", "Unmute", () => Mute(ids, false)));
+            ReaderChips.Items.Add(FolderChip("Muted", "\uE74F", "ChipMuted", "Unmute", () => Mute(ids, false)));
         // Tag ids with no matching tag in state are skipped, so a deleted tag leaves no chip.
         foreach (var tagId in t.TagIds)
             if (_s.State.Tag(tagId) is { } tag)
-                ReaderChips.Items.Add(Chip(tag.Name, "", "ChipTag-" + tag.Id, "Remove the tag " + tag.Name, () => TagThreads(ids, tag, false), Ui.Brush(tag.Color)));
+                ReaderChips.Items.Add(FolderChip(tag.Name, "", "ChipTag-" + tag.Id, "Remove the tag " + tag.Name, () => TagThreads(ids, tag, false), Ui.Brush(tag.Color)));
         if (_detail.Messages.Any(m => m.ListUnsubscribe != null))
-            ReaderChips.Items.Add(Chip("Unsubscribe", "\uE8F8", "ChipUnsubscribe", "Unsubscribe from this mailing list", () => Unsubscribe(t.Id)));
+            ReaderChips.Items.Add(FolderChip("Unsubscribe", "\uE8F8", "ChipUnsubscribe", "Unsubscribe from this mailing list", () => UnsubscribeAsync(t.Id)));
 
         // The chip row collapses when empty so it takes no space.
         ReaderChips.Visibility = ReaderChips.Items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -307,7 +307,7 @@ public sealed partial class MailPage
             menu.Items.Add(Item(vip ? "Remove VIP" : $"Mark {m.From.Email} as VIP", "\uE734",
                 () => Vip(m.From.Email, !vip), null, "MsgMenuVip"));
         }
-        menu.Items.Add(Item("View source", "\uE943", () => ViewSourceAsync(m), null, "MsgMenuSource"));
+        menu.Items.Add(Item("View source", "\uE943", () => ShowSourceAsync(m), null, "MsgMenuSource"));
         menu.Items.Add(Item("Print conversation…", "\uE749", () => OpenConversationWindowAsync(m.ThreadId, true), null, "MsgMenuPrint"));
         menu.Items.Add(new MenuFlyoutSeparator());
         menu.Items.Add(Item("Move this message to Trash", "\uE74D", () => TrashMessage(m), null, "MsgMenuTrash"));

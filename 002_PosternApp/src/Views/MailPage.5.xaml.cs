@@ -6,9 +6,7 @@ using Windows.System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Input;
-using Postern.App.Views.Embedding;
 using Postern.Core.Compose;
-using Postern.Core.Compose.Wire;
 using Postern.Core.Models;
 using Postern.Core.Settings;
 using Microsoft.UI.Text;
@@ -219,8 +217,8 @@ public sealed partial class MailPage : UserControl, ICommandContext
             case "go.archive": SelectNav("view:archive"); break;
             case "go.all": SelectNav("view:all"); break;
             case "go.settings": Settings.SettingsWindow.Open(_s, null); break;
-            case "app.palette": await ShowPaletteAsync(); break;
-            case "app.help": await ShowShortcutHelpAsync(); break;
+            case "app.palette": await OpenPaletteAsync(); break;
+            case "app.help": await ShowShortcutsAsync(); break;
             case "app.sidebar": ToggleSidebar(); break;
         }
     }
@@ -240,7 +238,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         if (_shownThreadId == item.Id) return;
         ThreadList.SelectedItems.Clear();
         ThreadList.SelectedItem = item;
-        if (_shownThreadId != item.Id) _ = LoadThreadAsync(item.Id, false);
+        if (_shownThreadId != item.Id) _ = ShowThreadAsync(item.Id, false);
     }
 
     private void MoveFocus(int delta)

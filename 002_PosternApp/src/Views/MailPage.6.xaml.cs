@@ -15,8 +15,6 @@ using Postern.App.Views.Settings;
 using Postern.Core.Api;
 using Postern.Core.Commands;
 using Postern.Core.Models;
-using Postern.Core.Platform;
-using Postern.Core.Sync;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 
@@ -126,71 +124,6 @@ public sealed partial class MailPage : UserControl, ICommandContext
 
     private bool IsSpecialView => _query.View is "drafts" or "scheduled";
 
-    private async Task LoadSpecialAsync()
-    {
-        var api = _s.Api;
-        if (api is null) return;
-        try
-        {
-            JsonNode? n;
-            if (_query.View == "drafts")
-            {
-                n = await api.GetJsonAsync("/api/v1/drafts");
-                var rows = new List<SpecialRow>();
-                foreach (var d in n?["drafts"] as JsonArray ?? new JsonArray())
-                {
-                    var id = (string?)d?["id"];
-                    // Rows without a string id are skipped, because opening and deleting address
-                    // the draft by id.
-                    if (id is null) continue;
-                    // A subject that is whitespace-only is treated the same as a missing one.
-                    var subject = string.IsNullOrWhiteSpace((string?)d?["subject"]) ? "(no subject)" : (string?)d?["subject"];
-                    var to = Addresses((d?["to"] as JsonNode) ?? new JsonArray());
-                    var body = ((string?)d?["body"])?.Trim().ReplaceLineEndings(" ") ?? "";
-                    // Example: a 200-character body becomes its first 80 characters plus "…", 81
-                    // characters in total. Line breaks were already turned into spaces.
-                    var snippet = body.Length > 80 ? body[..80] + "…" : body;
-                    rows.Add(new SpecialRow("draft", id,
-                        subject!, to + (to.Length > 0 && snippet.Length > 0 ? " · " : "") + snippet,
-                        FormatRelative((string?)d?["updatedAt"] is { } u ? DateTimeOffset.TryParse(u, out var dt) ? dt : null : null),
-                        false));
-                }
-                SpecialList.ItemsSource = rows;
-                ListEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            }
-            else
-            {
-                n = await api.GetJsonAsync("/api/v1/outbox");
-                var rows = new List<SpecialRow>();
-                foreach (var o in n?["items"] as JsonArray ?? new JsonArray())
-                {
-                    var id = (string?)o?["id"];
-                    if (id is null) continue;
-                    var failed = (string?)o?["status"] == "failed";
-                    var d = (o?["draft"] as JsonNode) ?? new JsonObject();
-                    var subject = string.IsNullOrWhiteSpace((string?)d?["subject"]) ? "(no subject)" : (string?)d?["subject"];
-                    var to = Addresses((d?["to"] as JsonNode) ?? new JsonArray());
-                    // For a failed row the error text takes the place of the send time in the
-                    // second line.
-                    var when = failed ? ((string?)o?["error"] ?? "") : SendsWhen((long?)o?["deliverAt"]);
-                    rows.Add(new SpecialRow("outbox", id,
-                        subject!, to + (to.Length > 0 ? " · " : "") + when,
-                        FormatRelative((string?)o?["updatedAt"] is { } u ? DateTimeOffset.TryParse(u, out var dt) ? dt : null : null),
-                        failed));
-                }
-                SpecialList.ItemsSource = rows;
-                ListEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            }
-        }
-        catch (PosternApiException ex)
-        {
-            // The list is cleared on error, so stale rows from the other view don't stay visible.
-            // DeleteDraftAsync then finds no list and does nothing.
-            SpecialList.ItemsSource = null;
-            ShowNote("Couldn't load this. " + ex.Message, true);
-        }
-    }
-
     private static string Addresses(JsonNode? list) =>
         string.Join(", ", (list as JsonArray ?? new JsonArray()).OfType<JsonObject>()
             .Select(a => (string?)a["name"] is { Length: > 0 } nm ? nm : (string?)a["email"] ?? ""));
@@ -226,15 +159,15 @@ public sealed partial class MailPage : UserControl, ICommandContext
         if (row.Kind == "draft")
         {
             flyout.Items.Add(Item("Open", "\uE932", () =>
-            { ComposeWindow.Open(_s, new ComposeRequest("draft", null, row.Id)); return Task.CompletedTask; }, automationId: "DraftOpen"));
-            flyout.Items.Add(Item("Delete draft", "\uE74D", () => DeleteDraftAsync(row), automationId: "DraftDelete"));
+            { ComposeWindow.Open(_s, new ComposeRequest("draft", null, row.Id)); return Task.CompletedTask; }, auto: "DraftOpen"));
+            flyout.Items.Add(Item("Delete draft", "\uE74D", () => DeleteDraftAsync(row), auto: "DraftDelete"));
         }
         else
         {
             flyout.Items.Add(Item(row.Failed ? "Try again" : "Send now", "\uE724", () => OutboxAsync(row, "send-now"),
-                automationId: "OutboxSendNow"));
+                auto: "OutboxSendNow"));
             flyout.Items.Add(Item(row.Failed ? "Edit" : "Stop and edit", "\uE70F", () => OutboxAsync(row, "cancel"),
-                automationId: "OutboxEdit"));
+                auto: "OutboxEdit"));
         }
         return flyout;
     }
@@ -335,52 +268,6 @@ public sealed partial class MailPage : UserControl, ICommandContext
 
     // --- Command palette ---
 
-    /// Shows the palette in its own content dialog.
-    private async Task ShowPaletteAsync()
-    {
-        if (XamlRoot is null) return;
-        var palette = new CommandPalette(_s, this);
-        var dlg = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Content = palette,
-            FullSizeDesired = true,
-        };
-        // Watch is paired with Unwatch in finally, so each watched dialog is removed again once
-        // ShowAsync returns or throws.
-        DialogCloseHelper.Watch(dlg);
-        dlg.Resources["ContentDialogMaxWidth"] = 720.0;
-        try
-        {
-            await dlg.ShowAsync();
-        }
-        finally { DialogCloseHelper.Unwatch(dlg); }
-    }
-
-    /// Shortcut help. Each row runs its own command on click too.
-    private async Task ShowShortcutHelpAsync()
-    {
-        if (XamlRoot is null) return;
-        ShortcutSheet? sheet = null;
-        // The lambda captures the variable, not the value. It is only invoked on a click after the
-        // sheet is assigned, so the null-forgiving "sheet!" holds.
-        sheet = new ShortcutSheet(_s, r => _ = RunPaletteItemAsync(r.Item, r.Parsed, sheet!));
-        var dlg = new ContentDialog
-        {
-            Title = "Keyboard shortcuts",
-            Content = sheet,
-            CloseButtonText = "Done",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = XamlRoot,
-        };
-        DialogCloseHelper.Watch(dlg);
-        try
-        {
-            await dlg.ShowAsync();
-        }
-        finally { DialogCloseHelper.Unwatch(dlg); sheet.Detach(); }
-    }
-
     /// Word-prefix matching: every whitespace-separated query token must be a
     /// prefix of some word of the target. Words split on whitespace, ':', '·',
     /// brackets, quotes, hyphens, '@' and '.'.
@@ -406,7 +293,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         _s.SetSettings(after, _s.DeviceSettings);
         // A forced theme takes precedence, so the stored account theme changes but the app's
         // applied theme is left alone. The same guard applies on revert.
-        if (key == "theme" && !AppSession.ThemeForced) AppTheme.Set(AppTheme.Parse(value), persist: true);
+        if (key == "theme" && !AppSession.ThemeForced) AppTheme.Set(AppTheme.Parse(value), remember: true);
         try
         {
             // With no connection this goes through the same catch path as a server failure, so the
@@ -419,7 +306,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         {
             _s.SetSettings(before, _s.DeviceSettings);
             if (key == "theme" && !AppSession.ThemeForced)
-                AppTheme.Set(AppTheme.Parse(_s.Setting("theme", "system")), persist: true);
+                AppTheme.Set(AppTheme.Parse(_s.Setting("theme", "system")), remember: true);
             ShowNote("That setting wasn't saved. " + ex.Message, true);
         }
     }

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Postern.App.Services;
-using Postern.App.ViewModels;
 using Postern.Core.Api;
 using Postern.Core.Commands;
 using Postern.Core.Models;
@@ -381,8 +380,8 @@ public sealed partial class MailPage : UserControl, ICommandContext
         ImagesShown = remote is null && bodies.Any(b => b?.RemoteContent == "blocked");
         if (ImagesShown && _shownMessage is { } shown) BuildImagesBar(shown);
         var parts = messages.Select((m, i) => new MailDocument.ConversationPart(
-            AddressLabel(m.From), m.To.Count > 0 ? string.Join(", ", m.To.Select(AddressLabel)) : null,
-            m.Cc.Count > 0 ? string.Join(", ", m.Cc.Select(AddressLabel)) : null,
+            DisplayAddress(m.From), m.To.Count > 0 ? string.Join(", ", m.To.Select(DisplayAddress)) : null,
+            m.Cc.Count > 0 ? string.Join(", ", m.Cc.Select(DisplayAddress)) : null,
             Ui.LongDate(m.Date), bodies[i], m.Attachments.Where(a => !a.Inline).Select(a => a.Filename).ToList())).ToList();
 
         await InitBodyAsync();

@@ -3,13 +3,9 @@ using Microsoft.UI.Xaml.Controls;
 using Postern.Core.Models;
 using Postern.App.Services;
 using Postern.App.Services.Desktop;
-using Postern.App.Services.Search;
 using Postern.Core.Api;
 using Postern.Core.Commands;
-using Postern.Core.Drafts;
 using Postern.Core.Search;
-using Postern.Core.Triage;
-using Postern.Core.Trust;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Input;
@@ -71,43 +67,6 @@ public sealed partial class MailPage : UserControl, ICommandContext
         }
     }
 
-    private async Task LoadSplitsAsync()
-    {
-        // Before Connect there's no client and splits can't matter — the tabs appear once
-        // this load runs after Connect, and they're also hidden anywhere but Inbox. While
-        // the rules load, keep the tabs hidden: UpdateSplitTabs decides once they arrive.
-        _splits = [];
-        UpdateSplitTabs();
-        try
-        {
-            var rules = await _s.Api.RulesAsync();
-            var seen = new HashSet<(string?, string)>();
-            var list = new List<(string? Id, string Name)>();
-            foreach (var r in rules)
-            {
-                // A rule without an id cannot become a tab. A null Tag is reserved for the
-                // "Everything" tab.
-                if (r.Id == null) continue;
-                // The label is the last path segment when there is one, otherwise the rule name.
-                var key = (r.Id, r.PathNames.LastOrDefault() ?? r.Name);
-                // Duplicates on the (id, label) pair are dropped while the first occurrence keeps
-                // its place.
-                if (seen.Add(key)) list.Add(key);
-            }
-
-            // Provider order, no alphabetising: the server answers in the order the rules run.
-            _splits = list;
-            UpdateSplitTabs();
-        }
-        catch (PosternApiException)
-        {
-            // No tabs is the honest fallback — a split that loaded nothing would show an
-            // empty list under a label about a filter that is not applied.
-            _splits = [];
-            UpdateSplitTabs();
-        }
-    }
-
     private void UpdateSplitTabs()
     {
         // Hidden until Connect has actually run: before that the setting reads as its
@@ -123,7 +82,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
             if (_query.Split != null && _query.View == "inbox" && _searchText == null)
             {
                 _query = _query with { Split = null };
-                _ = ReloadListAsync();
+                _ = ReloadListAsync(false);
             }
             return;
         }
@@ -135,7 +94,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         {
             // "Everything" first, then each split by its label.
             var want = new List<(string? Id, string Name)> { (null, "Everything") };
-            want.AddRange(_splits.Select(x => (x.Id, SplitLabel(x.Name, x.Id))));
+            want.AddRange(_splits.Select(x => (x.Id, FolderLabel(x.Name, x.Id))));
 
             // Items are compared by Tag id in order. When the ids match, only labels are refreshed
             // and the existing items stay in place.
@@ -177,7 +136,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         Log.Info($"splits: tab {id ?? "everything"}");
         // The cursor belongs to the previous filter's paging, so it restarts from the top.
         _query = _query with { Split = id, Cursor = null };
-        ReloadListAsync();
+        ReloadListAsync(false);
     }
 
     // --- Search ---------------------------------------------------------------------
@@ -377,7 +336,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         _suppressNav = true;
         NavList.SelectedItem = null;
         _suppressNav = false;
-        ReloadListAsync();
+        ReloadListAsync(false);
         ThreadList.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
     }
 
@@ -513,21 +472,6 @@ public sealed partial class MailPage : UserControl, ICommandContext
         else
         {
             await OpenAttachmentAsync(item.Attachment);
-        }
-    }
-
-    private async Task OpenAttachmentAsync(Postern.Core.Models.Attachment a)
-    {
-        try
-        {
-            var file = await CachedAsync(a);
-            await Windows.System.Launcher.LaunchFileAsync(file);
-            Log.Info("attachment: opened");
-        }
-        catch (Postern.Core.Api.PosternApiException ex)
-        {
-            Log.Info("attachment: " + ex.Message);
-            ShowNote("Couldn't open the attachment. " + ex.Message, true);
         }
     }
 

@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Navigation;
-using Postern.App.Interop;
 using Postern.App.Services;
 using Postern.Core.Api;
 using Postern.Core.Models;
@@ -226,7 +225,7 @@ public sealed partial class MailPage : UserControl
         ThreadList.ScrollIntoView(item);
         // Selecting the row may already load it; the load is started only when that conversation
         // isn't the one shown.
-        if (_shownThreadId != id) _ = LoadThreadAsync(id);
+        if (_shownThreadId != id) _ = ShowThreadAsync(id, false);
     }
 
     private void OnReaderNewer(object sender, RoutedEventArgs e)
@@ -312,7 +311,7 @@ public sealed partial class MailPage : UserControl
         if (_failedThreadId is not { } id) return;
         // Disabled until the reload finishes, so repeated clicks start one load at a time.
         ReaderErrorRetry.IsEnabled = false;
-        _ = LoadThreadAsync(id);
+        _ = ShowThreadAsync(id, false);
     }
 
     // ---- Generate a summary ----
@@ -430,7 +429,7 @@ public sealed partial class MailPage : UserControl
 
     private void OnBodyRetry(object sender, RoutedEventArgs e)
     {
-        if (_shownMessage is { } m) _ = ShowMessageAsync(m);
+        if (_shownMessage is { } m) _ = ShowMessageAsync(m, null);
     }
 
     // The body's host shrinking or widening is what fits the scaled HTML: 150 ms

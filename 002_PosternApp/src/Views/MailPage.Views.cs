@@ -193,46 +193,6 @@ public sealed partial class MailPage
         InlineHost.Height = height <= 0 ? 360 : Math.Clamp(height * 0.55, Math.Min(260, height * 0.8), 560);
     }
 
-    // Thumbnails come from the same attachment fetch the save button uses.
-    private async Task LoadThumbAsync(AttachmentItem item, string messageId)
-    {
-        var raw = await _s.Api!.GetAttachmentAsync(messageId, item.Attachment.PartId);
-        if (raw is null) return;
-        string? text = null;
-        // "PK\x03\x04" is the ZIP local file header. A file that begins with it is opened as an
-        // archive, and only the entry named like the attachment is kept.
-        if (Encoding.ASCII.GetString(raw, 0, Math.Min(4, raw.Length)) == "PK\x03\x04")
-        {
-            using var zip = new ZipArchive(new MemoryStream(raw), ZipArchiveMode.Read);
-            // Path.GetFileName strips any folder part from the file name before it is used as an
-            // entry name.
-            using var stream = AttachmentStore.EntryStream(zip, Path.GetFileName(item.Attachment.Filename)!);
-            // There is no entry with that name, so the placeholder icon stays.
-            if (stream is null) return;
-            raw = ((MemoryStream)stream).ToArray();
-        }
-        else text = Encoding.UTF8.GetString(raw);
-        if (!ListModel.Previewable(item.Attachment.MimeType, item.Attachment.Filename, text, raw))
-            return;
-        // The check also skips an image that is already showing, so a second load does not decode
-        // it again.
-        if ((Path.GetExtension(item.Attachment.Filename) ?? "").StartsWith(".png", StringComparison.Ordinal)
-            && item.Image.Visibility != Visibility.Visible)
-        {
-            var bitmap = new BitmapImage();
-            bitmap.SetSource(new MemoryStream(raw).AsRandomAccessStream());
-            item.Image.Source = bitmap;
-            item.Image.Visibility = Visibility.Visible;
-            item.Thumb.Visibility = Visibility.Collapsed;
-        }
-        else if (text is not null)
-        {
-            item.Text.Text = text;
-            item.Text.Visibility = Visibility.Visible;
-            item.Thumb.Visibility = Visibility.Collapsed;
-        }
-    }
-
     // Same shared gate as the thumbnails, so a large file is a download instead of a preview
     // that hangs. Only ever reached from a click.
     private async Task ShowPreviewAsync(Attachment a)
@@ -249,7 +209,8 @@ public sealed partial class MailPage
             raw = ((MemoryStream)stream).ToArray();
         }
         else text = Encoding.UTF8.GetString(raw);
-        if (!ListModel.Previewable(a.MimeType, a.Filename, text, raw)) return;
+        // What can't be previewed opens in its own app instead.
+        if (!ListModel.Previewable(a.MimeType, a.Filename, text, raw)) { await OpenAttachmentAsync(a); return; }
         if ((Path.GetExtension(a.Filename) ?? "").StartsWith(".png", StringComparison.Ordinal))
         {
             var bitmap = new BitmapImage();
@@ -266,7 +227,7 @@ public sealed partial class MailPage
         }
         PreviewFileName.Text = a.Filename!;
         // The size is left out when it is unknown or zero, so only the MIME type shows.
-        PreviewNote.Text = (a.Size is > 0 ? AttachmentStore.Readable(a.Size.Value) + "  ·  " : "") + a.MimeType;
+        PreviewNote.Text = (a.Size is > 0 ? Ui.Size(a.Size) + "  ·  " : "") + a.MimeType;
         PreviewPanel.Visibility = Visibility.Visible;
     }
 
@@ -321,17 +282,14 @@ public sealed partial class MailPage
         }
         static void Feel()
         {
-            try { FeedbackManager.GetForCurrentView().PlayGestureFeedback(GestureFeedback.Hold); }
+            try { ElementSoundPlayer.Play(ElementSoundKind.Invoke); }
             catch (Exception exception) { Log.Warn($"Hold feedback: {exception.Message}"); }
         }
-        // Falls back to one second if the system hold delay cannot be read.
-        static TimeSpan HoldTime()
+        // The system keeps no hold delay that an app can read, so a hold is one second.
+        static TimeSpan HoldTime() => TimeSpan.FromSeconds(1);
+        foreach (var preset in presets)
         {
-            try { return UISettings.HoldVisualizationDelayTime; }
-            catch (Exception exception) { Log.Warn($"Hold delay: {exception.Message}"); return TimeSpan.FromSeconds(1); }
-        }
-        foreach (var (label, hint, value) in presets)
-        {
+            var (label, hint, value) = (preset.Label, Presets.Hint(preset, DateTime.Now), preset.Local);
             var button = Row(label, hint);
             button.Click += (_, _) => PickDone.TrySetResult(value);
             // Holding any row cancels the pick rather than choosing it.

@@ -32,7 +32,7 @@ public sealed partial class MailPage
     private void BuildNav()
     {
         var s = _s.State;
-        var items = new List<NavItem>();
+        var items = new NavEntries(this);
 
         items.Add("inbox", "Inbox", "\uE715", unread: true);
         items.Add("starred", "Starred", "\uE734", unread: true);
@@ -473,7 +473,7 @@ public sealed partial class MailPage
                     // conversation is reloaded as well.
                     if (_shownThreadId != null && (c.ThreadIds.Contains(_shownThreadId) || c.ThreadIds.Count == 0))
                     {
-                        await LoadThreadAsync(_shownThreadId, true);
+                        await ShowThreadAsync(_shownThreadId, true);
                     }
                 }),
                 TaskContinuationOptions.OnlyOnRanToCompletion);
@@ -528,7 +528,7 @@ public sealed partial class MailPage
         _anchorId = item.Id;
         // Reselecting the conversation already shown doesn't load it again.
         if (item.Id == _shownThreadId) return;
-        _ = LoadThreadAsync(item.Id, false);
+        _ = ShowThreadAsync(item.Id, false);
     }
 
     private void ShowReaderEmpty()

@@ -297,6 +297,14 @@ namespace Postern.App.Views
             }
 
             /// <summary>
+            /// ProcessBinding
+            /// </summary>
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotImplementedException();
+            }
+
+            /// <summary>
             /// ProcessBindings
             /// </summary>
             public void ProcessBindings(global::System.Object item, int itemIndex, int phase, out int nextPhase)
@@ -493,6 +501,14 @@ namespace Postern.App.Views
             public void ResetTemplate()
             {
                 this.Recycle();
+            }
+
+            /// <summary>
+            /// ProcessBinding
+            /// </summary>
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotImplementedException();
             }
 
             /// <summary>
@@ -847,6 +863,14 @@ namespace Postern.App.Views
             }
 
             /// <summary>
+            /// ProcessBinding
+            /// </summary>
+            public bool ProcessBinding(uint phase)
+            {
+                throw new global::System.NotImplementedException();
+            }
+
+            /// <summary>
             /// ProcessBindings
             /// </summary>
             public void ProcessBindings(global::System.Object item, int itemIndex, int phase, out int nextPhase)
@@ -1014,7 +1038,6 @@ namespace Postern.App.Views
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
         [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PosternVtableClasses.Postern_App_Views_MailPage_MailPage_obj32_BindingsWinRTTypeDetails))]
         private partial class MailPage_obj26_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::Postern.App.Views.MailPage.IMailPage_Bindings
         {
             private global::Postern.App.Views.AttachmentItem dataRoot;

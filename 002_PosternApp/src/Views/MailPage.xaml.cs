@@ -5,7 +5,6 @@ using Microsoft.Web.WebView2.Core;
 using Postern.App.Services;
 using Postern.Core.Commands;
 using Postern.Core.Models;
-using A = Postern.Core.Commands.CommandActions;
 
 namespace Postern.App.Views;
 
