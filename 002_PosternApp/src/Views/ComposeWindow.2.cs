@@ -443,7 +443,7 @@ public sealed partial class ComposeWindow
         // it goes to the editor. Low priority so the caret lands after layout.
         bool toFirst = _to.Value.Count == 0 && _cc.Value.Count == 0 && (!IsReply || _replyMode == "forward");
         // Low priority lets layout finish first, so focus reaches a control that is ready.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             if (toFirst) _to.FocusInput();
             else _editor.FocusText(false);

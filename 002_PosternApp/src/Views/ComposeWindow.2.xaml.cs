@@ -1,8 +1,6 @@
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml.Input;
-using Postern.App.Resources;
 using Postern.App.Services;
-using Postern.App.ViewModels;
 using Postern.App.Views.Compose;
 using Postern.Core.Compose;
 using System;

@@ -17,7 +17,7 @@ namespace Postern.App.Views;
 
 public sealed partial class ComposeWindow
 {
-    private async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
+    private async Task<ContentDialogResult> DialogAsync(ContentDialog dialog)
     {
         // The dialog gets this window's XamlRoot and current theme, so it opens over this window
         // and matches its light or dark look.
@@ -44,7 +44,7 @@ public sealed partial class ComposeWindow
     }
 
     /// <summary>Load as many of the paths as are readable, naming the ones that couldn't be.</summary>
-    private async Task<List<StorageFile>> FilesForPathsAsync(IEnumerable<string> paths)
+    private async Task<List<StorageFile>> FilesAsync(IEnumerable<string> paths)
     {
         var files = new List<StorageFile>();
         foreach (var path in paths)
@@ -62,7 +62,7 @@ public sealed partial class ComposeWindow
     }
 
     /// <summary>The file's bytes, or null (and a notice) when it can't be read or is too large.</summary>
-    private async Task<byte[]?> FileBytesAsync(StorageFile f)
+    private async Task<byte[]?> ReadAsync(StorageFile f)
     {
         try
         {

@@ -30,7 +30,7 @@ public sealed partial class ComposeWindow
     /// On an API or InvalidOperationException failure the window reopens with a "Send again" action
     /// that repeats the same call and the same sendAt.
     /// </summary>
-    async Task SendAsync(DateTime? sendAt)
+    async Task SendNowAsync(DateTime? sendAt)
     {
         string? outboxId;
         bool wantUndo;
@@ -98,7 +98,7 @@ public sealed partial class ComposeWindow
         {
             // A save that yields no id is treated as a failure and ends up in the same catch as an
             // API error.
-            string id = await SaveAsync(_conflict != null, forSend: true) ?? throw ComposeWindow.Unexpected();
+            string id = await SaveAsync(_conflict != null, must: true) ?? throw ComposeWindow.Unexpected();
             JsonObject body = new JsonObject();
             if (sendAt.HasValue)
             {

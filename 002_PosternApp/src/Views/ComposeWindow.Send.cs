@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Postern.App.Commands;
 using Postern.App.Services;
 using Postern.Core.Api;
 using Postern.Core.Commands;
@@ -35,7 +34,7 @@ public sealed partial class ComposeWindow
                 ["mode"] = (string?)prefill["mode"],
                 ["messageId"] = (string?)prefill["messageId"],
             });
-            _quote = DraftHtml.Split((string?)back?["html"] ?? "", trim: true).Quote;
+            _quote = DraftHtml.Split((string?)back?["html"] ?? "", reply: true).Quote;
             // "none" means the service had nothing to quote; only "failed" later stops a send,
             // through ComposeRules.Check.
             _quoteState = _quote.Length > 0 ? "ready" : "none";
@@ -104,7 +103,7 @@ public sealed partial class ComposeWindow
     {
         try
         {
-            return await Desktop.Pickers.OpenAsync(Hwnd, multiple, types: types, pictures: pictures);
+            return await Services.Desktop.Pickers.OpenAsync(Hwnd, multiple, types: types, pictures: pictures);
         }
         catch (Exception e)
         {
@@ -386,7 +385,7 @@ public sealed partial class ComposeWindow
     /// Send, from the button or a window with nothing left in it to say.
     /// <paramref name="sendAt"/> schedules it instead, set by <c>Send later</c>.
     /// </summary>
-    private async Task SendAsync(DateTime? sendAt)
+    private async Task SendAsync(DateTime? sendAt = null)
     {
         // Also stops a Send before the window has loaded, and while a send is already running.
         if (_sending || !_loaded)

@@ -82,10 +82,10 @@ public sealed partial class ComposeWindow
         sendGroup.Children.Add(_send);
         sendGroup.Children.Add(_sendLater);
         var attach = Subtle(IconText("\uE723", "Attach"), "ComposeAttach", "Attach files", "Attach files (Ctrl+Shift+A)");
-        attach.Click += (_, _) => ChooseAttachmentsAsync();
+        attach.Click += (_, _) => PickAttachmentsAsync();
         sendGroup.Children.Add(attach);
         var photo = Subtle(Icon("\uE91B", 14), "ComposePicture", "Insert a picture", "Insert a picture");
-        photo.Click += (_, _) => InsertPictureAsync();
+        photo.Click += (_, _) => PickPictureAsync();
         sendGroup.Children.Add(photo);
         // Templates: a dropdown of canned messages.
         _templatesButton.Flyout = new MenuFlyout { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft };
@@ -239,7 +239,7 @@ public sealed partial class ComposeWindow
                     if (item is not Windows.Storage.StorageFile f || new FileInfo(f.Path).Length > 25L * 1024 * 1024) continue;
                     // Files upload one at a time, in the order the drop lists them. Each file is
                     // read fully into memory before its upload starts.
-                    await UploadAsync(f.Name, Mime(f.Name), await File.ReadAllBytesAsync(f.Path));
+                    await UploadAsync(f.Name, Mime(f.Name), await File.ReadAllBytesAsync(f.Path), inline: false);
                 }
             }
         };
@@ -271,11 +271,11 @@ public sealed partial class ComposeWindow
         B("Numbers", "", "Numbered list", "", () => _editor.ToggleList(true));
         B("Quote", "\uE9B2", "Quote", "", _editor.ToggleQuoteBlock);
         bar.Children.Add(new Border { Width = 1, Height = 18, Background = Ui.Divider, Margin = new Thickness(6, 0, 6, 0) });
-        B("Link", "\uE71B", "Link", "Ctrl+K", ShowLinkDialog);
+        B("Link", "\uE71B", "Link", "Ctrl+K", OnLink);
         // Clear is added directly rather than through B, but with the same icon size.
         bar.Children.Add(FormatButton("Clear", "\uE75C", "Clear formatting", "", _editor.ClearFormatting, IconSize: 15));
         // State is attached once here, so FormatBar must run only once per editor.
-        _editor.StateChanged += State;
+        _editor.StateChanged += ApplyFormatState;
         var host = new Border { Child = bar, BorderThickness = new Thickness(0, 0, 0, 1) };
         _brushes.Set(host, Border.BorderBrushProperty, "DividerStrokeColorDefaultBrush");
         return host;
@@ -312,7 +312,7 @@ public sealed partial class ComposeWindow
         {
             // The sender switches only on a user selection of an item whose Tag holds an address
             // string. Programmatic selection is ignored because of the _applying check.
-            if (!_applying && _from.SelectedItem is ComboBoxItem { Tag: string address }) SwitchIdentity(address);
+            if (!_applying && _from.SelectedItem is ComboBoxItem { Tag: string address }) SwitchIdentity(address, byUser: true);
         };
         _send.Click += async (_, _) => await SendAsync();
         _sendLater.Click += (_, _) => ShowSendLaterMenu();

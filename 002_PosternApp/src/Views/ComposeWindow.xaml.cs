@@ -21,9 +21,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Postern.App.Details;
 using Postern.App.Services;
-using Postern.App.ViewModels;
 using Postern.App.Views.Compose;
 using Postern.Core;
 using Postern.Core.Api;
@@ -43,7 +41,7 @@ namespace Postern.App.Views
         private async Task ApplyPrefillAsync(JsonObject a)
         {
             // the html carries the body, the signature and any quote - split them apart
-            var parts = DraftHtml.Split((string?)a["html"] ?? "", withQuotes: true);
+            var parts = DraftHtml.Split((string?)a["html"] ?? "", reply: true);
 
             // While this is set, Touch ignores every change the filling below raises, so a prefill
             // is never counted as the user's own edit and never marks the window dirty.
@@ -58,8 +56,8 @@ namespace Postern.App.Views
 
             // A reply's people usually fit the two lines, so the Cc and Bcc rows stay out of the
             // window's way until there is something to show in them.
-            ShowCc(_cc.Value.Count > 0, animate: false);
-            ShowBcc(_bcc.Value.Count > 0, animate: false);
+            ShowCc(_cc.Value.Count > 0, focus: false);
+            ShowBcc(_bcc.Value.Count > 0, focus: false);
 
             _subject.Text = (string?)a["subject"] ?? "";
 
@@ -166,7 +164,7 @@ namespace Postern.App.Views
             _replyMode = (string?)d["replyMode"];
             // Only a reply or a forward can hold quoted text. A plain draft's html is split
             // without looking for a quote.
-            var parts = DraftHtml.Split((string?)d["html"] ?? "", withQuotes: _replyMode is not null);
+            var parts = DraftHtml.Split((string?)d["html"] ?? "", reply: _replyMode is not null);
 
             // Suppresses Touch during the fill, as in the prefill.
             _applying = true;
@@ -184,8 +182,8 @@ namespace Postern.App.Views
             _cc.SetValue(AddressesOf(d["cc"]));
             _bcc.SetValue(AddressesOf(d["bcc"]));
 
-            ShowCc(_cc.Value.Count > 0, animate: false);
-            ShowBcc(_bcc.Value.Count > 0, animate: false);
+            ShowCc(_cc.Value.Count > 0, focus: false);
+            ShowBcc(_bcc.Value.Count > 0, focus: false);
 
             _subject.Text = (string?)d["subject"] ?? "";
 
@@ -405,7 +403,7 @@ namespace Postern.App.Views
             // non-empty.
             string? display = _quoteState == "ready" && _quote.Length > 0 ? DraftHtml.ToText(QuoteInner(_quote)) : null;
             // A forward's quote is not editable.
-            _editor.SetQuote(display, _showQuote, editable: !fwd, status);
+            _editor.SetQuote(display, _showQuote, canRemove: !fwd, status);
 
             // A forward's original attachments are still being carried until the user decides
             // otherwise - say so at the foot of the message, where the quoted text is, with the

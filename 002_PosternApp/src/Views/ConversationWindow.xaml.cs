@@ -254,7 +254,7 @@ public sealed class ConversationWindow : Window
                 if (_s.Api is not { } api || !MailDocument.IsAllowedResource(e.Request.Uri, api.BaseUrl))
                     e.Response = env.CreateWebResourceResponse(null, 403, "Blocked", "");
             };
-            core.NavigationStarting += (_, e) =>
+            core.NavigationStarting += (sender, e) =>
             {
                 // NavigateToString sets _internal just before it starts, so the first navigation
                 // after it is the window's own document and goes through; every later navigation
@@ -264,7 +264,7 @@ public sealed class ConversationWindow : Window
                 if (MailDocument.IsExternalLink(e.Uri))
                     _ = Windows.System.Launcher.LaunchUriAsync(new Uri(e.Uri));
             };
-            core.NewWindowRequested += (_, e) =>
+            core.NewWindowRequested += (sender, e) =>
             {
                 e.Handled = true;
                 if (MailDocument.IsExternalLink(e.Uri))

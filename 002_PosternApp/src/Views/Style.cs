@@ -78,6 +78,9 @@ internal static class Ui
 
     public static string People(IEnumerable<Core.Models.Address> list)
         => string.Join(", ", list.Select(a => a.Display));
+
+    /// <summary>The theme's hairline colour, for a divider drawn once (the compose format bar's).</summary>
+    public static Brush Divider => (Brush)Application.Current.Resources["DividerStrokeColorDefaultBrush"];
 }
 
 /// <summary>

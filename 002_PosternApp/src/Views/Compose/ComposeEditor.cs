@@ -405,6 +405,18 @@ internal sealed class ComposeEditor : Grid
     public void Exec(string command, string? value = null) =>
         Run($"exec({J(command)},{J(value)})");
 
+    /// <summary>Puts the mark on the selection, or takes it off where it is already on.</summary>
+    public void Toggle(FormatPen pen) => Exec(pen switch
+    {
+        FormatPen.Strong => "bold",
+        FormatPen.Em => "italic",
+        FormatPen.Underline => "underline",
+        _ => "strikeThrough",
+    });
+
+    /// <summary>Turns the selected paragraphs into a numbered or a bulleted list, or back.</summary>
+    public void ToggleList(bool numbered) => Exec(numbered ? "insertOrderedList" : "insertUnorderedList");
+
     public void ToggleQuoteBlock() => Run("toggleQuote()");
     public void ClearFormatting() => Run("clearFormat()");
     /// <summary>Inserts HTML at the caret or in place of the selection. Refused until the
