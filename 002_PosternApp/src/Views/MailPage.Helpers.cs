@@ -330,7 +330,7 @@ public sealed partial class MailPage
 
     /// <summary>A new message written from one of the user's identities.</summary>
     private void OpenCompose(string identityId) =>
-        ComposeWindow.Open(_s, new ComposeRequest(Mode: "new", Identity: identityId));
+        ComposeWindow.Open(_s, new ComposeRequest(Mode: "new", IdentityId: identityId));
 
     /// <summary>Lays the reader out as the palette chose; with the pane off, an open conversation
     /// is closed so the list shows.</summary>
