@@ -123,6 +123,9 @@ public sealed class MainWindow : Window
         DesktopSettings.Changed += OnDesktopSettingsChanged;
         Closed += (_, _) => DesktopSettings.Changed -= OnDesktopSettingsChanged;
 
+        // The mail page's way back to signing in, after its own sign-out.
+        AppServices.ShowSignIn = ShowSignIn;
+
         Updater.Current.RestartRequested += () => _ = QuitAsync();
         Updater.Current.Start(DispatcherQueue);
 
@@ -202,6 +205,14 @@ public sealed class MainWindow : Window
         // The page has saved the account before it says so.
         page.SignedIn += account => _ = StartAsync(account);
         Show(page);
+    }
+
+    /// <summary>The sign-in screen, unless it shows already: the session, if any is left, is over.</summary>
+    private void ShowSignIn()
+    {
+        if (_host.Content is OnboardingPage) return;
+        EndSession();
+        ShowOnboarding(null);
     }
 
     private async Task StartAsync(Account account)
