@@ -208,6 +208,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
             if (_s.Setting("theme", "system") == value) continue;
             Add(label, "App", async () =>
             {
+                if (Application.Current is App app) app.ApplyTheme(value);
                 await SetAccountSettingAsync("theme", value);
             }, "");
         }
