@@ -211,7 +211,9 @@ public sealed class MainWindow : Window
     private void ShowSignIn()
     {
         if (_host.Content is OnboardingPage) return;
+        var old = _session;
         EndSession();
+        if (old is not null) _ = old.DisposeAsync().AsTask();
         ShowOnboarding(null);
     }
 
@@ -343,8 +345,10 @@ public sealed class MainWindow : Window
         _tray.Tooltip = DesktopRules.TrayTooltip(unread);
     }
 
-    private void OnDesktopSettingsChanged() =>
-        DispatcherQueue.TryEnqueue(() => _tray.Visible = DesktopSettings.KeepRunning || !AppWindow.IsVisible);
+    private void OnDesktopSettingsChanged() => DispatcherQueue.TryEnqueue(() =>
+    {
+        if (!_quitting) _tray.Visible = DesktopSettings.KeepRunning || !AppWindow.IsVisible;
+    });
 
     /// <summary>Closing the window hides it in the tray when Postern keeps running; otherwise
     /// Postern quits.</summary>
