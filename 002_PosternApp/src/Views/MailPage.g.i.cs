@@ -522,7 +522,8 @@ namespace Postern.App.Views
 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.0")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        private partial class MailPage_obj32_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::Postern.App.Views.MailPage.IMailPage_Bindings
+        [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.PosternVtableClasses.Postern_App_Views_MailPage_MailPage_obj32_BindingsWinRTTypeDetails))]
+        private class MailPage_obj32_Bindings : global::Microsoft.UI.Xaml.IDataTemplateExtension, global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent, global::Microsoft.UI.Xaml.Markup.IComponentConnector, global::Postern.App.Views.MailPage.IMailPage_Bindings
         {
             private global::Postern.App.Views.ThreadItem dataRoot;
             private bool initialized = false;
