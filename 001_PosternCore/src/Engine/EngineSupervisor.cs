@@ -518,9 +518,9 @@ public sealed class EngineSupervisor : IAsyncDisposable
                     return;
                 }
                 _log($"--- engine not ready after {_o.ReadyTimeout.TotalSeconds:0} s, stopping it");
-                proc.Kill();
                 tcs.TrySetException(
                     new EngineStartException(EngineFailureKind.Timeout, $"not ready after {_o.ReadyTimeout.TotalSeconds:0} s", Tail()));
+                proc.Kill();
             },
             TaskScheduler.Default);
 
