@@ -25,4 +25,11 @@ static class Wait
         Assert.Same(task, await Task.WhenAny(task, Task.Delay(5000)));
         return await task;
     }
+
+    /// <summary>Polls until the condition holds, failing the test after five seconds.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
+        Assert.True(condition());
+    }
 }
