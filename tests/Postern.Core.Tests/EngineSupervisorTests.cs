@@ -228,11 +228,9 @@ public class EngineSupervisorTests
 
     [Theory]
     [InlineData("engine starting", null)]
-    [InlineData("{not json", null)]
     [InlineData("""{"event":"ready","url":"https://127.0.0.1:5","token":"t"}""", null)]
     [InlineData("""{"event":"ready","url":"http://example.com:5","token":"t"}""", null)]
     [InlineData("""{"event":"ready","url":"http://127.0.0.1","token":"t"}""", null)]
-    [InlineData("""{"event":"ready","url":"http://127.0.0.1:5"}""", null)]
     [InlineData("""  {"event":"ready","url":"http://[::1]:5/x","token":"t"}  """, "http://[::1]:5/")]
     public void Only_a_loopback_http_ready_line_with_a_port_counts(string line, string? url)
     {

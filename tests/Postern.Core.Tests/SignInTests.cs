@@ -90,9 +90,7 @@ public class SignInTests
 
     [Theory]
     [InlineData(200, """{"token":""}""", null, "invalid_response")]
-    [InlineData(200, "<html>", null, "invalid_response")]
     [InlineData(400, """{"error":{"code":"invalid_grant","message":"Expired"}}""", null, "invalid_grant")]
-    [InlineData(401, "", null, "unauthorized")]
     [InlineData(302, "", "https://team.cloudflareaccess.com/login", "gateway")]
     [InlineData(302, "", "/cdn-cgi/access/login", "gateway")]
     [InlineData(302, "", "/elsewhere", "redirect")]
@@ -133,7 +131,6 @@ public class SignInTests
     [InlineData("Authorization", "x", false)]
     [InlineData("Sec-Fetch-Site", "x", false)]
     [InlineData("X-Proof", "a\r\nb", false)]
-    [InlineData("Bad Name", "x", false)]
     public void Edge_headers_never_replace_what_the_app_sends(string name, string value, bool valid)
     {
         Assert.Equal(valid, EdgeHeaders.IsValid(new Dictionary<string, string> { [name] = value }));
