@@ -53,7 +53,7 @@ public class ComposeTests
     [InlineData("example.com:8080", "https://example.com:8080")]
     [InlineData("ann@example.com", "mailto:ann@example.com")]
     [InlineData("tel:+123", "tel:+123")]
-    [InlineData("javascript:alert(1)", null)]
+    [InlineData("javascript:x.com", null)]
     [InlineData("a.b", null)]
     public void Links_to_insert_are_real_schemes_or_hosts(string typed, string? href)
     {
