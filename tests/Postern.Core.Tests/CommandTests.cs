@@ -136,8 +136,8 @@ public class CommandTests
         Assert.Equal(["work", "in"], Apply(MailCommand.MoveToInbox(["t1"]), T("t1", false, "work", "sp")).FolderIds);
         Assert.Equal(["tr"], Apply(MailCommand.Trash(["t1"]), t1 with { Pinned = true }).FolderIds);
         Assert.Equal(["in"], Apply(MailCommand.Spam(["t1"], false), T("t1", false, "sp")).FolderIds);
-        var moved = Apply(MailCommand.Move(["t1"], "work"), t1);
-        Assert.Equal("False work", $"{moved.InInbox} {string.Join(",", moved.FolderIds)}");
+        var moved = Apply(MailCommand.Move(["t1"], "work"), t1 with { FolderIds = ["in", "in2"] });
+        Assert.Equal("False in2,work", $"{moved.InInbox} {string.Join(",", moved.FolderIds)}");
         Assert.Null(CommandLogic.Apply(MailCommand.DeleteForever(["t1"]), t1, Ctx));
         Assert.Same(t1, CommandLogic.Apply(MailCommand.Archive(["t9"]), t1, Ctx));
     }
@@ -171,11 +171,11 @@ public class CommandTests
     {
         var soon = DateTimeOffset.UnixEpoch.AddDays(1);
         var ctx = new Context(
-            [T("a", true) with { TagIds = ["g"] }, T("b", true), T("c", true) with { SnoozedUntil = soon }],
+            [T("a", true) with { TagIds = ["g"] }, T("b", true), T("c", true) with { SnoozedUntil = soon }, T("d", true) with { SnoozedUntil = soon.AddDays(1) }],
             [new() { Id = "m1", Seen = true }, new() { Id = "m2", Seen = false }]);
 
         Assert.Equal(["b"], CommandLogic.Inverse(MailCommand.Tag(["a", "b"], "g", true), ctx)!.Single().ThreadIds);
-        var snooze = CommandLogic.Inverse(MailCommand.Snooze(["a", "b", "c"], soon.AddDays(1)), ctx)!;
+        var snooze = CommandLogic.Inverse(MailCommand.Snooze(["a", "b", "c", "d"], soon.AddDays(1)), ctx)!;
         Assert.Equal(["a,b:", "c:" + soon.ToUniversalTime().ToString("O")],
             snooze.Select(c => string.Join(",", c.ThreadIds) + ":" + c.ToJson()["when"]?.GetValue<string>()));
         Assert.Equal(["m2"], CommandLogic.Inverse(MailCommand.MarkMessagesRead(["m1", "m2", "gone"], true), ctx)!.Single().MessageIds);

@@ -43,7 +43,7 @@ public class LiveConnectionTests
     public async Task Frames_after_the_auth_frame_reach_their_events()
     {
         var sockets = new Sockets();
-        var socket = sockets.Next(Hello, """{"type":"changes","cursor":9}""",
+        var socket = sockets.Next(Hello, Hello, """{"type":"changes","cursor":9}""",
             """{"type":"notification","notification":{"id":"n1","kind":"mail","thread_id":"t1","title":"Hi"}}""",
             """{"type":"engine.status","hubOnline":false,"pendingChanges":2}""",
             """{"type":"pairing.request","claimId":"c1","deviceName":"Phone","code":"123"}""");
@@ -60,7 +60,7 @@ public class LiveConnectionTests
         live.Start();
 
         Assert.Equal("c1", (await Wait.For(pairing.Task)).ClaimId);
-        Assert.Equal(["live True", "hello 5", "changes 9", "notify t1", "hub False"], seen);
+        Assert.Equal(["live True", "hello 5", "hello 5", "changes 9", "notify t1", "hub False"], seen);
         Assert.Equal("""{"type":"auth","token":"tk"}""", socket.Sent[0]);
     }
 

@@ -142,6 +142,7 @@ public class SignInTests
         var h = new Dictionary<string, string> { ["X-Proof"] = "1" };
         Assert.Same(h, EdgeHeaders.For(new Uri("wss://hub.example.com/api/v1/ws"), Hub, h));
         Assert.Null(EdgeHeaders.For(new Uri("https://other.example.com/x"), Hub, h));
-        Assert.Null(EdgeHeaders.For(new Uri("http://hub.example.com/x"), new Uri("http://hub.example.com"), h));
+        Assert.Null(EdgeHeaders.For(new Uri("wss://hub.example.com/x"), new Uri("http://hub.example.com"), h));
+        Assert.Null(EdgeHeaders.For(new Uri("http://hub.example.com/x"), Hub, h));
     }
 }
