@@ -9,9 +9,9 @@ public class ComposeTests
     [Fact]
     public void Addresses_parse_quoted_names_and_format_back_the_same()
     {
-        const string typed = "\"Doe, \\\"JJ\\\"\" <j@x.com>";
+        const string typed = "\"Doe \\\\ Co, \\\"JJ\\\"\" <j@x.com>";
         var a = Addresses.Parse(typed)!;
-        Assert.Equal(("Doe, \"JJ\"", "j@x.com"), (a.Name, a.Email));
+        Assert.Equal(("Doe \\ Co, \"JJ\"", "j@x.com"), (a.Name, a.Email));
         Assert.Equal(typed, Addresses.Format(a));
         Assert.Equal("Ann <a@x.com>", Addresses.Format(new Address("a@x.com", "Ann")));
         Assert.Equal("a@b.co", Addresses.Parse("MAILTO:a@b.co")!.Email);
@@ -30,9 +30,9 @@ public class ComposeTests
     [Fact]
     public void A_mailto_link_fills_every_field()
     {
-        var m = Addresses.ParseMailto("mailto:a+tag@x.com,b@y.com?cc=c@z.com&Subject=Hi+there%21&body=L1%0D%0AL2&to=d@w.com&in-reply-to=%3Cm%40x%3E")!;
+        var m = Addresses.ParseMailto("mailto:a+tag@x.com,b@y.com?cc=c+1@z.com&Subject=Hi+there%21&body=L1%0D%0AL2&to=d@w.com&in-reply-to=%3Cm%40x%3E")!;
         Assert.Equal(["a+tag@x.com", "b@y.com", "d@w.com"], m.To.Select(a => a.Email));
-        Assert.Equal("c@z.com", m.Cc.Single().Email);
+        Assert.Equal("c+1@z.com", m.Cc.Single().Email);
         Assert.Equal(("Hi there!", "L1\nL2", "<m@x>"), (m.Subject, m.Body, m.InReplyTo));
         Assert.Null(Addresses.ParseMailto("https://x.com"));
     }
@@ -42,6 +42,7 @@ public class ComposeTests
     [InlineData("a@x.com", "nope", null, false, "cc")]
     [InlineData("a@x.com", "", "forward", true, "quote")]
     [InlineData("", "c@x.com", "forward", false, null)]
+    [InlineData("", "c@x.com", "reply", true, null)]
     public void Sending_stops_at_the_first_problem(string to, string cc, string? mode, bool quoteFailed, string? field)
     {
         List<Address> L(string s) => s.Length == 0 ? [] : [new Address(s)];
@@ -106,8 +107,11 @@ public class ComposeTests
     [Fact]
     public void A_reply_quote_starts_at_its_attribution_and_a_removed_signature_stays_removed()
     {
-        var reply = DraftHtml.Split("<p>Hi</p><p>On Mon, Ann wrote:</p><blockquote><p>q</p></blockquote>", reply: true);
+        const string html = "<p>Hi</p><p>On Mon, Ann wrote:</p><blockquote><p>q</p></blockquote>";
+        var reply = DraftHtml.Split(html, reply: true);
         Assert.Equal(("<p>Hi</p>", DraftHtml.QuoteOpen + "<p>On Mon, Ann wrote:</p><blockquote><p>q</p></blockquote></div>"), (reply.Body, reply.Quote));
+        Assert.Equal((html, ""), (DraftHtml.Split(html).Body, DraftHtml.Split(html).Quote));
+        Assert.Equal("<p>Sig</p>", DraftHtml.Split("<p>Hi</p><div title='a>b' data-signature><p>Sig</p></div>").Signature);
 
         var removed = DraftHtml.Split("<p><br></p><div data-mc-signature=\"1\"> </div><p>tail</p>");
         Assert.Equal(new DraftParts(DraftHtml.EmptyBody, null, DraftHtml.QuoteOpen + "<p>tail</p></div>", true), removed);
@@ -183,6 +187,7 @@ public class ComposeTests
             var drafts = new LocalDrafts(new FolderDraftCopyStore(dir));
             Assert.True(drafts.Write(Copy("../../x", "u1")));
             File.WriteAllText(Path.Combine(dir, "left.json.tmp"), "");
+            Assert.Equal([LocalDrafts.Prefix + "../../x"], new FolderDraftCopyStore(dir).Keys());
 
             Assert.Equal("../../x", (string?)drafts.Get("../../x", "u1")!["id"]);
             Assert.Equal(2, Directory.GetFiles(dir).Length);

@@ -24,6 +24,7 @@ public class RenderingTests
         Assert.Contains("src=\"http://127.0.0.1:4100/api/v1/attachments/a2\"", page);
         Assert.Contains("see /api/ docs", page);
         Assert.Contains("content=\"light\"", page);
+        Assert.Contains("background:#ffffff", page);
         Assert.Contains("<input type=\"checkbox\" id=\"mc-q\"", page);
     }
 
