@@ -17,6 +17,7 @@ public class MailListTests
         Assert.Equal((3, 10, true), ListModel.PositionOf(2, 10, 5, complete: false));
         Assert.Equal([(0, 0), (-1, 3), (4, 0), (5, 0)],
             ListModel.Fold([true, true, true, true, false, true], showAll: false).Select(f => (f.Index, f.More)));
+        Assert.Equal([0, 1, 2, 3], ListModel.Fold([false, true, true, true], showAll: false).Select(f => f.Index));
         Assert.Equal(EmptyKind.Reconnect, ListModel.EmptyKindFor("inbox", null, true, ["auth_error"], filtered: false));
         Assert.Equal(EmptyKind.Syncing, ListModel.EmptyKindFor("inbox", "people", true, ["auth_error", "backfilling"], filtered: true));
         Assert.True(ListModel.ReplyBelongsTo("Re: FWD: Lunch", false, null, "t1", "lunch"));

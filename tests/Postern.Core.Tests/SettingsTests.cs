@@ -13,7 +13,7 @@ public class SettingsTests
     {
         Assert.Equal("account", SettingsSections.Find(" PROFILE ")!.Id);
         Assert.Null(SettingsSections.Find("nowhere"));
-        Assert.Equal(["rules", "rule-activity", "captured", "rule-queue"], SettingsSections.Search("rule", isAdmin: false).Select(s => s.Id));
+        Assert.Equal(["mailboxes", "captured", "identities"], SettingsSections.Search("mail", isAdmin: false).Take(3).Select(s => s.Id));
         Assert.Equal(["account"], SettingsSections.Search("sign out", isAdmin: false).Select(s => s.Id));
         Assert.Empty(SettingsSections.Search("invites", isAdmin: false));
         Assert.Equal("admin", SettingsSections.Search("invites", isAdmin: true).Single().Id);
@@ -51,7 +51,7 @@ public class SettingsTests
     {
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        Assert.Equal(("1023 B", "1.5 KB", "10 MB"), (SettingsText.Bytes(1023), SettingsText.Bytes(1536), SettingsText.Bytes(10_485_760)));
+        Assert.Equal(("1023 B", "1 KB", "1.5 KB", "10 MB"), (SettingsText.Bytes(1023), SettingsText.Bytes(1024), SettingsText.Bytes(1536), SettingsText.Bytes(10_485_760)));
         Assert.Equal(("under a minute", "1 minute", "2 days"), (SettingsText.Lag(59), SettingsText.Lag(80), SettingsText.Lag(200_000)));
         CultureInfo.CurrentCulture = culture;
         Assert.Equal("1 day, 1 hour", SettingsText.Uptime(90061));
@@ -100,11 +100,11 @@ public class SettingsTests
             {"name":" Lists ","enabled":false,"match":"any","mailboxIds":["m1"],
              "conditions":[{"kind":"received_time","days":[5,1,3.0],"from":"18:00","to":"08:00"},
                            {"kind":"header","name":" List-Id ","op":"exists","value":"junk"}],
-             "actions":{"archive":true,"addTagIds":["t1"],"moveToFolderId":""},
+             "actions":{"archive":true,"addTagIds":["t1","t1"],"moveToFolderId":""},
              "steps":[{"type":"forward","to":[" a@x.com ",""],"comment":" ","keepSentCopy":false}]}
             """));
 
-        Assert.Equal(["archive", "addTag", "forward"], draft.Then.Select(i => i.Type));
+        Assert.Equal(["archive", "addTag", "addTag", "forward"], draft.Then.Select(i => i.Type));
         var input = RuleModel.InputFromDraft(draft);
         Assert.Equal("""{"archive":true,"addTagIds":["t1"]}""", input["actions"]!.ToJsonString());
         Assert.Equal("""[{"type":"forward","to":["a@x.com"],"keepSentCopy":false}]""", input["steps"]!.ToJsonString());
@@ -180,7 +180,8 @@ public class SettingsTests
             """);
         Assert.Equal("From is at domain “x.com” or subject contains “Sale” and search is:unread, except received Sun, Sat, 09:00 to 17:00",
             RuleModel.MatchText(rule));
-        Assert.Equal((false, true), (RuleModel.NeedsBody(O("""{"kind":"header","name":"List-Id"}""")), RuleModel.NeedsBody(O("""{"kind":"text","part":"body"}"""))));
+        Assert.Equal((false, false, true), (RuleModel.NeedsBody(O("""{"kind":"header","name":"List-Id"}""")),
+            RuleModel.NeedsBody(O("""{"kind":"header","name":" "}""")), RuleModel.NeedsBody(O("""{"kind":"text","part":"body"}"""))));
     }
 
     [Fact]

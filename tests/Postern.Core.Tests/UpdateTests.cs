@@ -83,6 +83,7 @@ public class UpdateTests
     [Fact]
     public void A_signature_covers_exactly_the_file_name_and_hash()
     {
+        Assert.Equal("postern-update:v1\na.exe\nh", System.Text.Encoding.UTF8.GetString(UpdateSignature.Message("a.exe", "h")));
         var sig = Key.Sign("a.exe", Sha);
         Assert.True(UpdateSignature.Verify("a.exe", Sha, " " + sig + " ", Key.PublicKey));
         Assert.False(UpdateSignature.Verify("b.exe", Sha, sig, Key.PublicKey));
