@@ -23,13 +23,13 @@ public class SettingsTests
     [Theory]
     [InlineData(503, "provider_error", "x", "Your Hub can't be reached right now. Try again once it's back.")]
     [InlineData(null, "network", "x", "Can't connect right now. Check your connection and try again.")]
-    [InlineData(400, "slow_down", "x", "Too many tries. Wait a minute, then try again.", 429)]
+    [InlineData(429, "slow_down", "x", "Too many tries. Wait a minute, then try again.")]
     [InlineData(502, "provider_error", "imap: bad", "Something went wrong on your Hub. Try again in a moment.")]
     [InlineData(400, "invalid", "domain is taken", "Domain is taken.")]
     [InlineData(400, "invalid", "dial tcp 10.0.0.1: i/o timeout", "Fallback")]
-    public void Errors_read_as_sentences_without_the_wire(int? status, string code, string message, string text, int? realStatus = null)
+    public void Errors_read_as_sentences_without_the_wire(int? status, string code, string message, string text)
     {
-        var e = new PosternApiException((HttpStatusCode?)(realStatus ?? status), code, message);
+        var e = new PosternApiException((HttpStatusCode?)status, code, message);
         Assert.Equal(text, SettingsText.ErrorText(e, "Fallback"));
     }
 
