@@ -84,9 +84,6 @@ public sealed class AppSession : IAsyncDisposable
     /// <summary>A conversation's uid as Body records it: its id, or "" for none.</summary>
     public string UidOf(string? threadId) => threadId ?? "";
 
-    /// <summary>Records a body loaded for the reading pane's conversation as the newest one.</summary>
-    public void SetBody(string threadId, MessageBody body) => Body = (Body.generation + 1, UidOf(threadId), body);
-
     private readonly TaskCompletionSource<ThreadStore> _store = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>The engine's conversations, once the session has reached the engine.</summary>
