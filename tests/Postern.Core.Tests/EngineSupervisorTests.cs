@@ -122,6 +122,19 @@ public class EngineSupervisorTests
     }
 
     [Fact]
+    public async Task A_missing_engine_program_is_reported_as_missing()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "postern-" + Guid.NewGuid().ToString("N"), "postern-hub.exe");
+        var sup = new EngineSupervisor(Options() with { EnginePath = path }, portFree: _ => true);
+
+        var e = await Assert.ThrowsAsync<EngineStartException>(sup.StartAsync);
+
+        Assert.Equal(EngineFailureKind.BinaryMissing, e.Kind);
+        Assert.False(sup.IsRunning);
+        await sup.StopAsync();
+    }
+
+    [Fact]
     public async Task A_crash_after_ready_restarts_on_the_bound_port()
     {
         var factory = new FakeFactory(Ready(4100), Ready(4200));

@@ -505,7 +505,23 @@ public sealed class EngineSupervisor : IAsyncDisposable
             _child = proc;
         }
 
-        proc.Start();
+        try
+        {
+            proc.Start();
+        }
+        catch (System.ComponentModel.Win32Exception e) when (!File.Exists(_o.EnginePath))
+        {
+            // No program to run: this child never lived, so it is cleared and counts as exited.
+            lock (_gate)
+            {
+                if (ReferenceEquals(_child, proc))
+                {
+                    _child = null;
+                }
+            }
+            exitedTcs.TrySetResult();
+            throw new EngineStartException(EngineFailureKind.BinaryMissing, "the engine program is missing: " + _o.EnginePath, [e.Message]);
+        }
 
         using var timeoutCts = new CancellationTokenSource();
         // If the engine never announces ready, it is killed. That makes OnExited fire, but the
