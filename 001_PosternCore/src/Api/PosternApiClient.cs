@@ -167,16 +167,6 @@ public sealed class PosternApiClient
     public Task PostEmptyAsync(string path, CancellationToken ct = default) =>
         SendJsonAsync(HttpMethod.Post, path, body: null, ct);
 
-    /// <summary>`GET /api/v1/rules`: the user's rules, in the order they run.</summary>
-    public async Task<List<RuleSummary>> RulesAsync(CancellationToken ct = default)
-    {
-        var json = await GetJsonAsync("/api/v1/rules", ct).ConfigureAwait(false);
-        return [.. Postern.Core.Settings.RuleModel.ObjList(json?["rules"]).Select(r => new RuleSummary(
-            (string?)r["id"],
-            Postern.Core.Settings.RuleModel.Str(r, "name"),
-            Postern.Core.Settings.RuleModel.StrList(r["pathNames"])))];
-    }
-
     public async Task LogoutAsync(CancellationToken ct = default)
     {
         using var req = NewRequest(HttpMethod.Post, "/api/v1/auth/logout", null);

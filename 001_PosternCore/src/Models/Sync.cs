@@ -64,6 +64,3 @@ public sealed record CheckMailResult
 {
     public bool Ok { get; init; }
 }
-
-/// <summary>One rule of <c>GET /api/v1/rules</c>, as far as the mail list needs it (split tabs).</summary>
-public sealed record RuleSummary(string? Id, string Name, List<string> PathNames);

@@ -65,12 +65,6 @@ public sealed class AppSession : IAsyncDisposable
     public event Action<int>? InboxUnreadChanged;
     public int InboxUnread { get; private set; }
 
-    /// <summary>
-    /// When the engine last answered with the Hub reachable; null while the session isn't ready
-    /// or the Hub can't be reached (offline).
-    /// </summary>
-    public DateTimeOffset? LastOk { get; private set; }
-
     /// <summary>The conversation open in the reading pane, set by the mail page; null when none is.</summary>
     public string? OpenThreadId { get; set; }
 
@@ -425,14 +419,11 @@ public sealed class AppSession : IAsyncDisposable
     private void SetHubOnline(bool online)
     {
         HubOnline = online;
-        LastOk = online ? DateTimeOffset.Now : null;
     }
 
     private void SetStatus(SessionStatus s)
     {
         Status = s;
-        // Only a ready session reaches the Hub; ConnectAsync sets LastOk again when it is.
-        if (s != SessionStatus.Ready) LastOk = null;
         StatusChanged?.Invoke();
     }
 
