@@ -386,7 +386,7 @@ public sealed class MainWindow : Window
         switch (DesktopRules.Channel(_active && visible, visible, enabled))
         {
             case NotifyChannel.System:
-                Toasts.Show(n);
+                Toasts.Show(n, _session?.DeviceBool("sound", true) ?? true);
                 break;
             case NotifyChannel.InApp:
                 _mail?.ShowNotification(n, () => OpenThreadAsync(n.ThreadId, n.MessageIdHeader));

@@ -30,10 +30,12 @@ public static class Toasts
         catch (Exception e) { Log.Info("toasts: not registered: " + e.Message); }
     }
 
-    /// <summary>Shows a toast for a notification; a click on it opens its conversation.</summary>
-    public static void Show(MailNotification n)
+    /// <summary>Shows a toast for a notification, without its sound when <paramref name="sound"/> is
+    /// off; a click on it opens its conversation.</summary>
+    public static void Show(MailNotification n, bool sound)
     {
         var builder = new AppNotificationBuilder().AddArgument("thread", n.ThreadId);
+        if (!sound) builder.MuteAudio();
         if (!string.IsNullOrEmpty(n.MessageIdHeader)) builder.AddArgument("header", n.MessageIdHeader);
         if (n.From is { } from) builder.AddText(from.Display);
         builder.AddText(n.Title);
