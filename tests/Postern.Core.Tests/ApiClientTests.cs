@@ -86,6 +86,15 @@ public class ApiClientTests
     }
 
     [Fact]
+    public async Task The_last_page_of_conversations_ends_the_list_with_no_cursor()
+    {
+        var (api, _) = Client("""{"threads":[],"nextCursor":""}""");
+
+        Assert.Null((await api.GetThreadsAsync(new ThreadListQuery { View = "inbox" })).EndingInNull().NextCursor);
+        Assert.Equal("c2", new ThreadPage { NextCursor = "c2" }.EndingInNull().NextCursor);
+    }
+
+    [Fact]
     public async Task A_missing_attachment_reads_as_null_and_a_present_one_as_its_bytes()
     {
         var (api, _) = Client(new FakeHandler(r => r.RequestUri!.AbsolutePath.EndsWith("/gone")

@@ -26,6 +26,10 @@ public class RenderingTests
         Assert.Contains("content=\"light\"", page);
         Assert.Contains("background:#ffffff", page);
         Assert.Contains("<input type=\"checkbox\" id=\"mc-q\"", page);
+        // The reader lets in exactly the images the document points at the engine.
+        var images = System.Text.RegularExpressions.Regex.Matches(page, "(?:src=\"|url\\(')(http[^\"']+)");
+        Assert.Equal(3, images.Count);
+        Assert.All(images, m => Assert.True(MailDocument.IsAllowedResource(m.Groups[1].Value, Engine)));
     }
 
     [Fact]

@@ -23,4 +23,8 @@ public sealed record ThreadPage
     /// Pass a non-empty cursor back to fetch the next page. Stop when it is "".
     /// </summary>
     public string NextCursor { get; init; } = ""; // "" = done
+
+    /// <summary>This page for a reader that stops at a null cursor: NextCursor is null once this is
+    /// the last page.</summary>
+    public ThreadPage EndingInNull() => NextCursor.Length > 0 ? this : this with { NextCursor = null! };
 }

@@ -317,7 +317,11 @@ public sealed partial class ComposeWindow
                 : await Api.SendJsonAsync(HttpMethod.Put, "/api/v1/drafts/" + Uri.EscapeDataString(_draftId), input);
             // The saved draft, wrapped in "draft" or at the top level.
             var draft = (answer?["draft"] ?? answer) as JsonObject ?? throw Unexpected();
+            var wasNew = _draftId is null;
             _draftId = (string?)draft["id"] ?? _draftId ?? throw Unexpected();
+            // The copy kept under the local id goes once the message has its server id; later
+            // copies are kept under that.
+            if (wasNew && _localId != _draftId) Local.Remove(_localId);
             _base = (string?)draft["updatedAt"] ?? _base;
             _lastPayload = payload;
             ConfirmSaved(rev);

@@ -10,6 +10,7 @@ using Postern.App.Services;
 using Postern.Core.Api;
 using Postern.Core.Commands;
 using Postern.Core.Models;
+using Postern.Core.Rendering;
 using Ui = Postern.Core.Commands.Presets;
 using Windows.Storage.Pickers;
 
@@ -47,13 +48,18 @@ public sealed partial class MailPage : UserControl, ICommandContext
             webSettings.IsZoomControlEnabled = true;        // Ctrl+wheel / pinch are how you read
 
             // The body is stored-only HTML, so the CSP the Bridge writes already allows
-            // nothing; this is the second wall. Every request out of the page is
-            // cancelled, which leaves the message's own images unloadable.
+            // only the engine's images; this is the second wall. The document itself and the
+            // message's own images (MailDocument.IsAllowedResource, against the session's engine)
+            // go through; every other request out of the page is cancelled.
             core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-            // Each request gets an empty 403 built from the shared environment instead of being
-            // sent out, so no fetch, image or tracking pixel ever reaches the network.
-            core.WebResourceRequested += (_, e) => e.Response = env.CreateWebResourceResponse(
-                null, (int)HttpStatusCode.Forbidden, "Blocked", "");
+            // Each refused request gets an empty 403 built from the shared environment instead of
+            // being sent out, so no other fetch, image or tracking pixel ever reaches the network.
+            core.WebResourceRequested += (_, e) =>
+            {
+                if (e.ResourceContext == CoreWebView2WebResourceContext.Document) return;
+                if (_s.Api is not { } api || !MailDocument.IsAllowedResource(e.Request.Uri, api.BaseUrl))
+                    e.Response = env.CreateWebResourceResponse(null, (int)HttpStatusCode.Forbidden, "Blocked", "");
+            };
 
             // Only the page we loaded may navigate; links are the user's to open.
             core.NavigationStarting += OnBodyNavigationStarting;

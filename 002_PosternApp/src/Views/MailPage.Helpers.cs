@@ -84,9 +84,10 @@ public sealed partial class MailPage
 
     // ---- the list ----
 
-    /// <summary>One page of the list's query, from a cursor ("" or null for the first).</summary>
-    private static Task<ThreadPage> LoadPageAsync(PosternApiClient api, ThreadListQuery query, string? cursor, CancellationToken ct) =>
-        api.GetThreadsAsync(query with { Cursor = string.IsNullOrEmpty(cursor) ? null : cursor }, ct);
+    /// <summary>One page of the list's query, from a cursor ("" or null for the first); the last
+    /// page carries no cursor, which is where the list ends.</summary>
+    private static async Task<ThreadPage> LoadPageAsync(PosternApiClient api, ThreadListQuery query, string? cursor, CancellationToken ct) =>
+        (await api.GetThreadsAsync(query with { Cursor = string.IsNullOrEmpty(cursor) ? null : cursor }, ct)).EndingInNull();
 
     /// <summary>The current view's first page, as the store lists rows.</summary>
     private async Task<List<ThreadRow>> LoadCurrentViewAsync()

@@ -49,6 +49,8 @@ public sealed class MainWindow : Window
     private readonly TrayIcon _tray;
     private AppSession? _session;
     private MailPage? _mail;
+    // The session whose kept messages were reopened, so they reopen once, with its first mail page.
+    private AppSession? _restoredFor;
     private string _place = "";
     private string _badge = "";
     private bool _active, _signingOut, _quitting;
@@ -280,6 +282,11 @@ public sealed class MainWindow : Window
         _mail = page;
         _search.Visibility = Visibility.Visible;
         UpdateTitle();
+        if (!ReferenceEquals(_restoredFor, session))
+        {
+            _restoredFor = session;
+            ComposeWindow.RestoreKept(session);
+        }
         if (_pendingLaunch is { } launch)
         {
             _pendingLaunch = null;
