@@ -243,17 +243,7 @@ public sealed class ConversationWindow : Window
 
             // The page's only network is the attachment and image URLs it names, and those belong to
             // the local client API and nowhere else. Cancel everything else the page tries to fetch.
-            core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-            core.WebResourceRequested += (_, e) =>
-            {
-                // The top-level document comes from NavigateToString, not the network, so it is
-                // let through; the check covers every subresource the page asks for.
-                if (e.ResourceContext == CoreWebView2WebResourceContext.Document) return;
-                // With no API session there is no allowed origin, so every subresource is refused
-                // with a 403.
-                if (_s.Api is not { } api || !MailDocument.IsAllowedResource(e.Request.Uri, api.BaseUrl))
-                    e.Response = env.CreateWebResourceResponse(null, 403, "Blocked", "");
-            };
+            WebViewEnv.AllowOnlyEngine(core, env, () => _s.Api);
             core.NavigationStarting += (sender, e) =>
             {
                 // NavigateToString sets _internal just before it starts, so the first navigation

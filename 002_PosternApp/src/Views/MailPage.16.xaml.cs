@@ -10,7 +10,6 @@ using Postern.App.Services;
 using Postern.Core.Api;
 using Postern.Core.Commands;
 using Postern.Core.Models;
-using Postern.Core.Rendering;
 using Ui = Postern.Core.Commands.Presets;
 using Windows.Storage.Pickers;
 
@@ -48,18 +47,8 @@ public sealed partial class MailPage : UserControl, ICommandContext
             webSettings.IsZoomControlEnabled = true;        // Ctrl+wheel / pinch are how you read
 
             // The body is stored-only HTML, so the CSP the Bridge writes already allows
-            // only the engine's images; this is the second wall. The document itself and the
-            // message's own images (MailDocument.IsAllowedResource, against the session's engine)
-            // go through; every other request out of the page is cancelled.
-            core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-            // Each refused request gets an empty 403 built from the shared environment instead of
-            // being sent out, so no other fetch, image or tracking pixel ever reaches the network.
-            core.WebResourceRequested += (_, e) =>
-            {
-                if (e.ResourceContext == CoreWebView2WebResourceContext.Document) return;
-                if (_s.Api is not { } api || !MailDocument.IsAllowedResource(e.Request.Uri, api.BaseUrl))
-                    e.Response = env.CreateWebResourceResponse(null, (int)HttpStatusCode.Forbidden, "Blocked", "");
-            };
+            // only the engine's images; this is the second wall.
+            WebViewEnv.AllowOnlyEngine(core, env, () => _s.Api);
 
             // Only the page we loaded may navigate; links are the user's to open.
             core.NavigationStarting += OnBodyNavigationStarting;
