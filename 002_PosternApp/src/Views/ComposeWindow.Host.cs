@@ -321,7 +321,7 @@ public sealed partial class ComposeWindow
             _draftId = (string?)draft["id"] ?? _draftId ?? throw Unexpected();
             // The copy kept under the local id goes once the message has its server id; later
             // copies are kept under that.
-            if (wasNew && _localId != _draftId) Local.Remove(_localId);
+            if (wasNew) Local.Remove(_localId);
             _base = (string?)draft["updatedAt"] ?? _base;
             _lastPayload = payload;
             ConfirmSaved(rev);
