@@ -149,7 +149,7 @@ public sealed class MainWindow : Window
         }
         if (AppWindow.Presenter is OverlappedPresenter { State: OverlappedPresenterState.Minimized } p) p.Restore();
         Activate();
-        SetForegroundWindow(Hwnd);
+        Native.SetForegroundWindow(Hwnd);
     }
 
     /// <summary>A launch handed on by App: a mailto link opens a message to it, --compose a new
@@ -443,8 +443,4 @@ public sealed class MainWindow : Window
 
     [DllImport("user32.dll")]
     private static extern uint GetDpiForWindow(nint hwnd);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetForegroundWindow(nint hwnd);
 }

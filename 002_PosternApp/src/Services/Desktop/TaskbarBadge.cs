@@ -8,8 +8,6 @@ namespace Postern.App.Services.Desktop;
 /// a disc of the accent colour.</summary>
 public static class TaskbarBadge
 {
-    const int SM_CXSMICON = 49;
-
     /// <summary>Shows the text on the window's taskbar button, or takes the badge off for "".</summary>
     public static void Set(nint hwnd, string text)
     {
@@ -25,7 +23,7 @@ public static class TaskbarBadge
             var icon = Draw(text, AppAccent.Current);
             // The taskbar keeps its own copy of the icon.
             try { list.SetOverlayIcon(hwnd, icon, text + " unread"); }
-            finally { DestroyIcon(icon); }
+            finally { Native.DestroyIcon(icon); }
         }
         // A shell without a taskbar, or one showing small buttons, goes without the badge.
         catch (Exception e) when (e is COMException or InvalidCastException)
@@ -35,7 +33,7 @@ public static class TaskbarBadge
     /// <summary>A small icon: a disc of the colour with the text centred on it.</summary>
     static nint Draw(string text, Windows.UI.Color color)
     {
-        var size = GetSystemMetrics(SM_CXSMICON);
+        var size = Native.GetSystemMetrics(Native.SM_CXSMICON);
         var header = new BitmapInfoHeader
         {
             Size = (uint)Marshal.SizeOf<BitmapInfoHeader>(), Width = size, Height = -size, Planes = 1, BitCount = 32,
@@ -136,13 +134,7 @@ public static class TaskbarBadge
     struct Rect { public int Left, Top, Right, Bottom; }
 
     [DllImport("user32.dll")]
-    static extern int GetSystemMetrics(int index);
-
-    [DllImport("user32.dll")]
     static extern nint CreateIconIndirect(ref IconInfo info);
-
-    [DllImport("user32.dll")]
-    static extern bool DestroyIcon(nint icon);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern int DrawText(nint dc, string text, int length, ref Rect rect, uint format);

@@ -16,7 +16,6 @@ public sealed class TrayIcon : IDisposable
     const uint WM_LBUTTONUP = 0x0202, WM_RBUTTONUP = 0x0205, WM_NULL = 0;
     const uint MF_STRING = 0, TPM_RETURNCMD = 0x0100, TPM_RIGHTBUTTON = 0x0002;
     const uint IMAGE_ICON = 1, LR_LOADFROMFILE = 0x10;
-    const int SM_CXSMICON = 49;
     const nuint SubclassId = 1;
     const int OpenCommand = 1, QuitCommand = 2;
 
@@ -41,7 +40,7 @@ public sealed class TrayIcon : IDisposable
         _hwnd = hwnd;
         _proc = WindowProc;
         SetWindowSubclass(hwnd, _proc, SubclassId, 0);
-        var size = GetSystemMetrics(SM_CXSMICON);
+        var size = Native.GetSystemMetrics(Native.SM_CXSMICON);
         _icon = LoadImage(0, Path.Combine(AppContext.BaseDirectory, "Assets", "Postern.ico"), IMAGE_ICON, size, size, LR_LOADFROMFILE);
     }
 
@@ -109,7 +108,7 @@ public sealed class TrayIcon : IDisposable
         AppendMenu(menu, MF_STRING, QuitCommand, "Quit Postern");
         GetCursorPos(out var at);
         // The window has to be in front for the menu to close when the user clicks elsewhere.
-        SetForegroundWindow(_hwnd);
+        Native.SetForegroundWindow(_hwnd);
         var chosen = TrackPopupMenuEx(menu, TPM_RETURNCMD | TPM_RIGHTBUTTON, at.X, at.Y, _hwnd, 0);
         DestroyMenu(menu);
         PostMessage(_hwnd, WM_NULL, 0, 0);
@@ -121,7 +120,7 @@ public sealed class TrayIcon : IDisposable
     {
         Visible = false;
         RemoveWindowSubclass(_hwnd, _proc, SubclassId);
-        if (_icon != 0) DestroyIcon(_icon);
+        if (_icon != 0) Native.DestroyIcon(_icon);
         _icon = 0;
     }
 
@@ -169,12 +168,6 @@ public sealed class TrayIcon : IDisposable
     static extern nint LoadImage(nint instance, string name, uint type, int width, int height, uint flags);
 
     [DllImport("user32.dll")]
-    static extern bool DestroyIcon(nint icon);
-
-    [DllImport("user32.dll")]
-    static extern int GetSystemMetrics(int index);
-
-    [DllImport("user32.dll")]
     static extern nint CreatePopupMenu();
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -188,9 +181,6 @@ public sealed class TrayIcon : IDisposable
 
     [DllImport("user32.dll")]
     static extern bool GetCursorPos(out Point point);
-
-    [DllImport("user32.dll")]
-    static extern bool SetForegroundWindow(nint hwnd);
 
     [DllImport("user32.dll")]
     static extern bool PostMessage(nint hwnd, uint message, nint wParam, nint lParam);
