@@ -32,11 +32,14 @@ public class EngineSupervisorTests
     {
         public List<EngineStartInfo> Infos { get; } = [];
         public List<FakeProcess> Made { get; } = [];
+        /// <summary>Runs as launch n (1-based) is made, before the supervisor publishes it.</summary>
+        public Action<int>? OnCreate { get; set; }
         public IEngineProcess Create(EngineStartInfo info)
         {
             Infos.Add(info);
             var p = new FakeProcess(scripts[Math.Min(Made.Count, scripts.Length - 1)]);
             Made.Add(p);
+            OnCreate?.Invoke(Made.Count);
             return p;
         }
     }
@@ -220,6 +223,34 @@ public class EngineSupervisorTests
         sup.RestartNow();
 
         Assert.Equal(4200, (await Wait.For(restarted.Task)).Url.Port);
+    }
+
+    [Fact]
+    public async Task Reopening_while_a_restart_is_launching_starts_no_second_engine()
+    {
+        var factory = new FakeFactory(Ready(4100), Ready(4200));
+        var sup = new EngineSupervisor(Options(), factory, portFree: _ => true);
+        var restarted = new TaskCompletionSource<EngineEndpoint>();
+        sup.Restarted += ep => restarted.TrySetResult(ep);
+        await Wait.For(sup.StartAsync());
+        factory.OnCreate = n => { if (n == 2) sup.RestartNow(); };
+
+        factory.Made[0].Exit(1);
+
+        Assert.Equal(4200, (await Wait.For(restarted.Task)).Url.Port);
+        await Task.Delay(200);
+        Assert.Equal(2, factory.Made.Count);
+    }
+
+    [Fact]
+    public async Task A_stop_while_the_engine_is_launching_leaves_no_engine_running()
+    {
+        var factory = new FakeFactory(Ready(4100));
+        var sup = new EngineSupervisor(Options(), factory, portFree: _ => true);
+        factory.OnCreate = n => _ = sup.StopAsync();
+
+        await Assert.ThrowsAsync<EngineStartException>(() => Wait.For(sup.StartAsync()));
+        Assert.Null(sup.Current);
     }
 
     [Theory]

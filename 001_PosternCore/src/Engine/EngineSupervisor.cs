@@ -81,6 +81,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
     DateTimeOffset _readyAt;
     List<string> _lastLines = [];
     CancellationTokenSource? _restartCts;
+    bool _restartSpawning;
     int _port;
     TaskCompletionSource? _exitedTcs;
 
@@ -181,7 +182,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
         {
             // A live child means the engine is healthy or already restarting, so a second one is
             // never spawned here.
-            if (_child is not null || _stopping)
+            if (_child is not null || _stopping || _restartSpawning)
             {
                 return;
             }
@@ -291,10 +292,12 @@ public sealed class EngineSupervisor : IAsyncDisposable
             // without cancelling this token.
             lock (_gate)
             {
-                if (_stopping)
+                // A wait cancelled after it finished has been replaced by a newer schedule.
+                if (_stopping || cts.IsCancellationRequested)
                 {
                     return;
                 }
+                _restartSpawning = true;
             }
             try
             {
@@ -305,6 +308,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
                 Restarts++;
                 lock (_gate)
                 {
+                    _restartSpawning = false;
                     stopping = _stopping;
                 }
                 if (!stopping)
@@ -317,6 +321,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
                 lock (_gate)
                 {
                     // A sign-out during a restart ends supervision just like one after ready.
+                    _restartSpawning = false;
                     _stopping = true;
                 }
                 SignedOut?.Invoke();
@@ -325,6 +330,7 @@ public sealed class EngineSupervisor : IAsyncDisposable
             {
                 lock (_gate)
                 {
+                    _restartSpawning = false;
                     if (_stopping)
                     {
                         return;
@@ -502,6 +508,10 @@ public sealed class EngineSupervisor : IAsyncDisposable
         // clears it.
         lock (_gate)
         {
+            if (_stopping)
+            {
+                throw new EngineStartException(EngineFailureKind.Exited, "stopped while starting");
+            }
             _child = proc;
         }
 
