@@ -194,8 +194,8 @@ public static partial class SearchModel
         "drafts" => "in:drafts",
         "starred" => "is:starred",
         "snoozed" => "is:snoozed",
-        _ when view.StartsWith("folder:", StringComparison.Ordinal) => "in:" + view["folder:".Length..],
-        _ when view.StartsWith("tag:", StringComparison.Ordinal) => "tag:" + view["tag:".Length..],
+        _ when view.StartsWith("folder:", StringComparison.Ordinal) => "in:" + Quote(view["folder:".Length..]),
+        _ when view.StartsWith("tag:", StringComparison.Ordinal) => "tag:" + Quote(view["tag:".Length..]),
         _ => "",
     };
 
