@@ -198,6 +198,7 @@ public class SettingsTests
         Assert.Equal((3, 1), (SenderModel.Counts(all)["all"], SenderModel.Counts(all)["screened"]));
 
         Assert.Equal(new SenderModel.Change("screen", false, "block"), SenderModel.Inverse(new("screen", Decision: "allow"), all[1]));
+        Assert.Equal(new SenderModel.Change("screen", false, "block"), SenderModel.Inverse(new("screen", Decision: "block"), all[1]));
         Assert.Equal(new SenderModel.Change("vip", true), SenderModel.Inverse(new("vip", false), all[0]));
         SenderModel.Apply(all[2], new SenderModel.Change("screen", Decision: "allow"));
         Assert.Equal("allow", SenderModel.ScreenDecision(all[2]));

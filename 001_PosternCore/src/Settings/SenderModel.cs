@@ -83,7 +83,7 @@ public static class SenderModel
         "images" => new("images", RuleModel.Bool(before, "allowImages", false)),
         // Saying *what* a screen decision was undone to, rather than toggling once to make the badge disappear — for a sender who
         // was screened either way, removing it would be a different change than the one being undone.
-        _ => ScreenDecision(before) is { } d && d != c.Decision ? new Change("screen", false, d) : c.Decision == "block" ? new Change("screen", false, "allow") : null,
+        _ => ScreenDecision(before) is { } d ? new Change("screen", false, d) : c.Decision == "block" ? new Change("screen", false, "allow") : null,
     };
 
     /// <summary>
