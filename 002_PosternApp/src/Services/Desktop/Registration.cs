@@ -97,6 +97,8 @@ public static class Registration
     {
         // Notification cleanup is best effort and must not stop the registry cleanup after it.
         try { AppNotificationManager.Default.UnregisterAll(); } catch (Exception) { }
+        if (!Allowed)
+            return;
         try
         {
             var hkcu = Registry.CurrentUser;
