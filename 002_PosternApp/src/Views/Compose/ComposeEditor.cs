@@ -72,7 +72,7 @@ internal sealed class ComposeEditor : Grid
     public event Action<string>? FileTooLarge;
 
     /// <summary>The editor document is loaded. Until then every script call is dropped.</summary>
-    public bool IsReady => _ready.Task.IsCompleted && _web.CoreWebView2 is not null;
+    public bool IsReady => _ready.Task.IsCompletedSuccessfully && _web.CoreWebView2 is not null;
     /// <summary>Completes once the document is loaded, or on WebView2's own failure.</summary>
     public Task WhenReady => _ready.Task;
 
@@ -712,8 +712,8 @@ internal sealed class ComposeEditor : Grid
             for (const [re, kind] of MARKS) {
               const m = re.exec(t); if (!m) continue;
               const full = m[0], cap = m[m.length - 1]; if (!cap) continue;
-              const from = t.length - full.length, lead = full.search(/\S/);
-              const textStart = from + full.indexOf(cap), textEnd = textStart + cap.length;
+              const from = t.length - full.length, lead = kind === 'code' ? m[1].length : full.search(/\S/);
+              const textStart = from + full.indexOf(cap, lead), textEnd = textStart + cap.length;
               if (textEnd < t.length) { select(block, textEnd, t.length); document.execCommand('delete'); }
               if (textStart > from + lead) { select(block, from + lead, textStart); document.execCommand('delete'); }
               const a = from + lead, b = a + cap.length;
@@ -812,7 +812,7 @@ internal sealed class ComposeEditor : Grid
             const mod = e.ctrlKey || e.metaKey, k = e.key.toLowerCase();
             const cmd = c => { e.preventDefault(); e.stopPropagation(); post({t:'cmd', c}); };
             if (mod && k === 'enter') return cmd('send');
-            if (sendOnEnter && k === 'enter' && !mod && !e.shiftKey && !e.altKey && e.target === ed) return cmd('send');
+            if (sendOnEnter && k === 'enter' && !mod && !e.shiftKey && !e.altKey && !e.isComposing && e.target === ed) return cmd('send');
             if (hit && e.target === ed && (k === 'tab' || k === 'enter') && !mod && !e.altKey) { e.preventDefault(); e.stopPropagation(); applyHit(); return; }
             if (k === 'escape') { if (hit) { clearHit(); } return cmd('escape'); }
             if (mod && e.altKey && (k === '2' || k === '3') && e.target === ed) { e.preventDefault(); toggleHeading(+k); return; }
