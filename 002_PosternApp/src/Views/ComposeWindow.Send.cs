@@ -148,6 +148,9 @@ public sealed partial class ComposeWindow
             _uploadTasks.Add(task);
         }
 
+        // A finished upload leaves the list, so a later Send waits only for the ones still running.
+        _ = task.ContinueWith(t => { lock (_uploadTasks) { _uploadTasks.Remove(t); } }, TaskScheduler.Default);
+
         return task;
     }
 
