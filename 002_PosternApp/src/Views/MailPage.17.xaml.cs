@@ -94,7 +94,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
             parsed = hit?.Local;
             parsedText.Text = hit is null ? "Couldn’t read that — try a phrase like “tomorrow 9am”"
                 : $"{hit.Label} — {hit.Local:ddd d MMM, h:mm tt}";
-            parsedRow.Visibility = hit is null ? Visibility.Collapsed : Visibility.Visible;
+            parsedRow.Visibility = hit is null && string.IsNullOrWhiteSpace(input.Text) ? Visibility.Collapsed : Visibility.Visible;
         };
         input.KeyDown += (s, e) =>
         {
