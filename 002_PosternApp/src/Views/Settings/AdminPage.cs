@@ -108,6 +108,7 @@ public sealed class AdminPage : SettingsPage, ISettingsTarget
         Hook(() => Ctx.Session.ConnectionChanged += OnConnection, () => Ctx.Session.ConnectionChanged -= OnConnection);
 
         // Sets the right shell from the session alone, before any load has had a chance to fail.
+        _wasOffline = Ctx.IsEngine && !Ctx.Session.HubOnline;
         ShowState();
         ReloadAll();
     }
