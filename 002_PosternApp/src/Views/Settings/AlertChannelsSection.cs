@@ -212,6 +212,13 @@ public sealed class AlertChannelsSection : StackPanel
                 // general error text.
                 var named = Poetry.ParseFieldError(ex);
                 ShowError(named.HasValue ? named.Value.Item2 : Poetry.ErrorText(ex));
+                // A failed switch-off keeps the server's state, so the switch and the fields
+                // (with the error) match what is really saved.
+                if (!_enabled)
+                {
+                    _enabled = AlertChannelModel.Draft(_holder.Channels, _kind).Enabled;
+                    SettingsUi.SetQuietly(_toggle, _enabled);
+                }
                 return false;
             }
             finally
