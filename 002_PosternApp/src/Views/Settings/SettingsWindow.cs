@@ -254,6 +254,10 @@ public sealed class SettingsWindow : Window
 
     private void BuildMenu()
     {
+        foreach (var old in _nav.MenuItems.OfType<NavigationViewItem>())
+        {
+            old.InfoBadge = null;
+        }
         _nav.MenuItems.Clear();
         string? lastGroup = null;
         foreach (var section in SettingsSections.Visible(_ctx.IsAdmin))
