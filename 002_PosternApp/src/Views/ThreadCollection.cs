@@ -83,9 +83,9 @@ public async Task RefreshAsync(CancellationToken ct)
         // time when absent.
         var cursorItem = page.Threads[^1];
         var lastKey = cursorItem.SortKey ?? cursorItem.LastMessageAt;
-        // Skipping page one's length drops the rows the fresh page replaces; rows already in the
-        // fresh page are dropped too, so no id appears twice.
-        rows.AddRange(Rows.Skip(page.Threads.Count)
+        // Loaded rows past the fresh page's last key stay, including old page-one rows pushed
+        // down; rows already in the fresh page are dropped, so no id appears twice.
+        rows.AddRange(Rows
             .Where(x => !have.Contains(x.Id)
                 && (x.Summary.SortKey ?? x.Summary.LastMessageAt) <= lastKey));
     }
