@@ -1,6 +1,6 @@
 // The markup glue of MailPage.xaml, written in the form the XAML markup compiler generates (there
-// is none in this build), beside what it captured of it (MailPage.12.xaml.cs: the named elements
-// and Connect; MailPage.g.cs and MailPage.2.g.cs: the x:Bind code of the templates): the
+// is none in this build), beside what it captured of it (MailPage.Connect.cs: the named elements
+// and Connect; MailPage.g.cs and MailPage.ThreadRow.g.cs: the x:Bind code of the templates): the
 // component's loading, the elements of the pick-a-time and preview panels, the binding-connector
 // members, IMailPage_Bindings, XamlBindingSetters, and the binding classes or parts of them that
 // the capture lacks.
@@ -489,7 +489,7 @@ namespace Postern.App.Views
             }
         }
 
-        // MailPage_obj56_Bindings (ThreadTemplateCompact): the fields MailPage.2.g.cs lacks.
+        // MailPage_obj56_Bindings (ThreadTemplateCompact): the fields MailPage.ThreadRow.g.cs lacks.
         private partial class MailPage_obj56_Bindings
         {
             private global::Postern.App.Views.ThreadItem dataRoot;
