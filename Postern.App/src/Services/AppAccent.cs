@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.UI.Xaml;
-using Micro = Microsoft.UI;
 
 namespace Postern.App.Services;
 
@@ -70,7 +69,7 @@ public static class AppAccent
     {
         // An unparsable hex falls back to the default, though the log line still shows the input.
         var applied = Parse(hex) ?? Parse(Default)!.Value;
-        var res = Micro.Xaml.Application.Current.Resources;
+        var res = Application.Current.Resources;
         // Snapshot the default ramp once, before the first apply replaces it.
         _current ??= Keys.Select(k =>
             res.TryGetValue(k, out var o) && o is Windows.UI.Color c ? c : Windows.UI.Color.FromArgb(0, 0, 0, 0)

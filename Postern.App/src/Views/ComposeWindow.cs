@@ -14,8 +14,6 @@ using Postern.App.Views.Compose;
 using Postern.App.Views.Settings;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
-using Radius = Microsoft.UI.Xaml.CornerRadius;
-using Pen = Postern.App.Views.Compose.FormatPen;
 
 namespace Postern.App.Views;
 
@@ -67,14 +65,14 @@ public sealed partial class ComposeWindow
         _send.Padding = new Thickness(14, 6, 14, 6);
         // Send takes rounded left corners and the arrow takes rounded right corners. With the
         // 1-pixel margin between them, the two read as one split button.
-        _send.CornerRadius = new Radius(4, 0, 0, 4);
+        _send.CornerRadius = new CornerRadius(4, 0, 0, 4);
         Id(_send, "ComposeSend", "Send");
         ToolTipService.SetToolTip(_send, "Send (Ctrl+Enter)");
         // A split-button look: the arrow segment opens the send-later menu.
         _sendLater.Style = accent;
         _sendLater.Content = Icon("\uE70D", 10);
         _sendLater.Padding = new Thickness(8, 6, 8, 6);
-        _sendLater.CornerRadius = new Radius(0, 4, 4, 0);
+        _sendLater.CornerRadius = new CornerRadius(0, 4, 4, 0);
         _sendLater.Margin = new Thickness(1, 0, 8, 0);
         _sendLater.VerticalAlignment = VerticalAlignment.Stretch; // the arrow segment fills Send's height, like a split button
         Id(_sendLater, "ComposeSendLater", "Send later");
@@ -136,7 +134,7 @@ public sealed partial class ComposeWindow
         _root.Children.Add(statusStack);
 
         // The edit card: sender, recipients, subject, attachments, format bar and body, one row each.
-        var card = new Grid { Margin = new Thickness(12, 0, 12, IsInline ? 8 : 12), CornerRadius = new Radius(8), BorderThickness = new Thickness(1) };
+        var card = new Grid { Margin = new Thickness(12, 0, 12, IsInline ? 8 : 12), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1) };
         _brushes.Set(card, Panel.BackgroundProperty, "SolidBackgroundFillColorQuarternaryBrush");
         _brushes.Set(card, Grid.BorderBrushProperty, "CardStrokeColorDefaultBrush");
         // The tags only name the rows, so the order of this list must match the order of the Add
@@ -261,10 +259,10 @@ public sealed partial class ComposeWindow
         // The parameters are the id, glyph, accessible name, shortcut text and action, with every
         // button at icon size 15.
         void B(string c, string g, string n, string k, Action a) => bar.Children.Add(FormatButton(c, g, n, k, a, IconSize: 15));
-        B("Bold", "\uE8DD", "Bold", "Ctrl+B", () => _editor.Toggle(Pen.Strong));
-        B("Italic", "\uE8DB", "Italic", "Ctrl+I", () => _editor.Toggle(Pen.Em));
-        B("Underline", "\uE8DC", "Underline", "Ctrl+U", () => _editor.Toggle(Pen.Underline));
-        B("Strike", "\uEDE0", "Strikethrough", "", () => _editor.Toggle(Pen.Strike));
+        B("Bold", "\uE8DD", "Bold", "Ctrl+B", () => _editor.Toggle(FormatPen.Strong));
+        B("Italic", "\uE8DB", "Italic", "Ctrl+I", () => _editor.Toggle(FormatPen.Em));
+        B("Underline", "\uE8DC", "Underline", "Ctrl+U", () => _editor.Toggle(FormatPen.Underline));
+        B("Strike", "\uEDE0", "Strikethrough", "", () => _editor.Toggle(FormatPen.Strike));
         bar.Children.Add(new Border { Width = 1, Height = 18, Background = Ui.Divider, Margin = new Thickness(6, 0, 6, 0) });
         B("Bullets", "\uE8FD", "Bulleted list", "", () => _editor.ToggleList(false));
         // This button is given an empty glyph.

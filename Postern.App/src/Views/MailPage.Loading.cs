@@ -10,7 +10,6 @@ using Postern.App.Services;
 using Postern.Core.Api;
 using Postern.Core.Commands;
 using Postern.Core.Models;
-using Ui = Postern.Core.Commands.Presets;
 using Windows.Storage.Pickers;
 
 namespace Postern.App.Views;

@@ -13,7 +13,7 @@ using Postern.Core.Settings;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Windows.Foundation;
-using A = Postern.App.Views.Settings.SettingsUi;
+using Postern.App.Views.Settings;
 
 namespace Postern.App.Views;
 
@@ -37,7 +37,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         {
             Padding = new Thickness(12, 8, 12, 8),
             CornerRadius = new CornerRadius(6),
-            Background = A.Res("SubtleFillColorSecondaryBrush"),
+            Background = SettingsUi.Res("SubtleFillColorSecondaryBrush"),
             Child = parsedText,
             Visibility = Visibility.Collapsed,
         };
@@ -60,7 +60,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
             var moment = new TextBlock
             {
                 Text = Presets.Describe(p.Local, now),
-                Foreground = A.Res("TextFillColorSecondaryBrush"),
+                Foreground = SettingsUi.Res("TextFillColorSecondaryBrush"),
             };
             Grid.SetColumn(moment, 1);
             row.Children.Add(moment);

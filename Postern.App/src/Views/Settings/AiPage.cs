@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Postern.Core.Settings;
-using Poetry = Postern.Core.Settings.SettingsText;
 
 namespace Postern.App.Views.Settings;
 
@@ -205,7 +204,7 @@ public sealed class AiPage : SettingsPage
             _config.SetData(saved);
             Ctx.Saved("AI settings saved");
         }
-        catch (Exception ex) { Ctx.Toast("The AI settings weren't saved. " + Poetry.ErrorText(ex), null, null, true); }
+        catch (Exception ex) { Ctx.Toast("The AI settings weren't saved. " + SettingsText.ErrorText(ex), null, null, true); }
         finally { _busy = false; }
     }
 }

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Shapes;
 using Postern.Core.Settings;
-using Poetry = Postern.Core.Settings.SettingsText;
 
 namespace Postern.App.Views.Settings;
 
@@ -210,8 +209,8 @@ public sealed class AlertChannelsSection : StackPanel
             {
                 // A field error from the server shows only its message; other failures show the
                 // general error text.
-                var named = Poetry.ParseFieldError(ex);
-                ShowError(named.HasValue ? named.Value.Item2 : Poetry.ErrorText(ex));
+                var named = SettingsText.ParseFieldError(ex);
+                ShowError(named.HasValue ? named.Value.Item2 : SettingsText.ErrorText(ex));
                 // A failed switch-off keeps the server's state, so the switch and the fields
                 // (with the error) match what is really saved.
                 if (!_enabled)
@@ -251,7 +250,7 @@ public sealed class AlertChannelsSection : StackPanel
                 else
                     _ctx.Toast("The test didn't arrive. " + RuleModel.Str(result, "error"), null, null, true);
             }
-            catch (Exception ex) { _ctx.Toast("The test didn't arrive. " + Poetry.ErrorText(ex), null, null, true); }
+            catch (Exception ex) { _ctx.Toast("The test didn't arrive. " + SettingsText.ErrorText(ex), null, null, true); }
             finally
             {
                 _busy = false;

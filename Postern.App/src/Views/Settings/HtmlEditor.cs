@@ -8,7 +8,6 @@ using Microsoft.Web.WebView2.Core;
 using Postern.App.Services;
 using Windows.Foundation;
 using Windows.UI;
-using CoreEnv = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
 
 namespace Postern.App.Views.Settings;
 
@@ -20,7 +19,7 @@ namespace Postern.App.Views.Settings;
 public sealed class HtmlEditor : UserControl
 {
     private const string FilesRefused = "Pictures from your computer can't go into a signature or template. Copy a picture from a web page instead.";
-    private static Task<CoreEnv>? _environment;
+    private static Task<CoreWebView2Environment>? _environment;
     private readonly SettingsContext _ctx;
     private readonly string _placeholder;
     private readonly WebView2 _web = new() { MinHeight = 160 };
@@ -179,7 +178,7 @@ public sealed class HtmlEditor : UserControl
 
     /// One environment shared by every editor, with its browser data kept under the app's
     /// own directory.
-    private static Task<CoreEnv> CreateEnvironmentAsync()
+    private static Task<CoreWebView2Environment> CreateEnvironmentAsync()
     {
         Directory.CreateDirectory(AppPaths.WebViewData);
         // Keep the engine from background networking, sync and SmartScreen lookups.
@@ -190,7 +189,7 @@ public sealed class HtmlEditor : UserControl
                                          "--disable-features=msSmartScreenProtection",
         };
         // A null browser folder means the installed Evergreen runtime is used.
-        return CoreEnv.CreateWithOptionsAsync(null, AppPaths.WebViewData, options).AsTask();
+        return CoreWebView2Environment.CreateWithOptionsAsync(null, AppPaths.WebViewData, options).AsTask();
     }
 
     /// <summary>

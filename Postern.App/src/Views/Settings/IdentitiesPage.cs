@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Postern.Core.Compose;
 using Postern.Core.Settings;
-using SettingsText = Postern.Core.Settings.SettingsText;
 
 namespace Postern.App.Views.Settings;
 
