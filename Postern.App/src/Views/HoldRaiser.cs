@@ -11,7 +11,7 @@ namespace Postern.App.Views;
 /// </summary>
 public static class HoldRaiser
 {
-    public static void Attach(UIElement element, Action feel, Action raise, Func<TimeSpan> holdTime)
+    public static void Attach(UIElement element, Action feedback, Action onHold, Func<TimeSpan> holdTime)
     {
         DispatcherQueueTimer? timer = null;
         void Stop() => timer?.Stop();
@@ -33,8 +33,8 @@ public static class HoldRaiser
         void OnTick(DispatcherQueueTimer sender, object args)
         {
             sender.Stop();
-            feel();
-            raise();
+            feedback();
+            onHold();
         }
     }
 }

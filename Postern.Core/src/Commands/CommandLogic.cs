@@ -55,8 +55,8 @@ public static class CommandLogic
             "thread.delete"   => null,
             "thread.move"     => c.Folder(cmd.FolderId!) is not { } f ? t
                 : t with { InInbox = f.Role == "inbox",
-                           FolderIds = Uniq(t.FolderIds.Where(id => c.Folder(id) is not { } fid
-                                            || fid.MailboxId != f.MailboxId).Append(f.Id)) },
+                           FolderIds = Uniq(t.FolderIds.Where(id => c.Folder(id) is not { } other
+                                            || other.MailboxId != f.MailboxId).Append(f.Id)) },
             "thread.tag"      => t with { TagIds = cmd.Value == true
                                  ? Uniq(t.TagIds.Append(cmd.TagId!))
                                  : t.TagIds.Where(x => x != cmd.TagId).ToList() },
@@ -75,67 +75,67 @@ public static class CommandLogic
     ///  carried back, and commands left without threads are dropped.
     ///  null = irreversible.</summary>
     public static List<MailCommand>? Inverse(MailCommand cmd, ICommandContext c) {
-        // Named for markRead, but this is the command's boolean value for every type: true means
-        // the command sets the state, and the inverse passes its negation.
-        var read = cmd.Value == true;
+        // The command's boolean value, for every type: true means the command sets the state, and
+        // the inverse passes its negation.
+        var on = cmd.Value == true;
         switch (cmd.Type) {
 
-        case "thread.markRead": return S(
-            MailCommand.MarkRead(Ids(Old(cmd.ThreadIds,c).Where(t => (t.UnreadCount==0)!=read)), !read));
-        case "thread.flag": return S(
-            MailCommand.Flag(Ids(Old(cmd.ThreadIds,c).Where(t => t.Flagged != read)), !read));
+        case "thread.markRead": return NonEmpty(
+            MailCommand.MarkRead(Ids(ThreadsBefore(cmd.ThreadIds,c).Where(t => (t.UnreadCount==0)!=on)), !on));
+        case "thread.flag": return NonEmpty(
+            MailCommand.Flag(Ids(ThreadsBefore(cmd.ThreadIds,c).Where(t => t.Flagged != on)), !on));
 
         // Only threads that were in the inbox before archiving go back; already-archived threads
         // stay where they were.
-        case "thread.archive": return S(
-            MailCommand.MoveToInbox(Ids(Old(cmd.ThreadIds, c).Where(t => t.InInbox))));
+        case "thread.archive": return NonEmpty(
+            MailCommand.MoveToInbox(Ids(ThreadsBefore(cmd.ThreadIds, c).Where(t => t.InInbox))));
         // Undoing spam restores each thread from its old folders, ignoring spam ones; undoing "not
         // spam" re-marks the whole command's thread list as spam.
-        case "thread.spam": return read
-            ? Restore(c, Old(cmd.ThreadIds,c), "spam")          // undo of spam
-            : S(MailCommand.Spam(cmd.ThreadIds, true));         // undo of un-spam
+        case "thread.spam": return on
+            ? Restore(c, ThreadsBefore(cmd.ThreadIds,c), "spam")          // undo of spam
+            : NonEmpty(MailCommand.Spam(cmd.ThreadIds, true));         // undo of un-spam
         case "thread.moveToInbox":
             // Only threads that were outside the inbox need to go back where they were.
-            return Restore(c, Old(cmd.ThreadIds,c).Where(t => !t.InInbox).ToList(), "inbox");
-        case "thread.trash": return Restore(c, Old(cmd.ThreadIds,c), "trash");
+            return Restore(c, ThreadsBefore(cmd.ThreadIds,c).Where(t => !t.InInbox).ToList(), "inbox");
+        case "thread.trash": return Restore(c, ThreadsBefore(cmd.ThreadIds,c), "trash");
         // No role is ignored here, so each thread goes back to its first old folder, or to the
         // inbox if it was there.
-        case "thread.move": return Restore(c, Old(cmd.ThreadIds,c));
+        case "thread.move": return Restore(c, ThreadsBefore(cmd.ThreadIds,c));
         case "thread.tag": {
             var tagId = cmd.TagId!;
             // Per-thread, not just ThreadIds: a thread already in the target state must NOT
             // be flipped — undo would destroy a state that existed BEFORE the command.
-            var was = Old(cmd.ThreadIds,c).Where(t => t.TagIds.Contains(tagId) != read);
-            return S(MailCommand.Tag(Ids(was), tagId, !read));
+            var was = ThreadsBefore(cmd.ThreadIds,c).Where(t => t.TagIds.Contains(tagId) != on);
+            return NonEmpty(MailCommand.Tag(Ids(was), tagId, !on));
         }
         // SnoozedUntil is per thread, so group by the old value and emit one command per
         // distinct value; groups the command didn't change are skipped.
-        case "thread.snooze": return Old(cmd.ThreadIds,c)
+        case "thread.snooze": return ThreadsBefore(cmd.ThreadIds,c)
             .GroupBy(t => t.SnoozedUntil)
             .Where(g => g.Key != cmd.When)
             .Select(g => MailCommand.Snooze(Ids(g), g.Key)).ToList();
-        case "thread.pin": return S(
-            MailCommand.Pin(Ids(Old(cmd.ThreadIds,c).Where(t => t.Pinned != read)), !read));
-        case "thread.mute": return S(
-            MailCommand.Mute(Ids(Old(cmd.ThreadIds,c).Where(t => t.Muted != read)), !read));
+        case "thread.pin": return NonEmpty(
+            MailCommand.Pin(Ids(ThreadsBefore(cmd.ThreadIds,c).Where(t => t.Pinned != on)), !on));
+        case "thread.mute": return NonEmpty(
+            MailCommand.Mute(Ids(ThreadsBefore(cmd.ThreadIds,c).Where(t => t.Muted != on)), !on));
         // Same grouping as snooze: one command per distinct old follow-up time, skipping threads
         // already at the new one.
-        case "thread.followUp": return Old(cmd.ThreadIds,c)
+        case "thread.followUp": return ThreadsBefore(cmd.ThreadIds,c)
             .GroupBy(t => t.FollowUpAt).Where(g => g.Key != cmd.When)
             .Select(g => MailCommand.FollowUp(Ids(g), g.Key)).ToList();
         case "message.markRead": {
             // Messages the context can't find are skipped rather than guessed at.
-            var was = cmd.MessageIds.Where(id => c.Message(id) is { } m && m.Seen != read).ToList();
-            return was.Count==0?new():new() { MailCommand.MarkMessagesRead(was, !read) };
+            var was = cmd.MessageIds.Where(id => c.Message(id) is { } m && m.Seen != on).ToList();
+            return was.Count==0?new():new() { MailCommand.MarkMessagesRead(was, !on) };
         }
         case "message.flag": {
-            var was = cmd.MessageIds.Where(id => c.Message(id) is { } m && m.Flagged != read).ToList();
-            return was.Count==0?new():new() { MailCommand.FlagMessages(was, !read) };
+            var was = cmd.MessageIds.Where(id => c.Message(id) is { } m && m.Flagged != on).ToList();
+            return was.Count==0?new():new() { MailCommand.FlagMessages(was, !on) };
         }
         // Sender records just flip back.
-        case "sender.vip"         : return new() { MailCommand.Vip(cmd.Email!, !read) };
-        case "sender.block"       : return new() { MailCommand.Block(cmd.Email!, !read) };
-        case "sender.allowImages" : return new() { MailCommand.AllowImages(cmd.Email!, !read) };
+        case "sender.vip"         : return new() { MailCommand.Vip(cmd.Email!, !on) };
+        case "sender.block"       : return new() { MailCommand.Block(cmd.Email!, !on) };
+        case "sender.allowImages" : return new() { MailCommand.AllowImages(cmd.Email!, !on) };
         default: return null;
         }
     }
@@ -155,12 +155,12 @@ public static class CommandLogic
         return o;
     }
 
-    private static List<ThreadSummary> Old(IEnumerable<string> ids, ICommandContext c)
+    private static List<ThreadSummary> ThreadsBefore(IEnumerable<string> ids, ICommandContext c)
         => ids.Select(c.Thread).Where(t => t is not null).Select(t => t!).ToList();
 
     /// <summary>
     /// Drops commands left with no threads, so a no-op command produces an empty undo list.
     /// </summary>
-    internal static List<MailCommand> S(params MailCommand[] xs) => xs.Where(x => x.ThreadIds.Count>0).ToList();
+    internal static List<MailCommand> NonEmpty(params MailCommand[] xs) => xs.Where(x => x.ThreadIds.Count>0).ToList();
 
 }

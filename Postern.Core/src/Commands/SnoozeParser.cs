@@ -39,7 +39,7 @@ public static class SnoozeParser
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>A parsed date and whether the phrase carried its own time of day.</summary>
-    private sealed record Parsed(DateTime Date, bool Hour);
+    private sealed record Parsed(DateTime Date, bool HasTime);
 
     private static DateTime At(DateTime d, int hour, int minute = 0)
         => new(d.Year, d.Month, d.Day, hour, minute, 0, d.Kind);
@@ -207,7 +207,7 @@ public static class SnoozeParser
         var date = parsed.Date;
         // Relative minutes/hours keep their exact clock time and skip the 08:00 default.
         bool relativeUnit = RelativeUnit.IsMatch(s);
-        if (!parsed.Hour && !relativeUnit)
+        if (!parsed.HasTime && !relativeUnit)
         {
             date = new DateTime(date.Year, date.Month, date.Day, 8, 0, 0, date.Kind);
             // A date-only result whose 08:00 has passed moves a day on, so "today" after 08:00
