@@ -129,19 +129,19 @@ public sealed partial class MailPage : ICommandContext
 
     /// <summary>
     /// Top-level button: putting Settings in the command bar's footer slot hid it behind the
-    /// window's title-bar buttons at min window width (issue 3).
+    /// window's title-bar buttons at min window width.
     /// </summary>
     private void OnOpenHub(object sender, RoutedEventArgs e) => OpenHub();
 
     /// <summary>
-    /// Behind the command bar's ... (issue 3) at every width now — the footer slot collided with
+    /// Behind the command bar's ... at every width now — the footer slot collided with
     /// the title bar at min window width.
     /// </summary>
     private void OnOpenSettings(object sender, RoutedEventArgs e)
         => SettingsWindow.Open(_s, null);
 
     /// <summary>
-    /// Hidden until a download is verified and staged; the tooltip names the new release (issue 5).
+    /// Hidden until a download is verified and staged; the tooltip names the new release.
     /// </summary>
     private void UpdateUpdateLink()
     {
@@ -206,7 +206,7 @@ public sealed partial class MailPage : ICommandContext
 
     // --- Dev targets -------------------------------------------------------
 
-    /// <summary>Drives the shell without a pointer or keyboard — see DevTarget (2b.3).</summary>
+    /// <summary>Drives the shell without a pointer or keyboard — see DevTarget.</summary>
     public async void OpenDevTarget(string what, string arg)
     {
         Log.Info($"dev: open {what} {arg}");

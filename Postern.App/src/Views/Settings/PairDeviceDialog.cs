@@ -10,7 +10,7 @@ using Microsoft.UI.Xaml.Media;
 
 namespace Postern.App.Views.Settings;
 
-// **Connect a device** (§9.2.6). Creates a single-use code and renders it the way the Account
+// **Connect a device**. Creates a single-use code and renders it the way the Account
 // window did — the spec QR from `qr`, the code in groups, the link, and a countdown that
 // asks for a new code when it lapses.
 public static class PairDeviceDialog
@@ -29,7 +29,7 @@ public static class PairDeviceDialog
     private const string DownloadsPage = "https://downloads.example/releases/latest";
 
     // The open dialog, and a task that completes once it has closed, so that another dialog
-    // can wait for this one to be gone before it opens (§9.2.9).
+    // can wait for this one to be gone before it opens.
     private static ContentDialog? _open;
     private static Task _closed = Task.CompletedTask;
 
@@ -227,7 +227,7 @@ public static class PairDeviceDialog
 
     // "No app yet? iPhone / Android / Mac / Windows / Linux" — *under* the whole panel, with an
     // icon of its own. The builds are not in the app stores yet, so the releases page stands in
-    // until the per-platform store listings exist (§9.2.6).
+    // until the per-platform store listings exist.
     private static UIElement GetTheApp(SettingsContext ctx)
     {
         var icon = SettingsUi.Icon(Glyphs.Download, 14);

@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml.Media;
 
 namespace Postern.App.Views.Settings;
 
-// **Someone needs approval** (§9.2.9). When a device signs in with a code, the desktop pops up
+// **Someone needs approval**. When a device signs in with a code, the desktop pops up
 // *which device* and lets the user approve or deny it on the spot. The pairing dialog closes
 // itself before this opens, since its code would otherwise sit behind it.
 //
@@ -17,7 +17,7 @@ namespace Postern.App.Views.Settings;
 // to sign in again, the password field is shown and the approval is sent again with it.
 public static class PairingApprovalDialog
 {
-    // Serialises the dialogs: only one in-app dialog may be open at a time (§9.2.9), so a
+    // Serialises the dialogs: only one in-app dialog may be open at a time, so a
     // second approval request waits until this one closes. Held across `await`s on purpose —
     // the lock must outlive the dialog.
     private static readonly SemaphoreSlim Gate = new(1, 1);
@@ -29,7 +29,7 @@ public static class PairingApprovalDialog
     public static async Task ShowAsync(
         SettingsContext ctx, string claimId, string deviceName, string client, DateTimeOffset expiresAt, string? code)
     {
-        // One claim takes one dialog: a burst of responses for one request (§9.2.9, §5) must
+        // One claim takes one dialog: a burst of responses for one request must
         // not queue a stack of identical prompts behind each other.
         if (!Queued.Add(claimId)) return;
         // The id is added to Queued before this wait, so a duplicate that arrives while an earlier
@@ -111,7 +111,7 @@ public static class PairingApprovalDialog
             passwordPanel);
 
         // A deliberately plain dialog: the question is short and "Deny" is the recommended,
-        // pre-focused button (§9.2.9). `MaxWidth` + the card keep the grid from reading as a
+        // pre-focused button. `MaxWidth` + the card keep the grid from reading as a
         // blank rectangle on wide windows.
         var dialog = SettingsUi.Dialog("Sign in on " + deviceName + "?", panel, "Approve", "Deny",
                 width: 480)
