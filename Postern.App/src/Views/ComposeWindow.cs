@@ -234,7 +234,7 @@ public sealed partial class ComposeWindow
                     // Dropped items that are not files, such as folders, are skipped without
                     // notice. Files over 25 MB (25 × 1024 × 1024 = 26,214,400 bytes) are skipped
                     // too. This matches the limit the editor reports through FileTooLarge.
-                    if (item is not Windows.Storage.StorageFile f || new FileInfo(f.Path).Length > 25L * 1024 * 1024) continue;
+                    if (item is not Windows.Storage.StorageFile f || new FileInfo(f.Path).Length > MaxAttachmentBytes) continue;
                     // Files upload one at a time, in the order the drop lists them. Each file is
                     // read fully into memory before its upload starts.
                     await UploadAsync(f.Name, Mime(f.Name), await File.ReadAllBytesAsync(f.Path), inline: false);

@@ -68,11 +68,11 @@ public static class Presets
         var o = new List<TimePreset>();
         // Cut off at 16:00 so the 6pm send time is at least two hours away.
         if (now.Hour < 16) o.Add(new("evening", "This evening", At(now, 18)));
-        o.Add(new("tomorrowMorning", "Tomorrow morning", At(now.AddDays(1), 8)));
+        o.Add(new("tomorrowMorning", "Tomorrow morning", At(now.AddDays(1), DefaultHour)));
         o.Add(new("tomorrowAfternoon", "Tomorrow afternoon", At(now.AddDays(1), 13)));
         // Next Monday, never today: on a Monday this gives 7.
         int toMon = (8 - (int)now.DayOfWeek) % 7; if (toMon == 0) toMon = 7;
-        o.Add(new("monday", "Monday morning", At(now.AddDays(toMon), 8)));
+        o.Add(new("monday", "Monday morning", At(now.AddDays(toMon), DefaultHour)));
         return o;
     }
 

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
+using Postern.Core.Commands;
 using Postern.Core.Settings;
 using Windows.Foundation;
 using Windows.System;
@@ -140,7 +141,7 @@ internal static class ShortcutRecorderDialog
                     Show(first, "then… (a second key, or wait)", false);
                     // A second key within 900 ms makes a two-key sequence. If no key comes, the
                     // first key alone is committed.
-                    timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(900) };
+                    timer = new DispatcherTimer { Interval = ShortcutMatcher.SequenceWindow };
                     // first may already be cleared by Done or a cancel before the tick fires, so
                     // nothing is committed twice.
                     timer.Tick += (_, _) => { timer.Stop(); if (first != null) Done(first); };
