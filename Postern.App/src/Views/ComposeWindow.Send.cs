@@ -540,9 +540,7 @@ public sealed partial class ComposeWindow
                 Icon = new FontIcon { Glyph = "\uE823" },
             };
             AutomationProperties.SetAutomationId(item, "ComposeSendLater-" + preset.Id);
-            // Copied into a local so each item's handler keeps its own time.
-            DateTime at = preset.Local;
-            item.Click += async (_, _) => await SendAsync(at);
+            item.Click += async (_, _) => await SendAsync(preset.Local);
             flyout.Items.Add(item);
         }
 

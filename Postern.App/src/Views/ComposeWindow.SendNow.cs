@@ -80,42 +80,29 @@ public sealed partial class ComposeWindow
         takingBack = false;
         SetSending(on: true, "Sending…");
         HideHost();
-        string? text;
-        if (!sendAt.HasValue)
-        {
-            text = null;
-        }
-        else
-        {
-            DateTime value = sendAt.GetValueOrDefault();
-            text = Presets.Describe(value, DateTime.Now);
-        }
-        string? described = text;
+        string? described = sendAt is { } at ? Presets.Describe(at, DateTime.Now) : null;
         // The notice goes up before the save, so Undo can be tapped while the request is still
         // pending.
-        Notify(_session, new ComposeNotice(described == null ? "Sending…" : ("Scheduled for " + described), Hazard: false, (undoSeconds > 0) ? (undoSeconds * 1000) : 4000, (undoSeconds > 0) ? "Undo" : null, (undoSeconds > 0) ? new Func<Task>(Undo) : null));
+        Notify(_session, new ComposeNotice(described == null ? "Sending…" : ("Scheduled for " + described), Hazard: false, (undoSeconds > 0) ? (undoSeconds * 1000) : 4000, (undoSeconds > 0) ? "Undo" : null, (undoSeconds > 0) ? Undo : null));
         try
         {
             // A save that yields no id is treated as a failure and ends up in the same catch as an
             // API error.
-            string id = await SaveAsync(_conflict != null, must: true) ?? throw ComposeWindow.Unexpected();
+            string id = await SaveAsync(_conflict != null, must: true) ?? throw Unexpected();
             JsonObject body = new JsonObject();
-            if (sendAt.HasValue)
+            if (sendAt is { } sendTime)
             {
-                DateTime value2 = sendAt.GetValueOrDefault();
                 // Local time is converted to UTC with milliseconds. For example, 09:30 local at
                 // UTC+2 becomes "…T07:30:00.000Z".
-                body["sendAt"] = new DateTimeOffset(value2).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+                body["sendAt"] = new DateTimeOffset(sendTime).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             }
             else
             {
                 body["undoSeconds"] = undoSeconds;
             }
-            (DateTime, string)? followUp = _followUp;
-            if (followUp.HasValue)
+            if (_followUp is { } followUp)
             {
-                var (dt, note) = followUp.GetValueOrDefault();
-                body["followUpAt"] = new DateTimeOffset(dt).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+                body["followUpAt"] = new DateTimeOffset(followUp.Item1).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             }
             if (_base != null)
             {
@@ -137,7 +124,7 @@ public sealed partial class ComposeWindow
             {
                 if ((string?)reply?["owner"] == "device")
                 {
-                    Notify(_session, new ComposeNotice("Scheduled for " + described + ". Will be handed to your Hub when it's reachable.", Hazard: false, 8000, "Undo", new Func<Task>(Undo)));
+                    Notify(_session, new ComposeNotice("Scheduled for " + described + ". Will be handed to your Hub when it's reachable.", Hazard: false, 8000, "Undo", Undo));
                 }
             }
         }
@@ -155,8 +142,7 @@ public sealed partial class ComposeWindow
             }
             else
             {
-                string text2 = ((_conflict != null) ? "It was changed on another device. Choose which version to keep, then send again." : ex.Message);
-                ShowInfo(text2 + " Your message is still here.", InfoBarSeverity.Error, "Not sent.", "Send again", new Action(SendAgain));
+                ShowInfo((_conflict != null ? "It was changed on another device. Choose which version to keep, then send again." : ex.Message) + " Your message is still here.", InfoBarSeverity.Error, "Not sent.", "Send again", SendAgain);
                 Notify(_session, new ComposeNotice((subject.Length > 0) ? ("Couldn't send “" + subject + "”. It is open again, nothing was lost.") : "Couldn't send your message. It is open again, nothing was lost.", Hazard: true, 0));
             }
         }

@@ -268,7 +268,7 @@ public sealed class ConversationWindow : Window
             {
                 var keep = new HashSet<string> { "copy", "selectAll", "copyLinkLocation", "copyImage", "copyImageLocation", "print" };
                 // Walks backwards so that RemoveAt does not shift the items not yet checked.
-                for (var i = (int)e.MenuItems.Count - 1; i >= 0; i--)
+                for (var i = e.MenuItems.Count - 1; i >= 0; i--)
                     if (!keep.Contains(e.MenuItems[i].Name)) e.MenuItems.RemoveAt(i);
             };
             core.NavigationCompleted += (_, e) =>

@@ -99,9 +99,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
                 // recorded, none are.
                 var b = new ToggleButton { Content = label, IsChecked = inv.MyStatus == status };
                 AutomationProperties.SetAutomationId(b, "Rsvp-" + status);
-                // Each button gets its own copy of status for its click handler.
-                var s = status;
-                b.Click += async (_, _) => await RespondToInvite(m, s);
+                b.Click += async (_, _) => await RespondToInvite(m, status);
                 rsvp.Children.Add(b);
             }
             info.Children.Add(rsvp);

@@ -142,8 +142,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
             if (shortcut.Group == "Conversation" && shortcut.Id != "app.undo" && !hasThread) continue;
             // Reply, reply-all and forward need an open thread, not merely a selection.
             if (shortcut.Id is "thread.reply" or "thread.replyAll" or "thread.forward" && _shownThreadId is null) continue;
-            // Copied into a local so each lambda dispatches its own id.
-            var id = shortcut.Id;   // capture per iteration
+            var id = shortcut.Id;
             Add(shortcut.Label, shortcut.Group == "Conversation" && id == "app.undo" ? "App" : shortcut.Group, () => RunShortcutAsync(id), KeyHint(id));
             if (id == "select.all") Add("Clear selection", "Navigation", Action(ClearSelection), "");
         }
@@ -196,8 +195,7 @@ public sealed partial class MailPage : UserControl, ICommandContext
         // App — settings, one-off commands, and the settings you flip by hand.
         foreach (var section in SettingsSections.Visible(_s.State.User?.Role == "admin"))
         {
-            var id = section.Id;   // capture per iteration
-            Add("Settings: " + section.Label, "App", Action(() => OpenSettingsSection(id)), "");
+            Add("Settings: " + section.Label, "App", Action(() => OpenSettingsSection(section.Id)), "");
         }
 
         Add("Add a mailbox…", "App", Action(() => _ = AddPersonalMailboxAsync()), "");

@@ -314,9 +314,7 @@ public sealed partial class MailPage : ICommandContext
             // Only selectable folders, minus drafts, sent, all and starred.
             foreach (var f in _s.State.FoldersOf(box.Id).Where(f => f.Selectable && f.Role != "drafts" && f.Role != "sent" && f.Role != "all" && f.Role != "starred"))
             {
-                // Copied into a local so each lambda captures its own folder.
-                var folder = f;
-                var item = Item(f.Path.Replace("/", " › ", StringComparison.Ordinal), FolderGlyph(f.Role), () => Move(ids, folder), null, "Move-" + f.Id);
+                var item = Item(f.Path.Replace("/", " › ", StringComparison.Ordinal), FolderGlyph(f.Role), () => Move(ids, f), null, "Move-" + f.Id);
                 boxMenu.Items.Add(item);
             }
 

@@ -206,7 +206,7 @@ public sealed partial class MailPage
             using var zip = new ZipArchive(new MemoryStream(raw), ZipArchiveMode.Read);
             using var stream = AttachmentStore.EntryStream(zip, Path.GetFileName(a.Filename)!);
             if (stream is null) return;
-            raw = ((MemoryStream)stream).ToArray();
+            raw = stream.ToArray();
         }
         else text = Encoding.UTF8.GetString(raw);
         // What can't be previewed opens in its own app instead.

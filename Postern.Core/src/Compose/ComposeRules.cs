@@ -94,9 +94,9 @@ public static partial class ComposeRules
 
         var fields = new[]
         {
-            ("to", (IReadOnlyList<Address>)to),
-            ("cc", (IReadOnlyList<Address>)cc),
-            ("bcc", (IReadOnlyList<Address>)bcc),
+            ("to", to),
+            ("cc", cc),
+            ("bcc", bcc),
         };
         // Lists are checked in the order to, cc, bcc. Only the first invalid address is reported,
         // tagged with its field.

@@ -44,7 +44,7 @@ public sealed class ReadingPage : SettingsPage
     /// Used for string-valued keys only; the switches and undo send write their own bool or int
     /// node.
     /// </summary>
-    private void Set(string key, string value) => Ctx.SetAccountAsync(key, (JsonNode)value);
+    private void Set(string key, string value) => Ctx.SetAccountAsync(key, value);
 
     /// <summary>
     /// Shared by both swipe directions, so left and right always offer the same six actions.
@@ -87,11 +87,11 @@ public sealed class ReadingPage : SettingsPage
         reading.Children.Add(SettingsUi.Card("Split inbox",
             GeneralUi.CaptionWithLink("Shows your Inbox as tabs, such as People, Notifications and Newsletters.",
                 "Choose the tabs", () => Ctx.Navigate("splits"), "reading-split-inbox-tabs"),
-            _live.Switch(() => Ctx.ABool("splitInbox"), v => Ctx.SetAccountAsync("splitInbox", (JsonNode)v), "Split inbox", "reading-split-inbox"),
+            _live.Switch(() => Ctx.ABool("splitInbox"), v => Ctx.SetAccountAsync("splitInbox", v), "Split inbox", "reading-split-inbox"),
             glyph: Glyphs.Of(0xE8A9), id: "reading-split-inbox-card"));
 
         reading.Children.Add(SettingsUi.Card("Screener", "Holds mail from first-time senders until you let them in.",
-            _live.Switch(() => Ctx.ABool("screener"), v => Ctx.SetAccountAsync("screener", (JsonNode)v), "Screener", "reading-screener"),
+            _live.Switch(() => Ctx.ABool("screener"), v => Ctx.SetAccountAsync("screener", v), "Screener", "reading-screener"),
             glyph: Glyphs.Filter, id: "reading-screener-card"));
 
         var swipe = SettingsUi.Section(_page.Body, "Swiping", "On touch screens and in the phone app. Swiping does nothing with a mouse.", false, "reading-section-swiping");
@@ -110,7 +110,7 @@ public sealed class ReadingPage : SettingsPage
         send.Children.Add(SettingsUi.Card("Undo send", "How long you have to take a message back.",
             _live.Choice(undoOptions,
                 () => GeneralUi.Int(Ctx.Account, "undoSendSeconds", 10).ToString(),
-                v => Ctx.SetAccountAsync("undoSendSeconds", (JsonNode)int.Parse(v)), "Undo send", "reading-undo-send"),
+                v => Ctx.SetAccountAsync("undoSendSeconds", int.Parse(v)), "Undo send", "reading-undo-send"),
             glyph: Glyphs.Undo, id: "reading-undo-send-card"));
         send.Children.Add(SettingsUi.Card("Default reply", "What the reply box under a conversation starts.",
             _live.Choice(

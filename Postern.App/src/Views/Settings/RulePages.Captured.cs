@@ -130,7 +130,7 @@ public sealed class CapturedPage : SettingsPage
 
         // The whole row opens the message; the card's own spacing and the chevron
         // already say it is one.
-        var content = (UIElement)card.Child!;
+        var content = card.Child!;
         card.Child = null;
         var button = new Button
         {

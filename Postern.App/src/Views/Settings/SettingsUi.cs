@@ -364,7 +364,7 @@ public static class SettingsUi
 
     public static Button Button(string text, Action onClick, ButtonKind kind = ButtonKind.Standard, string? glyph = null, string? id = null)
     {
-        var b = new Button { Content = glyph != null ? (object)HStack(8, Icon(glyph, 14), new TextBlock { Text = text }) : text };
+        var b = new Button { Content = glyph != null ? HStack(8, Icon(glyph, 14), new TextBlock { Text = text }) : text };
         switch (kind)
         {
             case ButtonKind.Accent: b.Style = StyleRes("AccentButtonStyle"); break;
@@ -811,7 +811,7 @@ public static class SettingsUi
             // Custom is checked exactly when the color isn't a ready swatch. Its inner dot then
             // shows that color; otherwise the dot stays transparent.
             custom!.IsChecked = !known;
-            ((Ellipse)((Grid)custom.Content).Children[0]).Fill = known ? (Brush)new SolidColorBrush(Colors.Transparent) : BrushOf(c);
+            ((Ellipse)((Grid)custom.Content).Children[0]).Fill = known ? new SolidColorBrush(Colors.Transparent) : BrushOf(c);
         }
 
         ToggleButton Swatch(string? color, string name)
