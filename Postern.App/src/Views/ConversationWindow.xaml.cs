@@ -123,7 +123,7 @@ public sealed class ConversationWindow : Window
         Grid.SetColumn(_title, 1);
         bar.Children.Add(_title);
 
-        var print_button = new Button
+        var printButton = new Button
         {
             Content = new StackPanel
             {
@@ -139,21 +139,21 @@ public sealed class ConversationWindow : Window
             BorderThickness = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        AutomationProperties.SetAutomationId(print_button, "ConversationPrint");
-        ToolTipService.SetToolTip(print_button, "Print this conversation (Ctrl+P)");
-        print_button.Click += (_, _) => Print();
-        Grid.SetColumn(print_button, 2);
-        bar.Children.Add(print_button);
+        AutomationProperties.SetAutomationId(printButton, "ConversationPrint");
+        ToolTipService.SetToolTip(printButton, "Print this conversation (Ctrl+P)");
+        printButton.Click += (_, _) => Print();
+        Grid.SetColumn(printButton, 2);
+        bar.Children.Add(printButton);
         _root.Children.Add(bar);
 
-        var images_button = new Button { Content = "Show images" };
-        AutomationProperties.SetAutomationId(images_button, "ConversationImages");
-        images_button.Click += async (_, _) =>
+        var imagesButton = new Button { Content = "Show images" };
+        AutomationProperties.SetAutomationId(imagesButton, "ConversationImages");
+        imagesButton.Click += async (_, _) =>
         {
             _images.IsOpen = false;
             await LoadAsync("load");
         };
-        _images.ActionButton = images_button;
+        _images.ActionButton = imagesButton;
         Grid.SetRow(_images, 1);
         _root.Children.Add(_images);
 
@@ -174,17 +174,17 @@ public sealed class ConversationWindow : Window
         Grid.SetRow(card, 2);
         _root.Children.Add(card);
 
-        var print_accelerator = new KeyboardAccelerator
+        var printAccelerator = new KeyboardAccelerator
         {
             Key = Windows.System.VirtualKey.P,
             Modifiers = Windows.System.VirtualKeyModifiers.Control
         };
-        print_accelerator.Invoked += (_, e) =>
+        printAccelerator.Invoked += (_, e) =>
         {
             e.Handled = true;
             Print();
         };
-        _root.KeyboardAccelerators.Add(print_accelerator);
+        _root.KeyboardAccelerators.Add(printAccelerator);
 
         var close = new KeyboardAccelerator
         {

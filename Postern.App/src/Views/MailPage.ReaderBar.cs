@@ -98,7 +98,7 @@ public sealed partial class MailPage
         }
         foreach (var c in ReaderBar.PrimaryCommands.OfType<ICommandBarElement>())
         {
-            var aid = c is DependencyObject los ? AutomationProperties.GetAutomationId(los) : "";
+            var aid = c is DependencyObject element ? AutomationProperties.GetAutomationId(element) : "";
             // Lower numbers overflow first when the bar narrows: star and unread go before reply
             // or archive. The secondary reply button gets 6, the default one falls to 11 and stays
             // visible longest; the separator has no automation id and gets 7.

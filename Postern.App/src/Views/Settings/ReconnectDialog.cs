@@ -137,13 +137,13 @@ internal static class ReconnectDialog
                     ? new JsonObject { ["token"] = secret!.Password }
                     : new JsonObject { ["password"] = secret!.Password };
 
-                var response3 = await ctx.Api.SendJsonAsync(System.Net.Http.HttpMethod.Put,
+                var reply = await ctx.Api.SendJsonAsync(System.Net.Http.HttpMethod.Put,
                     "/api/v1/mailboxes/" + Uri.EscapeDataString(mb.Id) + "/credentials", body);
                 // A reply that is not an object still counts as success; the caller is simply not
                 // given an updated mailbox.
-                if (response3 is JsonObject o3)
+                if (reply is JsonObject updatedJson)
                 {
-                    var updated = JsonSerializer.Deserialize(o3, PosternJsonContext.Default.Mailbox);
+                    var updated = JsonSerializer.Deserialize(updatedJson, PosternJsonContext.Default.Mailbox);
                     if (updated != null) saved?.Invoke(updated);
                 }
                 ctx.Toast(mb.Email + " is connected again.");
