@@ -243,7 +243,7 @@ public sealed partial class MailPage
         // one.
         WhenPrimary.Continue = null;
         WhenPrimary.Label = primary;
-        WhenPrimary.Hint = dt => DateHints.DateHint(dt, DateTime.Now);
+        WhenPrimary.Hint = dt => Presets.Describe(dt, DateTime.Now);
         // Rows keep button chrome — aligned, framed lines — rather than the command menus'
         // text-only rows.
         static Button Row(string label, string hint)
