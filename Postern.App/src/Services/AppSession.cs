@@ -223,7 +223,10 @@ public sealed class AppSession : IAsyncDisposable
         // Before StartAsync there is no engine to restart, and Retry does nothing.
         if (_engine == null) return;
         SetStatus(SessionStatus.Starting);
-        _engine.RestartNow();
+        // A failed bootstrap leaves the engine running: it is connected to again rather than
+        // restarted, which a healthy engine would ignore.
+        if (_engine.Current is { } ep) OnUi(async () => await ConnectAsync(ep));
+        else _engine.RestartNow();
     }
 
     private async Task ConnectAsync(EngineEndpoint ep)

@@ -265,6 +265,7 @@ public sealed partial class ComposeWindow
     // --------------------------------------------------------------- state
 
     private bool _loaded, _applying, _sending, _closing, _forceClose;
+    private Task? _editorInit;
     private string _owner = "";
     private string _localId = Guid.NewGuid().ToString("N");
     private string? _draftId, _base, _threadId, _identityId, _replyMode;

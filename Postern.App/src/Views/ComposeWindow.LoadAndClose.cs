@@ -310,9 +310,10 @@ public sealed partial class ComposeWindow
             // The editor boots while identities load; each path awaits it before filling it.
             bool dark = _root.ActualTheme == ElementTheme.Dark;
             bool enterSends = _session.Setting("sendShortcut", "mod+enter") == "enter";
-            // Started but not awaited, so editor start-up overlaps the identity and prefill
-            // requests. Each branch awaits it before touching the editor.
-            var editorInit = _editor.InitAsync("<p></p>", dark, enterSends);
+            // Started once per window but not awaited, so editor start-up overlaps the identity
+            // and prefill requests; a Try again awaits the same start. Each branch awaits it
+            // before touching the editor.
+            var editorInit = _editorInit ??= _editor.InitAsync("<p></p>", dark, enterSends);
 
             // The owner is empty when no user is known. The local-copy lookup below requires a
             // non-empty owner.
