@@ -197,8 +197,7 @@ public sealed partial class MailPage
     // that hangs. Only ever reached from a click.
     private async Task ShowPreviewAsync(Attachment a)
     {
-        // The thread id is passed where LoadThumbAsync passes a message id.
-        var raw = await _s.Api!.GetAttachmentAsync(_detail!.Thread.Id, a.PartId);
+        var raw = await _s.Api!.GetAttachmentAsync(_shownMessage!.Id, a.PartId);
         if (raw is null) return;
         string? text = null;
         if (Encoding.ASCII.GetString(raw, 0, Math.Min(4, raw.Length)) == "PK\x03\x04")

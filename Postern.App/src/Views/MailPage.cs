@@ -460,6 +460,7 @@ public sealed partial class MailPage
         if (c.Threads) _ = LoadDraftCountsAsync();
         if (c.Threads)
         {
+            _burst.Add(c);
             _refreshDebounce?.Cancel();
             var cts = _refreshDebounce = new CancellationTokenSource();
             // Changes arriving within 300 ms of each other restart the delay, so a burst leads to
@@ -468,10 +469,12 @@ public sealed partial class MailPage
                 _ => DispatcherQueue.TryEnqueue(async () =>
                 {
                     if (cts.IsCancellationRequested) return;
+                    var burst = _burst.ToArray();
+                    _burst.Clear();
                     await ReloadListAsync(true);
-                    // An empty ThreadIds is taken as "anything may have changed", so the open
-                    // conversation is reloaded as well.
-                    if (_shownThreadId != null && (c.ThreadIds.Contains(_shownThreadId) || c.ThreadIds.Count == 0))
+                    // Every summary of the burst counts, and an empty ThreadIds is taken as
+                    // "anything may have changed", so the open conversation is reloaded as well.
+                    if (_shownThreadId != null && burst.Any(b => b.ThreadIds.Contains(_shownThreadId) || b.ThreadIds.Count == 0))
                     {
                         await ShowThreadAsync(_shownThreadId, true);
                     }

@@ -45,6 +45,8 @@ public sealed partial class MailPage : UserControl, ICommandContext
     private System.Threading.CancellationTokenSource? _listCts;
     private System.Threading.CancellationTokenSource? _readerCts;
     private System.Threading.CancellationTokenSource? _refreshDebounce;
+    // The change summaries that arrived since the last debounced reload.
+    private readonly List<Postern.Core.State.ChangeSummary> _burst = new();
     private Counts? _counts;
     private bool _suppressNav;
     private bool _suppressThread;
